@@ -76,6 +76,8 @@ namespace ValheimReforged
             Floaters.Draw(ui);
             if (d.Class != RpgClass.None && !Open) Hud(d, vw, vh);
             if (Open) DrawPanel(d, vw, vh);
+            // A closed panel has no focused field, so the menu key can open it again.
+            else typingMail = typingBuilds = false;
             if (Plugin.PartyHud.Value && Party.InParty) PartyHud(vw, vh);
             QuestTracker(d, vw, vh);
             OptionalTracker(d, vw, vh);
@@ -2401,7 +2403,7 @@ namespace ValheimReforged
             // A total above the passive part means the trees add to it; the small margin absorbs
             // float error.
             bool fromTree = total > passive + 0.0001f;
-            Row(ref y, col, label, total > 0f ? v + (fromTree ? " *" : "") : "—", total > 0f ? (fromTree ? GoldBright : Parchment) : Muted);
+            Row(ref y, col, label, total != 0f ? v + (fromTree ? " *" : "") : "—", total != 0f ? (fromTree ? GoldBright : Parchment) : Muted);
         }
 
         static Rect Section(Rect col, string title)

@@ -92,7 +92,7 @@ namespace BepInEx.Configuration
         {
             ConfigFilePath = Path.GetFullPath(configPath);
             owner = ownerMetadata;
-            if (File.Exists(ConfigFilePath)) Read();
+            if (File.Exists(ConfigFilePath)) Reload();
             else if (saveOnInit) Save();
         }
 
@@ -152,8 +152,10 @@ namespace BepInEx.Configuration
             File.WriteAllText(ConfigFilePath, sb.ToString());
         }
 
-        private void Read()
+        /// <summary>Reads the file again: bound entries take its values, the rest become orphans.</summary>
+        public void Reload()
         {
+            OrphanedEntries.Clear();
             string section = "";
             foreach (string raw in File.ReadAllLines(ConfigFilePath))
             {
@@ -166,7 +168,9 @@ namespace BepInEx.Configuration
                 }
                 int eq = line.IndexOf('=');
                 if (eq <= 0) continue;
-                OrphanedEntries[new ConfigDefinition(section, line.Substring(0, eq).Trim())] = line.Substring(eq + 1).Trim();
+                var definition = new ConfigDefinition(section, line.Substring(0, eq).Trim());
+                if (entries.TryGetValue(definition, out var entry)) entry.SetSerializedValue(line.Substring(eq + 1).Trim());
+                else OrphanedEntries[definition] = line.Substring(eq + 1).Trim();
             }
         }
 

@@ -90,6 +90,7 @@ public static class GameContent
         PieceTable hammerPieces = hammer.gameObject.AddComponent<PieceTable>();
         PieceTable cultivatorPieces = cultivator.gameObject.AddComponent<PieceTable>();
         hammer.m_itemData.m_shared.m_buildPieces = hammerPieces;
+        hammer.m_itemData.m_shared.m_attack = new Attack { m_attackAnimation = "swing_hammer" };
         cultivator.m_itemData.m_shared.m_buildPieces = cultivatorPieces;
 
         CraftingStation workbench = Building<CraftingStation>("piece_workbench", "$piece_workbench", null, (wood, 10));
@@ -165,7 +166,7 @@ public static class GameContent
         Pickable("Pickable_Mushroom", mushroom, 1, 240f);
         Pickable("RaspberryBush", raspberry, 1, 300f);
         Pickable("BlueberryBush", blueberries, 1, 300f);
-        Pickable("Pickable_Branch", wood, 1, 0f);
+        Pickable("Pickable_Branch", wood, 1, 240f);
         Pickable("Pickable_Stone", stone, 1, 0f);
         Pickable("Pickable_Flint", flint, 1, 0f);
 

@@ -180,7 +180,6 @@ public class ItemDrop : MonoBehaviour
 public class Inventory
 {
     private readonly string m_name;
-    private readonly Sprite m_bkg;
     private readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
     private readonly int m_width;
     private int m_height;
@@ -190,7 +189,6 @@ public class Inventory
     public Inventory(string name, Sprite bkg, int w, int h)
     {
         m_name = name;
-        m_bkg = bkg;
         m_width = w;
         m_height = h;
     }
@@ -248,13 +246,13 @@ public class Inventory
 
     public bool CanAddItem(ItemDrop.ItemData item, int stack = -1)
     {
-        if (stack <= 0) stack = item.m_stack;
+        int amount = stack > 0 ? stack : item.m_stack;
         int max = Mathf.Max(1, item.m_shared.m_maxStackSize);
         int room = GetEmptySlots() * max;
         if (max > 1)
             foreach (ItemDrop.ItemData other in m_inventory)
                 if (other != item && SameStack(other, item)) room += Mathf.Max(0, max - other.m_stack);
-        return room >= stack;
+        return room >= amount;
     }
 
     // Tops up stacks of the same item, then fills empty cells; what does not fit stays in item.m_stack.
@@ -355,13 +353,14 @@ public class Inventory
 
     public void RemoveItem(string name, int amount, int itemQuality = -1, bool worldLevelBased = true)
     {
+        int left = amount;
         foreach (ItemDrop.ItemData item in m_inventory.ToList())
         {
-            if (amount <= 0) break;
+            if (left <= 0) break;
             if (item.m_shared.m_name != name || (itemQuality >= 0 && item.m_quality != itemQuality)) continue;
-            int take = Mathf.Min(item.m_stack, amount);
+            int take = Mathf.Min(item.m_stack, left);
             item.m_stack -= take;
-            amount -= take;
+            left -= take;
             if (item.m_stack <= 0) m_inventory.Remove(item);
         }
         Changed();

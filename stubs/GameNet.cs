@@ -88,6 +88,20 @@ public class ZNet : MonoBehaviour
         return peer;
     }
 
+    // Host side: the running world goes on as a client of a server peer, or as the server again,
+    // so a test can play either side without a restart.
+    public ZNetPeer BecomeClient(string serverHostName = "server", long serverID = 1L)
+    {
+        m_isServer = false;
+        return Connect(serverHostName, serverID, "", Vector3.zero, true);
+    }
+
+    public void BecomeServer()
+    {
+        m_isServer = true;
+        m_peers.RemoveAll(p => p.m_server);
+    }
+
     public void Disconnect(ZNetPeer peer)
     {
         m_peers.Remove(peer);

@@ -4,7 +4,7 @@ using UnityEngine;
 public partial class Game
 {
     // As the game does on loading a world: the network starts, ObjectDB and ZNetScene wake, Game
-    // starts (its Start runs on the next frame) and the local player spawns.
+    // starts (its Start runs on the next frame), the inventory panel is made and the local player spawns.
     public static Player StartWorld(bool server = true, string worldName = "World", string playerName = "Player")
     {
         if (server) ZNet.StartServer(worldName);
@@ -12,6 +12,7 @@ public partial class Game
         new GameObject("_ObjectDB").AddComponent<ObjectDB>();
         new GameObject("_ZNetScene").AddComponent<ZNetScene>();
         new GameObject("_GameMain").AddComponent<Game>();
+        new GameObject("_InventoryGui").AddComponent<InventoryGui>();
         return SpawnPlayer(playerName, 100001L);
     }
 

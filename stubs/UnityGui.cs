@@ -37,7 +37,10 @@ namespace UnityEngine
         static readonly Dictionary<int, string> names = new Dictionary<int, string>();
         static readonly Dictionary<int, Vector2> wheelScroll = new Dictionary<int, Vector2>();
         static Matrix4x4 m = Identity(), inv = Identity();
-        static int lastId, hot, keyboard;
+        // Controls are numbered per kind (0 scroll view, 1 button, 2 text field), so a control of one
+        // kind drawn in only some events does not shift the numbers of the others.
+        static readonly int[] lastId = new int[3];
+        static int hot, keyboard;
         static string nextName;
 
         public static Matrix4x4 matrix
@@ -54,7 +57,7 @@ namespace UnityEngine
         // Each event starts from a clean state, as every OnGUI pass does.
         internal static void BeginEvent(Event e)
         {
-            lastId = 0;
+            Array.Clear(lastId);
             nextName = null;
             names.Clear();
             clips.Clear();
@@ -71,9 +74,9 @@ namespace UnityEngine
             wheelScroll.Clear();
         }
 
-        static int NextId()
+        static int NextId(int kind)
         {
-            int id = ++lastId;
+            int id = ++lastId[kind] * 3 + kind;
             if (nextName != null)
             {
                 names[id] = nextName;
@@ -160,7 +163,7 @@ namespace UnityEngine
 
         public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect)
         {
-            int id = NextId();
+            int id = NextId(0);
             if (wheelScroll.TryGetValue(id, out var wheeled))
             {
                 scrollPosition = wheeled;
@@ -188,7 +191,7 @@ namespace UnityEngine
         // True on the mouse-up that ends a press which began on this button, with the pointer still on it.
         public static bool Button(Rect position, GUIContent content, GUIStyle style)
         {
-            int id = NextId();
+            int id = NextId(1);
             var e = Event.current;
             if (e == null) return false;
             switch (e.type)
@@ -223,7 +226,7 @@ namespace UnityEngine
         // A click inside takes keyboard focus; while focused, typed characters are appended and backspace removes the last.
         static string Edit(Rect position, string text, int maxLength, bool multiline)
         {
-            int id = NextId();
+            int id = NextId(2);
             text ??= "";
             if (maxLength >= 0 && text.Length > maxLength) text = text.Substring(0, maxLength);
             var e = Event.current;
