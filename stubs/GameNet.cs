@@ -1012,13 +1012,16 @@ public class TextInput : MonoBehaviour
     public static bool IsVisible() { return m_visible; }
 }
 
+// Each frame the mist emits a particle into its system.
 public class ParticleMist : MonoBehaviour
 {
     private ParticleSystem m_ps;
 
+    private void Awake() { m_ps = GetComponent<ParticleSystem>(); }
+
     private void Update()
     {
-        if (m_ps == null) m_ps = GetComponent<ParticleSystem>();
+        if (m_ps != null) m_ps.particleCount++;
     }
 }
 
@@ -1026,9 +1029,11 @@ public class MistEmitter : MonoBehaviour
 {
     private ParticleSystem m_psystem;
 
+    private void Awake() { m_psystem = GetComponent<ParticleSystem>(); }
+
     private void Update()
     {
-        if (m_psystem == null) m_psystem = GetComponent<ParticleSystem>();
+        if (m_psystem != null) m_psystem.particleCount++;
     }
 }
 
