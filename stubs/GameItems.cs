@@ -28,7 +28,6 @@ public class ItemDrop : MonoBehaviour
             public Skills.SkillType m_skillType;
             public string m_ammoType = "";
             public Attack m_attack;
-            public Attack m_secondaryAttack;
             public AnimationState m_animationState;
             public StatusEffect m_equipStatusEffect;
             public PieceTable m_buildPieces;

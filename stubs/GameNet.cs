@@ -310,9 +310,7 @@ public class ZPackage
 
     public void Write(string data) { m_writer.Write(data ?? ""); }
     public void Write(int data) { m_writer.Write(data); }
-    public void Write(uint data) { m_writer.Write(data); }
     public void Write(long data) { m_writer.Write(data); }
-    public void Write(ulong data) { m_writer.Write(data); }
     public void Write(float data) { m_writer.Write(data); }
     public void Write(double data) { m_writer.Write(data); }
     public void Write(bool data) { m_writer.Write(data); }
@@ -349,9 +347,7 @@ public class ZPackage
 
     public string ReadString() { return m_reader.ReadString(); }
     public int ReadInt() { return m_reader.ReadInt32(); }
-    public uint ReadUInt() { return m_reader.ReadUInt32(); }
     public long ReadLong() { return m_reader.ReadInt64(); }
-    public ulong ReadULong() { return m_reader.ReadUInt64(); }
     public float ReadSingle() { return m_reader.ReadSingle(); }
     public double ReadDouble() { return m_reader.ReadDouble(); }
     public bool ReadBool() { return m_reader.ReadBoolean(); }
@@ -388,7 +384,6 @@ public class ZPackage
         return new ZDOID(user, id);
     }
 
-    public ZPackage ReadPackage() { return new ZPackage(ReadByteArray()); }
 }
 
 public struct ZDOID : IEquatable<ZDOID>
@@ -485,7 +480,6 @@ public class ZDO
 
     public long GetOwner() { return m_owner; }
     public void SetOwner(long uid) { m_owner = uid; }
-    public bool HasOwner() { return m_owner != 0L; }
     public bool IsOwner() { return m_owner != 0L && m_owner == ZDOMan.GetSessionID(); }
 
     public ZDOID GetConnectionZDOID(ZDOExtraData.ConnectionType type)

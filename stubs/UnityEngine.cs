@@ -1191,8 +1191,6 @@ namespace UnityEngine
             pixels = (Color[])colors.Clone();
         }
 
-        public Color[] GetPixels() => (Color[])pixels.Clone();
-        public Color GetPixel(int x, int y) => pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
         public void Apply() { }
     }
 
