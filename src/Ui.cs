@@ -2400,9 +2400,9 @@ namespace ValheimReforged
         static void StatRow(ref float y, Rect col, string label, float total, float passive, bool pct, string suffix = "")
         {
             string v = pct ? Pct(total) : ((total >= 0 ? "+" : "") + total.ToString("0.0") + suffix);
-            // A total above the passive part means the trees add to it; the small margin absorbs
-            // float error.
-            bool fromTree = total > passive + 0.0001f;
+            // A total beyond the passive part means the trees add to it (reductions come in
+            // negated); the small margin absorbs float error.
+            bool fromTree = Mathf.Abs(total) > Mathf.Abs(passive) + 0.0001f;
             Row(ref y, col, label, total != 0f ? v + (fromTree ? " *" : "") : "—", total != 0f ? (fromTree ? GoldBright : Parchment) : Muted);
         }
 
