@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
-using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
 using ValheimReforged;
@@ -11,68 +10,29 @@ using Xunit;
 
 // The blueprint hammer, the mill, planting any pickable, the plant grid and growth times. Area: x = 11000.
 // The player stands at Area - 10 z with an empty bag; the camera looks straight down on Area.
-[Collection("world")]
-public class BuildFarmTests : IDisposable
+public class BuildFarmTests : WorldTest
 {
-    static readonly Vector3 Area = new Vector3(11000f, 0f, 0f);
-    readonly World world;
-    readonly List<ConfigEntryBase> touched = new List<ConfigEntryBase>();
-    readonly List<GameObject> made = new List<GameObject>();
-    readonly List<ZNetPeer> peers = new List<ZNetPeer>();
-    readonly List<ItemDrop.ItemData> saved;
-    readonly ItemDrop.ItemData right;
-    readonly RpgClass cls;
     readonly double time = ZNet.instance.GetTimeSeconds();
-    readonly (Vector3, Quaternion, Vector3, Quaternion) was;
 
-    static Player Me => Player.m_localPlayer;
-    static Inventory Inv => Me.GetInventory();
-
-    public BuildFarmTests(World world)
+    public BuildFarmTests(World world) : base(world, new Vector3(11000f, 0f, 0f), emptyBag: true, playAs: RpgClass.Warrior)
     {
-        this.world = world;
-        Input.Reset();
-        Ui.Open = false;
-        was = (Me.transform.position, Me.transform.rotation, Camera.main.transform.position, Camera.main.transform.rotation);
-        right = Traverse.Create(Me).Field("m_rightItem").GetValue<ItemDrop.ItemData>();
-        cls = Plugin.Data.Class;
-        Plugin.Data.Class = RpgClass.Warrior;
-        Me.transform.SetPositionAndRotation(Area + new Vector3(0f, 0f, -10f), Quaternion.identity);
+        Me.transform.position = Area + new Vector3(0f, 0f, -10f);
         Camera.main.transform.SetPositionAndRotation(Area + Vector3.up * 30f, Quaternion.Euler(90f, 0f, 0f));
-        saved = Inv.GetAllItems().ToList();
-        Inv.RemoveAll();
         ZNet.instance.SetTimeSeconds(time + 100000.0); // plant and pick times lie in the past
         var ground = Make("ground", Area).AddComponent<Collider>();
         (ground.size, ground.center) = (new Vector3(400f, 1f, 400f), new Vector3(0f, -0.5f, 0f));
         FrameLoop.Run(1.1f); // past the keys' repeat guards and the chest list's cache
     }
 
-    public void Dispose()
+    public override void Dispose()
     {
         Ui.Open = false;
         Blueprints.ClearActive();
-        foreach (var p in peers) ZNet.instance.Disconnect(p);
-        foreach (var e in touched) e.BoxedValue = e.DefaultValue;
         foreach (var v in UnityEngine.Object.FindObjectsOfType<ZNetView>())
             if (v != null && v.gameObject != Me.gameObject && Vector3.Distance(v.transform.position, Area) < 400f) ZNetScene.instance.Destroy(v.gameObject);
-        foreach (var go in made) UnityEngine.Object.Destroy(go);
         Traverse.Create(Me).Field("m_placementGhost").SetValue(null);
-        foreach (var it in Inv.GetAllItems().Where(i => i.m_equipped).ToList()) Me.UnequipItem(it);
-        Inv.RemoveAll();
-        Inv.GetAllItems().AddRange(saved);
-        if (right != null) Me.EquipItem(right);
-        Plugin.Data.Class = cls;
         ZNet.instance.SetTimeSeconds(time);
-        Me.transform.SetPositionAndRotation(was.Item1, was.Item2);
-        Camera.main.transform.SetPositionAndRotation(was.Item3, was.Item4);
-        FrameLoop.Step();
-    }
-
-    void Set(string section, string key, object value)
-    {
-        var e = world.Plugin.Config[new ConfigDefinition(section, key)];
-        touched.Add(e);
-        e.BoxedValue = value;
+        base.Dispose();
     }
 
     GameObject Make(string name, Vector3 at)
@@ -90,7 +50,6 @@ public class BuildFarmTests : IDisposable
     static List<T> Near<T>(Vector3 at, float r) where T : Component =>
         UnityEngine.Object.FindObjectsOfType<T>().Where(c => c.transform.parent == null && Vector3.Distance(c.transform.position, at) < r).ToList();
 
-    static ItemDrop.ItemData Give(string prefab, int n) => Inv.AddItem(prefab, n, 1, 0, 0L, "");
 
     static void Mouse(int button = 0) { Input.Click(new Vector2(960f, 540f), button); FrameLoop.Step(2); }
 
@@ -98,16 +57,7 @@ public class BuildFarmTests : IDisposable
 
     static string Last => Me.Messages.Last();
 
-    static void Tab() { Play.Press(KeyCode.K); Play.Click(L.T("ui.tab.blueprints")); }
-
-    // The button drawn on the same row of the blueprints tab as a name.
-    static void ClickBeside(string name, string button)
-    {
-        var row = Play.Find(name);
-        Play.Click(GUI.Drawn.Where(d => d.Text == button).OrderBy(d => Math.Abs(d.ScreenRect.y - row.ScreenRect.y)).First().ScreenRect.center);
-    }
-
-    ZNetPeer Peer(string name, long uid) { peers.Add(ZNet.instance.Connect(name + "-host", uid, name, Area)); return peers.Last(); }
+    ZNetPeer Peer(string name, long uid) => Connect(name + "-host", uid, name, Area);
 
     // What a client sends the server: op, its player id, then the op's fields. Returns the server's replies.
     static List<ZPackage> Ask(ZNetPeer peer, string op, long pid, Action<ZPackage> body)
@@ -174,9 +124,9 @@ public class BuildFarmTests : IDisposable
         string file = Encoding.UTF8.GetString(File.ReadAllBytes(Path.Combine(world.Root, "ValheimReforgedData", "blueprints_World.dat")));
         Assert.True(file.Contains(bp.Name) && file.Contains("woodwall|2|0|") && file.Contains("woodwall|0|0|4.5|0|0|0|1"));
 
-        Tab();
+        Play.OpenTab("ui.tab.blueprints");
         Assert.True(Play.Shows(L.F("bp.row_info", 2, "Player")));
-        ClickBeside(bp.Name, L.T("bp.delete"));
+        Play.ClickBeside(bp.Name, L.T("bp.delete"));
         Assert.DoesNotContain(Blueprints.List, b => b.Id == bp.Id);
         Assert.False(Play.Shows(bp.Name));
         Play.Press(KeyCode.K);
@@ -213,13 +163,13 @@ public class BuildFarmTests : IDisposable
             Me.EquipItem(Give(Blueprints.HammerName, 1));
             Give("Wood", 1);
             var chest = Spawn<Container>("piece_chest_wood", Area + new Vector3(-4f, 0f, -10f));
-            chest.GetInventory().AddItem("Wood", 2, 1, 0, 0L, "");
+            Give("Wood", 2, into: chest.GetInventory());
             FrameLoop.Run(1.1f);
 
-            Tab();
-            ClickBeside("A two walls", L.T("bp.delete")); // someone else's: the button does nothing
+            Play.OpenTab("ui.tab.blueprints");
+            Play.ClickBeside("A two walls", L.T("bp.delete")); // someone else's: the button does nothing
             Assert.Contains(Blueprints.List, b => b.Id == id);
-            ClickBeside("A two walls", L.T("bp.use"));
+            Play.ClickBeside("A two walls", L.T("bp.use"));
             Assert.Equal("A two walls", Blueprints.ActiveName);
             Play.Press(KeyCode.K);
 
@@ -229,7 +179,7 @@ public class BuildFarmTests : IDisposable
             Assert.Empty(Near<WearNTear>(Area, 5f));
             Assert.Equal((1, 2), (Inv.CountItems("$item_wood"), chest.GetInventory().CountItems("$item_wood")));
 
-            chest.GetInventory().AddItem("Wood", 8, 1, 0, 0L, "");
+            Give("Wood", 8, into: chest.GetInventory());
             Mouse();
             Assert.Equal(L.F("bp.built", 2), Last);
             Assert.Equal((0, 7), (Inv.CountItems("$item_wood"), chest.GetInventory().CountItems("$item_wood")));
@@ -279,7 +229,7 @@ public class BuildFarmTests : IDisposable
         var at = Area + new Vector3(0f, 0f, 60f);
         Me.PlacePiece(piece, at, Quaternion.identity, false, false);
         var mill = Near<Container>(at, 0.1f).Single();
-        mill.GetInventory().AddItem("CarrotSeeds", 2, 1, 0, 0L, "");
+        Give("CarrotSeeds", 2, into: mill.GetInventory());
         mill.Interact(Me, false, true); // Shift+E
         Assert.Equal(L.F("mill.auto", L.T("mill.on")), Last);
         Assert.EndsWith(L.F("mill.auto", L.T("mill.on")), mill.GetHoverText());
@@ -307,7 +257,7 @@ public class BuildFarmTests : IDisposable
             var mill = Zdo("VR_Mill", 0f, 0f);
             mill.Set("VR_MillAuto", true);
             var store = new Inventory("Mill", null, 8, 4);
-            store.AddItem("CarrotSeeds", 1, 1, 0, 0L, "");
+            Give("CarrotSeeds", 1, into: store);
             var pkg = new ZPackage();
             store.Save(pkg);
             mill.Set("items", pkg.GetArray()); // a store of seeds, replanting on

@@ -1,9 +1,7 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using BepInEx;
 using BepInEx.Bootstrap;
-using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
 using ValheimReforged;
@@ -11,73 +9,28 @@ using Xunit;
 
 // Chest crafting, auto-store, smelters, cooking stations, infinite fuel, recycling and auto repair.
 // Area: x = 10000. Each test gets an empty player inventory at the area; the old one comes back after.
-[Collection("world")]
-public class ChestStationTests : IDisposable
+public class ChestStationTests : WorldTest
 {
-    static readonly Vector3 Area = new Vector3(10000f, 0f, 0f);
-    readonly World world;
-    readonly List<GameObject> made = new List<GameObject>();
-    readonly List<ConfigEntryBase> touched = new List<ConfigEntryBase>();
-    readonly List<ItemDrop.ItemData> saved;
-    readonly Vector3 oldPos, oldCam;
-    readonly Quaternion oldCamRot;
-
-    static Player Me => Player.m_localPlayer;
-    static Inventory Inv => Me.GetInventory();
-    static InventoryGui Gui => InventoryGui.instance;
-
-    public ChestStationTests(World world)
+    public ChestStationTests(World world) : base(world, new Vector3(10000f, 0f, 0f), emptyBag: true)
     {
-        this.world = world;
-        Input.Reset();
-        Ui.Open = false;
-        oldPos = Me.transform.position;
-        oldCam = Camera.main.transform.position;
-        oldCamRot = Camera.main.transform.rotation;
-        Me.transform.position = Area;
-        saved = Inv.GetAllItems().ToList();
-        Inv.RemoveAll();
         FrameLoop.Run(0.3f); // past the keys' repeat guards
     }
 
-    public void Dispose()
+    public override void Dispose()
     {
         Gui.Hide();
         Me.SetCraftingStation(null);
-        foreach (var e in touched) e.BoxedValue = e.DefaultValue;
-        foreach (var go in made) if (go != null) ZNetScene.instance.Destroy(go);
-        Inv.RemoveAll();
-        Inv.GetAllItems().AddRange(saved);
-        Me.transform.position = oldPos;
-        Camera.main.transform.position = oldCam;
-        Camera.main.transform.rotation = oldCamRot;
-        FrameLoop.Step();
-    }
-
-    void Set(string section, string key, object value)
-    {
-        var e = world.Plugin.Config[new ConfigDefinition(section, key)];
-        touched.Add(e);
-        e.BoxedValue = value;
-    }
-
-    T Place<T>(string prefab, float x, float z) where T : Component
-    {
-        var go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), Area + new Vector3(x, 0f, z), Quaternion.identity);
-        made.Add(go);
-        return go.GetComponent<T>();
+        base.Dispose();
     }
 
     Container Chest(float x, float z, params (string item, int n)[] items)
     {
         var c = Place<Container>("piece_chest_wood", x, z);
-        foreach (var (item, n) in items) c.GetInventory().AddItem(item, n, 1, 0, 0L, "");
+        foreach (var (item, n) in items) Give(item, n, into: c.GetInventory());
         return c;
     }
 
-    static ItemDrop.ItemData Give(string prefab, int n, int quality = 1) => Inv.AddItem(prefab, n, quality, 0, 0L, "");
     static int Has(Container c, string item) => c.GetInventory().CountItems(item);
-    static ZDO Zdo(Component c) => c.GetComponent<ZNetView>().GetZDO();
     static Recipe RecipeOf(string prefab) => ObjectDB.instance.m_recipes.Single(r => r.m_item.gameObject.name == prefab);
 
     // The player picks a stack up with the mouse.

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx.Configuration;
 using UnityEngine;
 using ValheimReforged;
 using Xunit;
@@ -9,82 +8,31 @@ using Object = UnityEngine.Object;
 
 // Companions: prefabs, the companions tab, workers, warriors and death. Area: x = 12000. Every
 // companion hired here is dismissed at the end.
-[Collection("world")]
-public class CompanionTests : IDisposable
+public class CompanionTests : WorldTest
 {
-    static readonly Vector3 Area = new Vector3(12000f, 0f, 0f);
-    readonly World world;
-    readonly List<GameObject> made = new List<GameObject>();
-    readonly List<ConfigEntryBase> touched = new List<ConfigEntryBase>();
-    readonly Vector3 oldPos;
-    readonly Quaternion oldRot;
-    readonly RpgClass oldClass;
-
-    static Player Me => Player.m_localPlayer;
-
-    public CompanionTests(World world)
+    // the panel's tabs need a class
+    public CompanionTests(World world) : base(world, new Vector3(12000f, 0f, 0f), playAs: RpgClass.Warrior)
     {
-        this.world = world;
-        Input.Reset();
-        Ui.Open = false;
-        oldPos = Me.transform.position;
-        oldRot = Me.transform.rotation;
-        oldClass = Plugin.Data.Class;
-        Plugin.Data.Class = RpgClass.Warrior; // the panel's tabs need a class
-        Me.transform.position = Area;
-        Me.transform.rotation = Quaternion.identity;
         // past the first pass of a load's purge window, which respawns the recorded companions
         FrameLoop.Run(3.1f);
     }
 
-    public void Dispose()
+    public override void Dispose()
     {
         Ui.Open = false;
         foreach (var id in Companions.Ids(Plugin.Data).ToList()) Companions.Dismiss(Plugin.Data, id);
-        foreach (var e in touched) e.BoxedValue = e.DefaultValue;
-        foreach (var go in made) if (go) ZNetScene.instance.Destroy(go);
         foreach (var d in Object.FindObjectsOfType<ItemDrop>()) if (Utils.DistanceXZ(d.transform.position, Area) < 100f) ZNetScene.instance.Destroy(d.gameObject);
-        Me.transform.position = oldPos;
-        Me.transform.rotation = oldRot;
-        Plugin.Data.Class = oldClass;
+        base.Dispose();
         Plugin.Data.Save();
-        Play.Frames(1);
-    }
-
-    void Set(string key, object value)
-    {
-        var e = world.Plugin.Config[new ConfigDefinition("Companions", key)];
-        touched.Add(e);
-        e.BoxedValue = value;
-    }
-
-    T Spawn<T>(string prefab, float x, float z) where T : Component
-    {
-        var go = Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), Area + new Vector3(x, 0f, z), Quaternion.identity);
-        made.Add(go);
-        return go.GetComponent<T>();
-    }
-
-    static void Tab()
-    {
-        if (!Ui.Open) Play.Press(KeyCode.K);
-        Play.Click(L.T("ui.tab.companions"));
     }
 
     // Hires through the tab and closes the panel again.
     static CompanionBrain Hire(string kind)
     {
-        Tab();
+        Play.OpenTab("ui.tab.companions");
         Play.Click(L.T("comp.hire_" + kind));
         Ui.Open = false;
         return Companions.Find(Companions.Ids(Plugin.Data).Last()).GetComponent<CompanionBrain>();
-    }
-
-    // Clicks the button drawn on the row of a companion's name.
-    static void ClickRow(string name, string button)
-    {
-        var row = GUI.Drawn.First(d => d.Text == name).ScreenRect;
-        Play.Click(GUI.Drawn.Last(d => d.Text == L.T(button) && Mathf.Abs(d.ScreenRect.center.y - row.center.y) < 16f).ScreenRect.center);
     }
 
     static bool Until(Func<bool> done, float seconds)
@@ -93,11 +41,10 @@ public class CompanionTests : IDisposable
         return done();
     }
 
-    static Dictionary<string, int> Ground(params string[] names) => Object.FindObjectsOfType<ItemDrop>()
+    Dictionary<string, int> Ground(params string[] names) => Object.FindObjectsOfType<ItemDrop>()
         .Where(d => Utils.DistanceXZ(d.transform.position, Area) < 100f && names.Contains(Utils.GetPrefabName(d.gameObject)))
         .GroupBy(d => Utils.GetPrefabName(d.gameObject)).ToDictionary(g => g.Key, g => g.Sum(d => d.m_itemData.m_stack));
 
-    static ZDO Zdo(Component c) => c.GetComponent<ZNetView>().GetZDO();
 
     [Fact]
     public void PrefabsAreMadeFromTheSkeletonAndRegisteredWithEachNewScene()
@@ -131,10 +78,10 @@ public class CompanionTests : IDisposable
     [Fact]
     public void TabHiresUpToTheMaxTogglesStaySetsTheBaseAndDismissesWithTheCargo()
     {
-        Set("MaxCompanions", 2);
+        Set("Companions", "MaxCompanions", 2);
         var lumber = Hire("lumber");
         var warrior = Hire("warrior");
-        Tab();
+        Play.OpenTab("ui.tab.companions");
         Assert.True(Play.Shows(L.F("comp.count", 2, 2)));
         Play.Click(L.T("comp.hire_miner")); // no room: the button is off
         var ids = Companions.Ids(Plugin.Data);
@@ -147,19 +94,19 @@ public class CompanionTests : IDisposable
             Assert.InRange(Utils.DistanceXZ(b.transform.position, Area), 2f, 3f);
         }
 
-        ClickRow(L.F("comp.name_warrior", 2), "comp.stay");
+        Play.ClickBeside(L.F("comp.name_warrior", 2), L.T("comp.stay"));
         Assert.True(Companions.Staying(warrior.gameObject));
         Assert.True(Play.Shows(L.T("comp.staying")));
-        ClickRow(L.F("comp.name_warrior", 2), "comp.follow");
+        Play.ClickBeside(L.F("comp.name_warrior", 2), L.T("comp.follow"));
         Assert.False(Companions.Staying(warrior.gameObject));
 
         Me.transform.position = Area + new Vector3(4f, 0f, 1f);
-        ClickRow(L.F("comp.name_lumber", 1), "comp.setbase");
+        Play.ClickBeside(L.F("comp.name_lumber", 1), L.T("comp.setbase"));
         Assert.Equal(Area + new Vector3(4f, 0f, 1f), Zdo(lumber).GetVec3("VR_Base", Vector3.zero));
 
         Zdo(lumber).Set("VR_Carry", "Wood:4");
         var at = lumber.transform.position;
-        ClickRow(L.F("comp.name_lumber", 1), "comp.dismiss");
+        Play.ClickBeside(L.F("comp.name_lumber", 1), L.T("comp.dismiss"));
         Assert.True(Play.Shows(L.T("comp.dismissed")));
         Assert.False(lumber);
         Assert.Equal(new[] { ids[1] }, Companions.Ids(Plugin.Data));
@@ -170,11 +117,11 @@ public class CompanionTests : IDisposable
     [Fact]
     public void LumberjackChopsAtImpactCarriesToCapacityAndWaitsWhileTheBaseChestIsFull()
     {
-        Set("MailWood", false);
-        Set("CarryCapacity", 5f);
-        Set("ChopDamage", 35f);
-        Set("ChopInterval", 2f);
-        var chest = Spawn<Container>("piece_chest_wood", -3f, 0f);
+        Set("Companions", "MailWood", false);
+        Set("Companions", "CarryCapacity", 5f);
+        Set("Companions", "ChopDamage", 35f);
+        Set("Companions", "ChopInterval", 2f);
+        var chest = Place<Container>("piece_chest_wood", -3f, 0f);
         var stone = ObjectDB.instance.GetItemPrefab("Stone");
         while (chest.GetInventory().CanAddItem(stone, 50))
         {
@@ -182,7 +129,7 @@ public class CompanionTests : IDisposable
             item.m_stack = 50;
             chest.GetInventory().AddItem(item);
         }
-        var log = Spawn<TreeLog>("Beech_log", 6f, 4f);
+        var log = Place<TreeLog>("Beech_log", 6f, 4f);
         var b = Hire("lumber");
 
         Assert.True(Until(() => log.m_health < 60f, 10f));
@@ -196,7 +143,7 @@ public class CompanionTests : IDisposable
         Assert.True(Until(() => b.State == "waiting", 20f));
         Assert.Equal(5, b.Cargo);
         Assert.Equal(0, chest.GetInventory().CountItems("$item_wood"));
-        Tab();
+        Play.OpenTab("ui.tab.companions");
         Assert.True(Play.Shows(L.T("comp.state.waiting")));
         Assert.True(Play.Shows(L.F("comp.cargo", 5)));
         Ui.Open = false;
@@ -212,10 +159,10 @@ public class CompanionTests : IDisposable
     [Fact]
     public void MinerBreaksRocksNotTreesAndMailsTheOreAtMailAt()
     {
-        Set("MailAt", 3);
+        Set("Companions", "MailAt", 3);
         int letters = Mail.Inbox.Count;
-        var beech = Spawn<TreeBase>("Beech", 2f, 4f);
-        var rock = Spawn<MineRock5>("rock4_copper", 5f, 6f);
+        var beech = Place<TreeBase>("Beech", 2f, 4f);
+        var rock = Place<MineRock5>("rock4_copper", 5f, 6f);
         var b = Hire("miner");
         Assert.True(Until(() => !rock, 20f));
         var dropped = Ground("CopperOre", "Stone");
@@ -232,15 +179,15 @@ public class CompanionTests : IDisposable
     [Fact]
     public void WorkerIdlesWithNoTreeInRangeAndChopsOnceTheBaseIsSetNearOne()
     {
-        Set("WorkRadius", 5f);
-        var tree = Spawn<TreeBase>("Beech", 12f, 0f);
+        Set("Companions", "WorkRadius", 5f);
+        var tree = Place<TreeBase>("Beech", 12f, 0f);
         var b = Hire("lumber");
         FrameLoop.Run(4f);
         Assert.Equal("idle", b.State);
         Assert.Equal(60f, tree.m_health);
         Me.transform.position = Area + new Vector3(10f, 0f, 0f);
-        Tab();
-        ClickRow(L.F("comp.name_lumber", 1), "comp.setbase");
+        Play.OpenTab("ui.tab.companions");
+        Play.ClickBeside(L.F("comp.name_lumber", 1), L.T("comp.setbase"));
         Ui.Open = false;
         Assert.True(Until(() => tree.m_health < 60f, 10f));
     }
@@ -248,10 +195,10 @@ public class CompanionTests : IDisposable
     [Fact]
     public void WorkerComesBackWithinTheLeashAndSkipsTreesBeyondIt()
     {
-        Set("WorkerLeash", 10f);
+        Set("Companions", "WorkerLeash", 10f);
         var b = Hire("lumber");
         Me.transform.position = Area + new Vector3(0f, 0f, 30f);
-        var tree = Spawn<TreeBase>("Beech", 2f, -2f); // by the base, 32 m from the owner
+        var tree = Place<TreeBase>("Beech", 2f, -2f); // by the base, 32 m from the owner
         Play.Frames(1);
         Assert.Equal("follow", b.State);
         Assert.True(Until(() => b.State == "idle", 10f));
@@ -269,16 +216,16 @@ public class CompanionTests : IDisposable
         Assert.True(Until(() => Utils.DistanceXZ(w.transform.position, Me.transform.position) <= 3.05f, 5f));
         Assert.Equal("follow", w.State);
 
-        Tab();
-        ClickRow(L.F("comp.name_warrior", 1), "comp.stay");
+        Play.OpenTab("ui.tab.companions");
+        Play.ClickBeside(L.F("comp.name_warrior", 1), L.T("comp.stay"));
         Ui.Open = false;
         var post = w.transform.position;
         Me.transform.position = Area + new Vector3(0f, 0f, 25f);
         FrameLoop.Run(2f);
         Assert.Equal(post, w.transform.position);
         Assert.Equal("stay", w.State);
-        Tab();
-        ClickRow(L.F("comp.name_warrior", 1), "comp.follow");
+        Play.OpenTab("ui.tab.companions");
+        Play.ClickBeside(L.F("comp.name_warrior", 1), L.T("comp.follow"));
         Ui.Open = false;
 
         Me.transform.position = Area + new Vector3(0f, 0f, 90f); // far: it comes at once, behind the owner
@@ -292,10 +239,10 @@ public class CompanionTests : IDisposable
     [Fact]
     public void WarriorFightsWithinItsLeashAndLeavesPassiveAnimalsAlone()
     {
-        Set("WarriorLeash", 6f);
+        Set("Companions", "WarriorLeash", 6f);
         var w = Hire("warrior");
-        var boar = Spawn<Character>("Boar", -2f, -3f);
-        var skeleton = Spawn<Character>("Skeleton", 0f, 16f);
+        var boar = Place<Character>("Boar", -2f, -3f);
+        var skeleton = Place<Character>("Skeleton", 0f, 16f);
         // beyond the leash it drops its target and comes back; within it, it fights
         bool strayed = false, pulled = false;
         Assert.True(Until(() =>
@@ -326,7 +273,7 @@ public class CompanionTests : IDisposable
     }
 
     // The game swaps characters: the old one unloads for a frame, then the new one spawns.
-    static Player Load(PlayerProfile profile)
+    Player Load(PlayerProfile profile)
     {
         var old = Me;
         Player.m_localPlayer = null;

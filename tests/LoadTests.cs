@@ -5,11 +5,9 @@ using HarmonyLib;
 using ValheimReforged;
 using Xunit;
 
-[Collection("world")]
-public class LoadTests
+public class LoadTests : WorldTest
 {
-    readonly World world;
-    public LoadTests(World world) { this.world = world; }
+    public LoadTests(World world) : base(world) { }
 
     [Fact]
     public void LoadingWritesTheConfigAndAppliesEveryPatch()

@@ -11,30 +11,17 @@ using Xunit;
 
 // Party, mail and the shared map: peers play the other players, or the host plays a client of a
 // server peer. Area: x = 8000.
-[Collection("world")]
-public class PartyMailMapTests : IDisposable
+public class PartyMailMapTests : WorldTest
 {
-    readonly World world;
-    readonly RpgClass oldClass;
-    readonly Vector3 oldPos = Player.m_localPlayer.transform.position;
-
     // The panel's tabs and XP need a class.
-    public PartyMailMapTests(World world)
+    public PartyMailMapTests(World world) : base(world, new Vector3(8000f, 0f, 0f), emptyBag: true, playAs: RpgClass.Warrior) { }
+
+    public override void Dispose()
     {
-        this.world = world;
-        oldClass = Plugin.Data.Class;
-        Plugin.Data.Class = RpgClass.Warrior;
+        Party.Clear();
+        base.Dispose();
     }
 
-    public void Dispose()
-    {
-        Plugin.Data.Class = oldClass;
-        Me.transform.position = oldPos;
-        Ui.Open = false;
-        Play.Frames(1);
-    }
-
-    static Player Me => Player.m_localPlayer;
     static ZRoutedRpc Routed => ZRoutedRpc.instance;
     string Data(string file) => Path.Combine(world.Root, "ValheimReforgedData", file);
 
@@ -57,19 +44,6 @@ public class PartyMailMapTests : IDisposable
 
     static ZPackage Whole(ZPackage read) => new ZPackage(read.GetArray());
 
-    static void Tab(string key)
-    {
-        if (!Ui.Open) Play.Press(KeyCode.K);
-        Play.Click(L.T(key));
-    }
-
-    // The button on the same panel row as a name (the panel draws before the party HUD).
-    static void ClickBeside(string name, string button)
-    {
-        var row = GUI.Drawn.First(d => d.Text == name).ScreenRect;
-        Play.Click(GUI.Drawn.Last(d => d.Text == L.T(button) && Mathf.Abs(d.ScreenRect.center.y - row.center.y) < 12f).ScreenRect.center);
-    }
-
     static object[] LastTo(long target, string method) => Routed.Sent.Last(s => s.Target == target && s.Method == method).Args;
 
     // What the invited player does: the invite arrives, Accept answers, the inviter's roster follows.
@@ -84,86 +58,63 @@ public class PartyMailMapTests : IDisposable
     [Fact]
     public void LeaderInvitesTakesAcceptanceKicksAndLosesAMember()
     {
-        var bjorn = ZNet.instance.Connect("bjorn", 8001, "Bjorn");
-        var astrid = ZNet.instance.Connect("astrid", 8002, "Astrid");
+        var bjorn = Connect("bjorn", 8001, "Bjorn");
+        var astrid = Connect("astrid", 8002, "Astrid");
         Party.Clear();
-        try
-        {
-            Tab("ui.tab.party");
-            ClickBeside("Bjorn", "party.invite");
-            Assert.Equal("Player", LastTo(8001, Party.InviteRpc)[0]);
-            Routed.Receive(8001, Party.AcceptRpc, "Bjorn", 5001L);
-            Assert.Equal("1|1:100001:Player|8001:5001:Bjorn", LastTo(8001, Party.StateRpc)[0]);
-            Plugin.PartyMaxSize.ApplyLocal("2");
-            Play.Frames(2);
-            ClickBeside("Astrid", "party.invite");
-            Assert.True(Play.Shows(L.F("party.full", 2)));
-            Assert.DoesNotContain(Routed.Sent, s => s.Target == 8002);
-            Plugin.PartyMaxSize.ApplyLocal("5");
-            ClickBeside("Astrid", "party.invite");
-            Routed.Receive(8002, Party.AcceptRpc, "Astrid", 5002L);
-            Assert.Equal("1|1:100001:Player|8001:5001:Bjorn|8002:5002:Astrid", LastTo(8002, Party.StateRpc)[0]);
+        Play.OpenTab("ui.tab.party");
+        Play.ClickBeside("Bjorn", L.T("party.invite"));
+        Assert.Equal("Player", LastTo(8001, Party.InviteRpc)[0]);
+        Routed.Receive(8001, Party.AcceptRpc, "Bjorn", 5001L);
+        Assert.Equal("1|1:100001:Player|8001:5001:Bjorn", LastTo(8001, Party.StateRpc)[0]);
+        Set(Plugin.PartyMaxSize, 2);
+        Play.Frames(2);
+        Play.ClickBeside("Astrid", L.T("party.invite"));
+        Assert.True(Play.Shows(L.F("party.full", 2)));
+        Assert.DoesNotContain(Routed.Sent, s => s.Target == 8002);
+        Set(Plugin.PartyMaxSize, 5);
+        Play.ClickBeside("Astrid", L.T("party.invite"));
+        Routed.Receive(8002, Party.AcceptRpc, "Astrid", 5002L);
+        Assert.Equal("1|1:100001:Player|8001:5001:Bjorn|8002:5002:Astrid", LastTo(8002, Party.StateRpc)[0]);
 
-            Routed.Receive(8002, Party.LeaveRpc, "");
-            Assert.Equal("1|1:100001:Player|8001:5001:Bjorn", LastTo(8001, Party.StateRpc)[0]);
-            Play.Frames(2);
-            ClickBeside("Bjorn", "party.kick");
-            Assert.Equal("", LastTo(8001, Party.StateRpc)[0]);
-            Assert.False(Party.InParty);
-        }
-        finally
-        {
-            Plugin.PartyMaxSize.ApplyLocal("5");
-            Party.Clear();
-            ZNet.instance.Disconnect(bjorn);
-            ZNet.instance.Disconnect(astrid);
-        }
+        Routed.Receive(8002, Party.LeaveRpc, "");
+        Assert.Equal("1|1:100001:Player|8001:5001:Bjorn", LastTo(8001, Party.StateRpc)[0]);
+        Play.Frames(2);
+        Play.ClickBeside("Bjorn", L.T("party.kick"));
+        Assert.Equal("", LastTo(8001, Party.StateRpc)[0]);
+        Assert.False(Party.InParty);
     }
 
     [Fact]
     public void InvitedPlayerAcceptsFromTheTabTakesOnlyTheInvitersRosterAndLeaves()
     {
         Party.Clear();
-        try
-        {
-            Routed.Receive(8003, Party.InviteRpc, "Sigrid");
-            Assert.Contains(L.F("party.invited", "Sigrid"), Me.Messages);
-            Tab("ui.tab.party");
-            Assert.True(Play.Shows(L.F("party.invite_from", "Sigrid")));
-            Play.Click(L.T("party.accept"));
-            Assert.Equal(new object[] { "Player", 100001L }, LastTo(8003, Party.AcceptRpc));
-            Routed.Receive(8004, Party.StateRpc, "8004|8004:9:Eve|1:100001:Player");
-            Assert.False(Party.InParty);
-            Routed.Receive(8003, Party.StateRpc, "8003|8003:7003:Sigrid|1:100001:Player");
-            Assert.Equal((8003L, 2), (Party.Leader, Party.Members.Count));
-            Play.Frames(2);
-            Play.Click(L.T("party.leave"));
-            Assert.Equal("", LastTo(8003, Party.LeaveRpc)[0]);
-            Assert.False(Party.InParty);
-        }
-        finally { Party.Clear(); }
+        Routed.Receive(8003, Party.InviteRpc, "Sigrid");
+        Assert.Contains(L.F("party.invited", "Sigrid"), Me.Messages);
+        Play.OpenTab("ui.tab.party");
+        Assert.True(Play.Shows(L.F("party.invite_from", "Sigrid")));
+        Play.Click(L.T("party.accept"));
+        Assert.Equal(new object[] { "Player", 100001L }, LastTo(8003, Party.AcceptRpc));
+        Routed.Receive(8004, Party.StateRpc, "8004|8004:9:Eve|1:100001:Player");
+        Assert.False(Party.InParty);
+        Routed.Receive(8003, Party.StateRpc, "8003|8003:7003:Sigrid|1:100001:Player");
+        Assert.Equal((8003L, 2), (Party.Leader, Party.Members.Count));
+        Play.Frames(2);
+        Play.Click(L.T("party.leave"));
+        Assert.Equal("", LastTo(8003, Party.LeaveRpc)[0]);
+        Assert.False(Party.InParty);
     }
 
     [Fact]
     public void MemberMissingFor45SecondsIsDroppedAndTheLowestUidLeads()
     {
-        var here = ZNet.instance.Connect("here", 8006, "Here");
-        try
-        {
-            JoinParty(8005, "8005|8005:1:Gone|8006:2:Here|1:100001:Player");
-            FrameLoop.DeltaTime = 0.5f;
-            FrameLoop.Run(30f);
-            Assert.Equal((8005L, 3), (Party.Leader, Party.Members.Count));
-            FrameLoop.Run(30f);
-            Assert.Equal(new long[] { 8006, 1 }, Party.Members.Select(m => m.Uid));
-            Assert.Equal(1, Party.Leader);
-        }
-        finally
-        {
-            FrameLoop.DeltaTime = 0.02f;
-            Party.Clear();
-            ZNet.instance.Disconnect(here);
-        }
+        var here = Connect("here", 8006, "Here");
+        JoinParty(8005, "8005|8005:1:Gone|8006:2:Here|1:100001:Player");
+        FrameLoop.DeltaTime = 0.5f;
+        FrameLoop.Run(30f);
+        Assert.Equal((8005L, 3), (Party.Leader, Party.Members.Count));
+        FrameLoop.Run(30f);
+        Assert.Equal(new long[] { 8006, 1 }, Party.Members.Select(m => m.Uid));
+        Assert.Equal(1, Party.Leader);
     }
 
     [Fact]
@@ -174,7 +125,6 @@ public class PartyMailMapTests : IDisposable
         int oldLevel = d.Level;
         try
         {
-            Me.transform.position = new Vector3(8000, 0, 0);
             Me.SetHealth(17f);
             d.Xp = 0; d.Level = 1;
             Party.Clear();
@@ -193,7 +143,7 @@ public class PartyMailMapTests : IDisposable
             Routed.Receive(0, "VR_KillXp2", Pkg(60f, false, new Vector3(8001, 0, 0), "Boar"));
             Assert.Equal(30, d.Xp);
             Assert.Equal(new object[] { 60f, false, new Vector3(8001, 0, 0) }, LastTo(8007, Party.XpRpc));
-            Plugin.PartyXpShare.ApplyLocal("0.5");
+            Set(Plugin.PartyXpShare, 0.5f);
             Routed.Receive(8007, Party.XpRpc, 80f, false, new Vector3(8050, 0, 0));
             Assert.Equal(50, d.Xp);
             Routed.Receive(8007, Party.XpRpc, 80f, false, new Vector3(8101, 0, 0));   // out of range
@@ -202,8 +152,6 @@ public class PartyMailMapTests : IDisposable
         }
         finally
         {
-            Plugin.PartyXpShare.ApplyLocal("1");
-            Party.Clear();
             Me.SetHealth(Me.GetMaxHealth());
             d.Xp = oldXp; d.Level = oldLevel;
         }
@@ -244,71 +192,53 @@ public class PartyMailMapTests : IDisposable
     [Fact]
     public void LetterFromTheTabIsStoredNotifiedAndClaimedOnlyByItsRecipient()
     {
-        var bjorn = ZNet.instance.Connect("bjorn-host", 8011, "Bjorn");
-        var eve = ZNet.instance.Connect("eve-host", 8012, "Eve");
-        try
-        {
-            JoinParty(8011, "8011|8011:5011:Bjorn|1:100001:Player");
-            bjorn.m_rpc.Receive(Mail.Rpc, MailReq("list", 5011));
-            Me.GetInventory().AddItem("Feathers", 7, 1, 0, 0, "");
-            Tab("ui.tab.mail");
-            Play.Click(GUI.Drawn.First(d => d.Name == "vr_mailtext").ScreenRect.center);
-            Input.TypeText("Hi Bjorn");
-            Play.Click("Feathers  x7");
-            Play.Click(L.T("mail.send"));
-            Assert.Equal(0, Me.GetInventory().CountItems("$item_feathers"));
-            Assert.True(File.Exists(Data("mail_World.dat")));
-            var note = LastMail(bjorn);
-            Assert.Equal(("notify", "Player"), (note.ReadString(), note.ReadString()));
+        var bjorn = Connect("bjorn-host", 8011, "Bjorn");
+        var eve = Connect("eve-host", 8012, "Eve");
+        JoinParty(8011, "8011|8011:5011:Bjorn|1:100001:Player");
+        bjorn.m_rpc.Receive(Mail.Rpc, MailReq("list", 5011));
+        Give("Feathers", 7);
+        Play.OpenTab("ui.tab.mail");
+        Play.Click(GUI.Drawn.First(d => d.Name == "vr_mailtext").ScreenRect.center);
+        Input.TypeText("Hi Bjorn");
+        Play.Click("Feathers  x7");
+        Play.Click(L.T("mail.send"));
+        Assert.Equal(0, Inv.CountItems("$item_feathers"));
+        Assert.True(File.Exists(Data("mail_World.dat")));
+        var note = LastMail(bjorn);
+        Assert.Equal(("notify", "Player"), (note.ReadString(), note.ReadString()));
 
-            bjorn.m_rpc.Receive(Mail.Rpc, MailReq("list", 5011));
-            var letter = Assert.Single(Inbox(bjorn));
-            Assert.Equal(("Player", "Hi Bjorn", "Feathersx7"), (letter.From, letter.Text, letter.Items));
-            eve.m_rpc.Receive(Mail.Rpc, MailReq("claim", 5012, letter.Id));
-            Assert.Equal("mail.err.missing", Ack(eve));
-            eve.m_rpc.Receive(Mail.Rpc, MailReq("claim", 5011, letter.Id));   // another account's character
-            Assert.Equal("mail.err.recipient", Ack(eve));
-            bjorn.m_rpc.Receive(Mail.Rpc, MailReq("claim", 5011, letter.Id));
-            Assert.Equal("claimdata", LastMail(bjorn).ReadString());
-            bjorn.m_rpc.Receive(Mail.Rpc, MailReq("confirm", 5011, letter.Id, 1, 0));
-            Assert.Empty(Inbox(bjorn));
-        }
-        finally
-        {
-            Party.Clear();
-            Input.Reset();
-            ZNet.instance.Disconnect(bjorn);
-            ZNet.instance.Disconnect(eve);
-        }
+        bjorn.m_rpc.Receive(Mail.Rpc, MailReq("list", 5011));
+        var letter = Assert.Single(Inbox(bjorn));
+        Assert.Equal(("Player", "Hi Bjorn", "Feathersx7"), (letter.From, letter.Text, letter.Items));
+        eve.m_rpc.Receive(Mail.Rpc, MailReq("claim", 5012, letter.Id));
+        Assert.Equal("mail.err.missing", Ack(eve));
+        eve.m_rpc.Receive(Mail.Rpc, MailReq("claim", 5011, letter.Id));   // another account's character
+        Assert.Equal("mail.err.recipient", Ack(eve));
+        bjorn.m_rpc.Receive(Mail.Rpc, MailReq("claim", 5011, letter.Id));
+        Assert.Equal("claimdata", LastMail(bjorn).ReadString());
+        bjorn.m_rpc.Receive(Mail.Rpc, MailReq("confirm", 5011, letter.Id, 1, 0));
+        Assert.Empty(Inbox(bjorn));
     }
 
     [Fact]
     public void ServerRefusesBadLettersAndCutsTheTextTo160()
     {
-        var eve = ZNet.instance.Connect("eve2-host", 8021, "Eve");
+        var eve = Connect("eve2-host", 8021, "Eve");
         string Send(object[] letter)
         {
             eve.m_rpc.Receive(Mail.Rpc, MailReq("send", 5021, letter));
             return Ack(eve);
         }
-        try
-        {
-            Assert.Equal("mail.err.recipient", Send(Letter(0, "hi")));
-            Assert.Equal("mail.err.recipient", Send(Letter(5021, "hi")));
-            Assert.Equal("mail.err.items", Send(Letter(5022, "hi", Enumerable.Repeat(("Wood", 1), 6).ToArray())));
-            Assert.Equal("mail.err.items", Send(Letter(5022, "hi", ("NoSuchItem", 1))));
-            Assert.Equal("mail.err.empty", Send(Letter(5022, "   ")));
-            Assert.Equal("ok", Send(Letter(5022, new string('a', 200))));
-            Plugin.MailMaxPerPlayer.ApplyLocal("1");
-            Assert.Equal("mail.err.full", Send(Letter(5022, "again")));
-            eve.m_rpc.Receive(Mail.Rpc, MailReq("list", 5022));
-            Assert.Equal(160, Assert.Single(Inbox(eve)).Text.Length);
-        }
-        finally
-        {
-            Plugin.MailMaxPerPlayer.ApplyLocal("50");
-            ZNet.instance.Disconnect(eve);
-        }
+        Assert.Equal("mail.err.recipient", Send(Letter(0, "hi")));
+        Assert.Equal("mail.err.recipient", Send(Letter(5021, "hi")));
+        Assert.Equal("mail.err.items", Send(Letter(5022, "hi", Enumerable.Repeat(("Wood", 1), 6).ToArray())));
+        Assert.Equal("mail.err.items", Send(Letter(5022, "hi", ("NoSuchItem", 1))));
+        Assert.Equal("mail.err.empty", Send(Letter(5022, "   ")));
+        Assert.Equal("ok", Send(Letter(5022, new string('a', 200))));
+        Set(Plugin.MailMaxPerPlayer, 1);
+        Assert.Equal("mail.err.full", Send(Letter(5022, "again")));
+        eve.m_rpc.Receive(Mail.Rpc, MailReq("list", 5022));
+        Assert.Equal(160, Assert.Single(Inbox(eve)).Text.Length);
     }
 
     [Fact]
@@ -318,89 +248,63 @@ public class PartyMailMapTests : IDisposable
         try
         {
             JoinParty(8031, "8031|8031:5031:Bjorn|1:100001:Player");
-            Me.GetInventory().AddItem("Feathers", 4, 1, 0, 0, "");
-            Tab("ui.tab.mail");
+            Give("Feathers", 4);
+            Play.OpenTab("ui.tab.mail");
             Play.Click("Feathers  x4");
             Play.Click(L.T("mail.send"));
-            Assert.Equal(0, Me.GetInventory().CountItems("$item_feathers"));
+            Assert.Equal(0, Inv.CountItems("$item_feathers"));
             var sent = (ZPackage)server.m_rpc.Sent.Last(s => s.Method == Mail.Rpc).Args[0];
             Assert.Equal(("send", 100001L, 5031L, "Bjorn", "", 1), (sent.ReadString(), sent.ReadLong(), sent.ReadLong(), sent.ReadString(), sent.ReadString(), sent.ReadInt()));
             Assert.Equal(4, Mail.ReadItemPublic(sent).Stack);
 
             server.m_rpc.Receive(Mail.Rpc, Pkg("ack", "send", false, "mail.err.full"));
-            Assert.Equal(4, Me.GetInventory().CountItems("$item_feathers"));
+            Assert.Equal(4, Inv.CountItems("$item_feathers"));
             Play.Frames(1);
             Assert.True(Play.Shows(L.T("mail.err.full")));
         }
-        finally
-        {
-            ZNet.instance.BecomeServer();
-            Party.Clear();
-            Me.GetInventory().RemoveItem("$item_feathers", 4);
-        }
+        finally { ZNet.instance.BecomeServer(); }
     }
 
     [Fact]
     public void ClaimTakesWhatFitsKeepsTheRestAcrossAServerRestart()
     {
-        var ragna = ZNet.instance.Connect("ragna-host", 8041, "Ragna");
-        var inv = Me.GetInventory();
-        var filler = Enumerable.Range(0, inv.GetEmptySlots() - 1).Select(_ => inv.AddItem("Club", 1, 1, 0, 0, "")).ToList();
-        int knives = inv.CountItems("$item_knife_flint");
-        try
-        {
-            ragna.m_rpc.Receive(Mail.Rpc, MailReq("send", 5041, Letter(100001, "Knives", ("KnifeFlint", 1), ("KnifeFlint", 1))));
-            Assert.Contains(L.F("mail.new", "Ragna"), Me.Messages);
-            Tab("ui.tab.mail");
-            Play.Click(L.F("mail.from", "Ragna"));
-            Play.Click(L.T("mail.claim"));
-            Assert.Equal(knives + 1, inv.CountItems("$item_knife_flint"));
-            Assert.Contains(L.F("mail.claimed_partial", 1, 1), Me.Messages);
-            Assert.Single(Mail.Inbox.Single(m => m.FromName == "Ragna").Items);
+        var ragna = Connect("ragna-host", 8041, "Ragna");
+        var filler = Enumerable.Range(0, Inv.GetEmptySlots() - 1).Select(_ => Give("Club", 1)).ToList();
+        ragna.m_rpc.Receive(Mail.Rpc, MailReq("send", 5041, Letter(100001, "Knives", ("KnifeFlint", 1), ("KnifeFlint", 1))));
+        Assert.Contains(L.F("mail.new", "Ragna"), Me.Messages);
+        Play.OpenTab("ui.tab.mail");
+        Play.Click(L.F("mail.from", "Ragna"));
+        Play.Click(L.T("mail.claim"));
+        Assert.Equal(1, Inv.CountItems("$item_knife_flint"));
+        Assert.Contains(L.F("mail.claimed_partial", 1, 1), Me.Messages);
+        Assert.Single(Mail.Inbox.Single(m => m.FromName == "Ragna").Items);
 
-            // a restarted server loads its store from the file again; the rest is claimed later
-            filler.ForEach(i => inv.RemoveItem(i));
-            Traverse.Create(typeof(Mail)).Field("loaded").SetValue(false);
-            Mail.Inbox.Clear();
-            Play.Click(L.T("mail.refresh"));
-            Assert.Single(Mail.Inbox.Single(m => m.FromName == "Ragna").Items);
-            Play.Click(L.T("mail.claim"));
-            Assert.Equal(knives + 2, inv.CountItems("$item_knife_flint"));
-            Assert.DoesNotContain(Mail.Inbox, m => m.FromName == "Ragna");
-        }
-        finally
-        {
-            filler.ForEach(i => inv.RemoveItem(i));
-            inv.RemoveItem("$item_knife_flint", 2);
-            ZNet.instance.Disconnect(ragna);
-        }
+        // a restarted server loads its store from the file again; the rest is claimed later
+        filler.ForEach(i => Inv.RemoveItem(i));
+        Traverse.Create(typeof(Mail)).Field("loaded").SetValue(false);
+        Mail.Inbox.Clear();
+        Play.Click(L.T("mail.refresh"));
+        Assert.Single(Mail.Inbox.Single(m => m.FromName == "Ragna").Items);
+        Play.Click(L.T("mail.claim"));
+        Assert.Equal(2, Inv.CountItems("$item_knife_flint"));
+        Assert.DoesNotContain(Mail.Inbox, m => m.FromName == "Ragna");
     }
 
     [Fact]
     public void CompanionDeliveryLandsInTheOwnersBoxWoodAndOreOnly()
     {
-        var inv = Me.GetInventory();
-        int bronze = inv.CountItems("$item_bronze"), wood = inv.CountItems("$item_wood");
-        try
-        {
-            Mail.SendFromCompanion("Helper", "Logs", "Wood", 120);
-            var letter = Mail.Inbox.Single(m => m.FromName == "Helper");
-            Assert.Equal((100001L, "Logs"), (letter.ToPid, letter.Text));
-            Assert.Equal(new[] { "Wood50", "Wood50", "Wood20" }, letter.Items.Select(i => i.Prefab + i.Stack));
-            // anything else is refused and comes back to the player
-            Mail.SendFromCompanion("Helper", "Bars", "Bronze", 3);
-            Assert.Equal(bronze + 3, inv.CountItems("$item_bronze"));
-            Tab("ui.tab.mail");
-            Play.Click(L.F("mail.from", "Helper"));
-            Play.Click(L.T("mail.claim"));
-            Assert.Equal(wood + 120, inv.CountItems("$item_wood"));
-            Assert.DoesNotContain(Mail.Inbox, m => m.FromName == "Helper");
-        }
-        finally
-        {
-            inv.RemoveItem("$item_bronze", 3);
-            inv.RemoveItem("$item_wood", inv.CountItems("$item_wood") - wood);
-        }
+        Mail.SendFromCompanion("Helper", "Logs", "Wood", 120);
+        var letter = Mail.Inbox.Single(m => m.FromName == "Helper");
+        Assert.Equal((100001L, "Logs"), (letter.ToPid, letter.Text));
+        Assert.Equal(new[] { "Wood50", "Wood50", "Wood20" }, letter.Items.Select(i => i.Prefab + i.Stack));
+        // anything else is refused and comes back to the player
+        Mail.SendFromCompanion("Helper", "Bars", "Bronze", 3);
+        Assert.Equal(3, Inv.CountItems("$item_bronze"));
+        Play.OpenTab("ui.tab.mail");
+        Play.Click(L.F("mail.from", "Helper"));
+        Play.Click(L.T("mail.claim"));
+        Assert.Equal(120, Inv.CountItems("$item_wood"));
+        Assert.DoesNotContain(Mail.Inbox, m => m.FromName == "Helper");
     }
 
     // ---- Shared map, pins and portals ----
@@ -437,8 +341,8 @@ public class PartyMailMapTests : IDisposable
 
             ZNet.instance.BecomeServer();
             Explored.SetAll(false);
-            a = ZNet.instance.Connect("map-a", 8051, "A");
-            b = ZNet.instance.Connect("map-b", 8052, "B");
+            a = Connect("map-a", 8051, "A");
+            b = Connect("map-b", 8052, "B");
             a.m_rpc.Receive(MapShare.Rpc, Whole(MapSent(server, "hello")[0]));
             a.m_rpc.Receive(MapShare.Rpc, Whole(MapSent(server, "cells")[0]));
             Assert.Equal(3, Assert.Single(MapSent(b, "cells")).ReadInt());
@@ -449,7 +353,7 @@ public class PartyMailMapTests : IDisposable
             using (var gz = new GZipStream(File.OpenRead(Data("map_World.dat")), CompressionMode.Decompress)) gz.CopyTo(file);
             Assert.True(Marked(new BitArray(file.ToArray())));
 
-            c = ZNet.instance.Connect("map-c", 8053, "C");
+            c = Connect("map-c", 8053, "C");
             c.m_rpc.Receive(MapShare.Rpc, Whole(MapSent(server, "hello")[0]));
             Assert.Equal((1, 1), (MapSent(c, "pins").Length, MapSent(c, "portals").Length));
             var all = Whole(Assert.Single(MapSent(c, "cells")));
@@ -459,9 +363,7 @@ public class PartyMailMapTests : IDisposable
         }
         finally
         {
-            FrameLoop.DeltaTime = 0.02f;
             ZNet.instance.BecomeServer();
-            foreach (var p in new[] { a, b, c }) if (p != null) ZNet.instance.Disconnect(p);
             Explored.SetAll(false);
             Explored.Or(saved);
         }
@@ -505,8 +407,8 @@ public class PartyMailMapTests : IDisposable
 
             Pins.RemoveAll(p => p.m_pos.x == 8000);
             ZNet.instance.BecomeServer();
-            a = ZNet.instance.Connect("pin-a", 8061, "A");
-            b = ZNet.instance.Connect("pin-b", 8062, "B");
+            a = Connect("pin-a", 8061, "A");
+            b = Connect("pin-b", 8062, "B");
             a.m_rpc.Receive(MapShare.Rpc, NewPin(200, "Den"));
             int toA = MapSent(a, "pinadd").Length;
             long id = MapSent(a, "pinadd").Last().ReadLong();
@@ -533,17 +435,15 @@ public class PartyMailMapTests : IDisposable
         }
         finally
         {
-            FrameLoop.DeltaTime = 0.02f;
             ZNet.instance.BecomeServer();
             Pins.RemoveAll(p => p.m_pos.x == 8000);
-            foreach (var p in new[] { a, b }) if (p != null) ZNet.instance.Disconnect(p);
         }
     }
 
     [Fact]
     public void PortalsReachEveryMapAndAClickOnOneTeleportsInFrontOfIt()
     {
-        var a = ZNet.instance.Connect("portal-a", 8071, "A");
+        var a = Connect("portal-a", 8071, "A");
         var zdo = ZDOMan.instance.CreateNewZDO(new Vector3(8000, 0, 300), "portal_wood".GetStableHashCode());
         var map = Minimap.instance;
         try
@@ -573,7 +473,6 @@ public class PartyMailMapTests : IDisposable
             map.m_mapOpen = false;
             map.m_mapCenter = Vector3.zero;
             if (zdo.IsValid()) ZDOMan.instance.DestroyZDO(zdo);
-            ZNet.instance.Disconnect(a);
         }
     }
 }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 using TMPro;
 using UnityEngine;
@@ -9,55 +8,24 @@ using Xunit;
 
 // Character progression: kill XP and levels, the class skill tree, abilities, class stats, the sheet,
 // transcend and respec, the skill bar HUD. Everything happens around x = 6000.
-[Collection("world")]
-public class ProgressionTests : IDisposable
+public class ProgressionTests : WorldTest
 {
-    static readonly Vector3 Here = new Vector3(6000f, 0f, 0f);
-    readonly Player me;
-    readonly Dictionary<string, string> savedData;
-    readonly Vector3 savedPos, savedCam;
-    readonly Quaternion savedCamRot;
-    readonly List<GameObject> made = new List<GameObject>();
-    readonly List<(ISynced Entry, string Value)> configs = new List<(ISynced, string)>();
+    readonly Dictionary<string, string> savedData = new Dictionary<string, string>(Me.m_customData);
 
-    public ProgressionTests(World world)
-    {
-        me = world.Player;
-        savedData = new Dictionary<string, string>(me.m_customData);
-        savedPos = me.transform.position;
-        savedCam = Camera.main.transform.position;
-        savedCamRot = Camera.main.transform.rotation;
-        me.transform.position = Here;
-        me.transform.rotation = Quaternion.identity;
-        Ui.CloseModal();
-        Ui.Open = false;
-    }
+    public ProgressionTests(World world) : base(world, new Vector3(6000f, 0f, 0f), emptyBag: true) { }
 
-    public void Dispose()
+    public override void Dispose()
     {
-        Clear();
-        foreach (var (entry, value) in configs) entry.ApplyLocal(value);
-        Input.Release(KeyCode.LeftShift);
-        Input.Release(KeyCode.LeftControl);
-        Ui.CloseModal();
-        Ui.Open = false;
+        DestroyPlaced();
         Buffs.Clear();
-        me.m_customData.Clear();
-        foreach (var kv in savedData) me.m_customData[kv.Key] = kv.Value;
-        Plugin.Data = RpgData.Load(me);
-        me.transform.position = savedPos;
-        Camera.main.transform.position = savedCam;
-        Camera.main.transform.rotation = savedCamRot;
-        me.SetHealth(me.GetMaxHealth());
-        me.AddStamina(me.GetMaxStamina());
-        me.AddEitr(me.GetMaxEitr());
-        FrameLoop.Step(2);
-    }
-
-    void Set(ISynced entry, object value)
-    {
-        configs.Insert(0, (entry, entry.Serialize()));
-        entry.ApplyLocal(Convert.ToString(value, CultureInfo.InvariantCulture));
+        Me.m_customData.Clear();
+        foreach (var kv in savedData) Me.m_customData[kv.Key] = kv.Value;
+        Plugin.Data = RpgData.Load(Me);
+        base.Dispose();
+        Me.SetHealth(Me.GetMaxHealth());
+        Me.AddStamina(Me.GetMaxStamina());
+        Me.AddEitr(Me.GetMaxEitr());
+        FrameLoop.Step();
     }
 
     // The local character as the given class and level with these ability ranks.
@@ -82,20 +50,11 @@ public class ProgressionTests : IDisposable
 
     Character Foe(float z, float hp = 1000f)
     {
-        GameObject go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Skeleton"), Here + new Vector3(0f, 0f, z), Quaternion.identity);
-        made.Add(go);
-        go.GetComponent<MonsterAI>().enabled = false;
-        var c = go.GetComponent<Character>();
+        var c = Place<Character>("Skeleton", 0f, z);
+        c.GetComponent<MonsterAI>().enabled = false;
         c.SetMaxHealth(hp);
         c.SetHealth(hp);
         return c;
-    }
-
-    void Clear()
-    {
-        foreach (GameObject go in made)
-            if (go) ZNetScene.instance.Destroy(go);
-        made.Clear();
     }
 
     static void Kill(Character c, Character by) => Hit(c, by, Skills.SkillType.None, c.GetHealth() + 1f);
@@ -125,12 +84,6 @@ public class ProgressionTests : IDisposable
 
     static bool Has(string text) => GUI.Drawn.Any(t => t.Text == text);
 
-    static void OpenTab(string tabKey)
-    {
-        if (!Ui.Open) Play.Press(Plugin.MenuKey.Value);
-        Play.Click(L.T(tabKey));
-    }
-
     // A node of the skill tree, placed from its column's nameplate (tree space: plate at y 132, rows 124 apart from y 72).
     static Vector2 Node(RpgClass c, string id)
     {
@@ -146,27 +99,27 @@ public class ProgressionTests : IDisposable
     [Fact]
     public void KillGivesXpAndLevels()
     {
-        Camera.main.transform.position = Here + new Vector3(0f, 1f, -10f);
+        Camera.main.transform.position = Area + new Vector3(0f, 1f, -10f);
         Camera.main.transform.rotation = Quaternion.identity;
         RpgData d = Be(RpgClass.Warrior, 1);
-        Kill(Foe(5f, 40f), me);
+        Kill(Foe(5f, 40f), Me);
         Assert.Equal(20L, d.Xp);
         Play.Frames(1);
         Assert.True(Has("+20 XP"));
 
         // 350 XP: 90 to level 2, 221 to level 3, 59 left.
-        int messages = me.Messages.Count;
-        Kill(Foe(5f, 700f), me);
+        int messages = Me.Messages.Count;
+        Kill(Foe(5f, 700f), Me);
         Assert.Equal((3, 59L, 2), (d.Level, d.Xp, d.Points));
-        Assert.Contains(L.F("msg.level_up", 3, 2, 2), me.Messages.Skip(messages));
+        Assert.Contains(L.F("msg.level_up", 3, 2, 2), Me.Messages.Skip(messages));
 
         Character boss = Foe(5f, 40f);
         boss.m_boss = true;
-        Kill(boss, me);
+        Kill(boss, Me);
         Assert.Equal(119L, d.Xp);
 
         d.Class = RpgClass.None;
-        Kill(Foe(5f, 40f), me);
+        Kill(Foe(5f, 40f), Me);
         Assert.Equal(119L, d.Xp);
     }
 
@@ -174,18 +127,17 @@ public class ProgressionTests : IDisposable
     public void KillByAnotherPlayerGoesToItsOwner()
     {
         RpgData d = Be(RpgClass.Archer, 1);
-        GameObject go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), Here + new Vector3(2f, 0f, 0f), Quaternion.identity);
-        made.Add(go);
-        go.GetComponent<ZNetView>().GetZDO().SetOwner(777L);
+        var other = Place<Player>("Player", 2f, 0f);
+        other.GetComponent<ZNetView>().GetZDO().SetOwner(777L);
         Character foe = Foe(4f, 40f);
-        Kill(foe, go.GetComponent<Player>());
+        Kill(foe, other);
         Assert.Equal(0L, d.Xp);
 
         var sent = ZRoutedRpc.instance.Sent.Last(s => s.Method == "VR_KillXp2");
         Assert.Equal(777L, sent.Target);
         byte[] bytes = ((ZPackage)sent.Args[0]).GetArray();
         var z = new ZPackage(bytes);
-        Assert.Equal((40f, false, Here + new Vector3(0f, 1f, 4f), "Skeleton"), (z.ReadSingle(), z.ReadBool(), z.ReadVector3(), z.ReadString()));
+        Assert.Equal((40f, false, Area + new Vector3(0f, 1f, 4f), "Skeleton"), (z.ReadSingle(), z.ReadBool(), z.ReadVector3(), z.ReadString()));
 
         // On the owner's machine the handler grants the kill.
         Assert.True(ZRoutedRpc.instance.Receive(777L, "VR_KillXp2", new ZPackage(bytes)));
@@ -204,12 +156,12 @@ public class ProgressionTests : IDisposable
         Set(Plugin.PointsPerLevel, 2);
         Set(Plugin.MaxLevel, 3);
         RpgData d = Be(RpgClass.Rogue, 2);
-        Kill(Foe(5f, 40f), me);
+        Kill(Foe(5f, 40f), Me);
         Assert.Equal((2, 40L), (d.Level, d.Xp));
         // Past the cap the level stops and XP is dropped.
-        Kill(Foe(5f, 10000f), me);
+        Kill(Foe(5f, 10000f), Me);
         Assert.Equal((3, 0L, 2), (d.Level, d.Xp, d.Points));
-        Kill(Foe(5f, 40f), me);
+        Kill(Foe(5f, 40f), Me);
         Assert.Equal((3, 0L), (d.Level, d.Xp));
     }
 
@@ -219,7 +171,7 @@ public class ProgressionTests : IDisposable
         RpgData d = Be(RpgClass.Warrior, 10);
         d.Points = 8;
         Ability shock = Abilities.Find("w_shock"), str = Abilities.Find("w_str1");
-        OpenTab("ui.tab.skills");
+        Play.OpenTab("ui.tab.skills");
 
         Play.Click(Node(RpgClass.Warrior, "w_shock"));
         Assert.Equal(0, d.Rank("w_shock"));
@@ -271,31 +223,30 @@ public class ProgressionTests : IDisposable
         Assert.InRange(Abilities.CooldownLeft("w_shock"), 17.9f, 18f);
         Play.Press(Plugin.AbilityKeys[0].Value);
         Assert.Equal(1000f - 41.616f, near.GetHealth(), 2);
-        Assert.Equal(L.F("msg.cooldown", Abilities.Find("w_shock").Name), me.Messages.Last());
-        Clear();
+        Assert.Equal(L.F("msg.cooldown", Abilities.Find("w_shock").Name), Me.Messages.Last());
+        DestroyPlaced();
 
         // w_wind: 20% of max health and full stamina.
         d = Be(RpgClass.Warrior, 1, ("w_iron", 1), ("w_wind", 1));
-        me.SetHealth(10f);
-        me.UseStamina(me.GetStamina());
+        Me.SetHealth(10f);
+        Me.UseStamina(Me.GetStamina());
         Slot1(d, "w_wind");
-        Assert.Equal(10f + me.GetMaxHealth() * 0.2f, me.GetHealth(), 3);
-        Assert.Equal(me.GetMaxStamina(), me.GetStamina());
+        Assert.Equal(10f + Me.GetMaxHealth() * 0.2f, Me.GetHealth(), 3);
+        Assert.Equal(Me.GetMaxStamina(), Me.GetStamina());
 
         // a_rain: needs 5 arrows in one stack; 45 × 1.02 + 2 × 22 pierce, × 1.02 damage, where the player aims.
         d = Be(RpgClass.Archer, 1, ("a_sharp", 1), ("a_rain", 1));
         Character aimed = Foe(10f);
         Slot1(d, "a_rain");
-        Assert.Equal(L.F("msg.need_arrows", 5), me.Messages.Last());
+        Assert.Equal(L.F("msg.need_arrows", 5), Me.Messages.Last());
         Assert.Equal(0f, Abilities.CooldownLeft("a_rain"));
-        Inventory inv = me.GetInventory();
-        inv.AddItem(ObjectDB.instance.GetItemPrefab("ArrowWood"), 12);
+        Give("ArrowWood", 12);
         Play.Press(Plugin.AbilityKeys[0].Value);
-        Assert.Equal(7, inv.CountItems("$item_arrow_wood"));
-        inv.RemoveItem("$item_arrow_wood", 7);
+        Assert.Equal(7, Inv.CountItems("$item_arrow_wood"));
+        Inv.RemoveItem("$item_arrow_wood", 7);
         Assert.Equal(1000f - 91.698f, aimed.GetHealth(), 2);
         Assert.InRange(Abilities.CooldownLeft("a_rain"), 21.9f, 22f);
-        Clear();
+        DestroyPlaced();
 
         // a_leap: 26% bow and crossbow damage and free ammo for 7 s.
         d = Be(RpgClass.Archer, 1, ("a_endur", 1), ("a_leap", 1));
@@ -306,29 +257,29 @@ public class ProgressionTests : IDisposable
         // m_blast: 25 eitr; 55 × 1.22 (level 11) × 1.03 (m_power) where the player aims.
         d = Be(RpgClass.Mage, 11, ("m_power", 1), ("m_blast", 1));
         aimed = Foe(10f);
-        me.UseEitr(me.GetEitr());
+        Me.UseEitr(Me.GetEitr());
         Slot1(d, "m_blast");
-        Assert.Equal(L.T("msg.no_eitr"), me.Messages.Last());
+        Assert.Equal(L.T("msg.no_eitr"), Me.Messages.Last());
         Assert.Equal(0f, Abilities.CooldownLeft("m_blast"));
-        me.AddEitr(30f);
-        float eitr = me.GetEitr();
+        Me.AddEitr(30f);
+        float eitr = Me.GetEitr();
         Play.Press(Plugin.AbilityKeys[0].Value);
-        Assert.Equal(eitr - 25f, me.GetEitr(), 3);
+        Assert.Equal(eitr - 25f, Me.GetEitr(), 3);
         Assert.Equal(1000f - 69.113f, aimed.GetHealth(), 2);
-        Clear();
+        DestroyPlaced();
 
         // m_well: 40% of max eitr; m_cool 3 cuts the 40 s cooldown by 9%.
         d = Be(RpgClass.Mage, 11, ("m_arcana", 1), ("m_well", 1), ("m_cool", 3));
-        me.UseEitr(me.GetEitr());
+        Me.UseEitr(Me.GetEitr());
         Slot1(d, "m_well");
-        Assert.Equal(me.GetMaxEitr() * 0.4f, me.GetEitr(), 3);
+        Assert.Equal(Me.GetMaxEitr() * 0.4f, Me.GetEitr(), 3);
         Assert.InRange(Abilities.CooldownLeft("m_well"), 36.3f, 36.4f);
 
         // r_step: 25% move speed.
         d = Be(RpgClass.Rogue, 1, ("r_blade", 1), ("r_step", 1));
-        float move = me.GetEquipmentMovementModifier();
+        float move = Me.GetEquipmentMovementModifier();
         Slot1(d, "r_step");
-        Assert.Equal(move + 0.25f, me.GetEquipmentMovementModifier(), 3);
+        Assert.Equal(move + 0.25f, Me.GetEquipmentMovementModifier(), 3);
 
         // r_venom: 90 poison + 23 pierce, × 1.02 (level), within 5 m.
         d = Be(RpgClass.Rogue, 1, ("r_vit", 1), ("r_venom", 1));
@@ -359,60 +310,49 @@ public class ProgressionTests : IDisposable
     public void ClassStatsOnTheCharacter()
     {
         Be(RpgClass.None, 1);
-        float hp = me.GetMaxHealth(), st = me.GetMaxStamina(), ei = me.GetMaxEitr(), move = me.GetEquipmentMovementModifier();
+        float hp = Me.GetMaxHealth(), st = Me.GetMaxStamina(), ei = Me.GetMaxEitr(), move = Me.GetEquipmentMovementModifier();
 
         // Level 11 Warrior: 40 health and 10 stamina from the level, 2 × 10 health and 3 × 6 stamina from the tree.
         Be(RpgClass.Warrior, 11, ("w_iron", 2), ("w_stam", 3));
-        Assert.Equal((hp + 60f, st + 28f), (me.GetMaxHealth(), me.GetMaxStamina()));
+        Assert.Equal((hp + 60f, st + 28f), (Me.GetMaxHealth(), Me.GetMaxStamina()));
         Be(RpgClass.Mage, 11, ("m_arcana", 2));
-        Assert.Equal(ei + 46f, me.GetMaxEitr());
+        Assert.Equal(ei + 46f, Me.GetMaxEitr());
 
         // Regeneration ticks once a second.
         RpgData d = Be(RpgClass.Mage, 11, ("m_flow", 2));
         float hr = Talent(d, Eff.HealthRegen), sr = Talent(d, Eff.StaminaRegen);
-        me.SetHealth(10f);
-        me.UseStamina(me.GetStamina());
-        me.UseEitr(me.GetEitr());
-        for (int i = 0; i < 60 && me.GetHealth() == 10f; i++) Play.Frames(1);
-        Assert.Equal((10f + hr, sr, 0.8f), (me.GetHealth(), me.GetStamina(), me.GetEitr()));
+        Me.SetHealth(10f);
+        Me.UseStamina(Me.GetStamina());
+        Me.UseEitr(Me.GetEitr());
+        for (int i = 0; i < 60 && Me.GetHealth() == 10f; i++) Play.Frames(1);
+        Assert.Equal((10f + hr, sr, 0.8f), (Me.GetHealth(), Me.GetStamina(), Me.GetEitr()));
         Play.Frames(45);
-        Assert.Equal(10f + hr, me.GetHealth());
+        Assert.Equal(10f + hr, Me.GetHealth());
         Play.Frames(10);
-        Assert.Equal(10f + 2f * hr, me.GetHealth(), 3);
+        Assert.Equal(10f + 2f * hr, Me.GetHealth(), 3);
 
         // 15% less stamina used, 3 × 2% move speed.
         Be(RpgClass.Warrior, 1, ("w_cry", 5));
-        me.AddStamina(100f);
-        float stamina = me.GetStamina();
-        me.UseStamina(20f);
-        Assert.Equal(stamina - 17f, me.GetStamina(), 3);
+        Me.AddStamina(100f);
+        float stamina = Me.GetStamina();
+        Me.UseStamina(20f);
+        Assert.Equal(stamina - 17f, Me.GetStamina(), 3);
         Be(RpgClass.Rogue, 1, ("r_reflex", 3));
-        Assert.Equal(move + 0.06f, me.GetEquipmentMovementModifier(), 3);
+        Assert.Equal(move + 0.06f, Me.GetEquipmentMovementModifier(), 3);
 
         // 15% less damage taken.
         Be(RpgClass.Warrior, 1, ("w_wall", 3));
-        me.SetHealth(me.GetMaxHealth());
-        Hit(me, Foe(2f), Skills.SkillType.Swords, 10f);
-        Assert.Equal(me.GetMaxHealth() - 8.5f, me.GetHealth(), 3);
+        Me.SetHealth(Me.GetMaxHealth());
+        Hit(Me, Foe(2f), Skills.SkillType.Swords, 10f);
+        Assert.Equal(Me.GetMaxHealth() - 8.5f, Me.GetHealth(), 3);
 
         // Armour grows by the talent's fraction.
-        Inventory inv = me.GetInventory();
-        inv.AddItem(ObjectDB.instance.GetItemPrefab("ArmorBronzeChest"), 1);
-        ItemDrop.ItemData chest = inv.GetAllItems().Last();
-        me.EquipItem(chest);
-        try
-        {
-            d = Be(RpgClass.None, 1);
-            float armor = me.GetBodyArmor();
-            d.Class = RpgClass.Warrior;
-            float bonus = Talent(d, Eff.ArmorBonus);
-            Assert.Equal(armor * (1f + bonus), me.GetBodyArmor(), 3);
-        }
-        finally
-        {
-            me.UnequipItem(chest);
-            inv.RemoveItem(chest);
-        }
+        Me.EquipItem(Give("ArmorBronzeChest", 1));
+        d = Be(RpgClass.None, 1);
+        float armor = Me.GetBodyArmor();
+        d.Class = RpgClass.Warrior;
+        float bonus = Talent(d, Eff.ArmorBonus);
+        Assert.Equal(armor * (1f + bonus), Me.GetBodyArmor(), 3);
     }
 
     [Fact]
@@ -421,22 +361,22 @@ public class ProgressionTests : IDisposable
         // Damage 5 × 2% and melee 2 × 6%: a sword hit × 1.22, a bow hit × 1.10.
         Be(RpgClass.Warrior, 1, ("w_str1", 5), ("w_rage", 2), ("w_drain", 2), ("w_quake", 1));
         Character foe = Foe(2f);
-        me.SetHealth(10f);
-        Hit(foe, me, Skills.SkillType.Swords, 100f);
+        Me.SetHealth(10f);
+        Hit(foe, Me, Skills.SkillType.Swords, 100f);
         Assert.Equal(878f, foe.GetHealth(), 2);
         // Life steal 3% of the hit.
-        Assert.Equal(10f + 122f * 0.03f, me.GetHealth(), 3);
-        Hit(foe, me, Skills.SkillType.Bows, 100f);
+        Assert.Equal(10f + 122f * 0.03f, Me.GetHealth(), 3);
+        Hit(foe, Me, Skills.SkillType.Bows, 100f);
         Assert.Equal(768f, foe.GetHealth(), 2);
         // Execute below 30% health adds 15%.
         foe.SetHealth(200f);
-        Hit(foe, me, Skills.SkillType.Swords, 100f);
+        Hit(foe, Me, Skills.SkillType.Swords, 100f);
         Assert.Equal(63f, foe.GetHealth(), 2);
 
         // Opening above 80% health adds 15%.
         Be(RpgClass.Rogue, 1, ("r_shadow", 1));
         foe = Foe(2f);
-        Hit(foe, me, Skills.SkillType.Knives, 100f);
+        Hit(foe, Me, Skills.SkillType.Knives, 100f);
         Assert.Equal(885f, foe.GetHealth(), 2);
     }
 
@@ -445,7 +385,7 @@ public class ProgressionTests : IDisposable
     {
         Set(Plugin.DisableVanillaSkillGain, true);
         Be(RpgClass.Warrior, 1);
-        Skills skills = me.GetSkills();
+        Skills skills = Me.GetSkills();
         float jump = skills.GetSkillLevel(Skills.SkillType.Jump);
         for (int i = 0; i < 3; i++) skills.RaiseSkill(Skills.SkillType.Jump, 1f);
         Assert.Equal(jump, skills.GetSkillLevel(Skills.SkillType.Jump));
@@ -457,7 +397,7 @@ public class ProgressionTests : IDisposable
         var go = new GameObject("SkillsDialog");
         try
         {
-            go.AddComponent<SkillsDialog>().Setup(me);
+            go.AddComponent<SkillsDialog>().Setup(Me);
             Assert.All(go.transform.Cast<Transform>().Where(t => t.name != "totalskill"),
                 row => Assert.False(row.Find("currentlevel").gameObject.activeSelf));
             Assert.Equal(L.T("skills.dialog_note"), go.transform.Find("totalskill").GetComponent<TMP_Text>().text);
@@ -486,8 +426,8 @@ public class ProgressionTests : IDisposable
     public void SheetShowsMaxValuesAndReductions()
     {
         Be(RpgClass.Warrior, 11, ("w_iron", 2), ("w_cry", 5));
-        OpenTab("ui.tab.sheet");
-        Assert.Equal(me.GetMaxHealth().ToString("0"), RowValue(L.T("sheet.max_health")));
+        Play.OpenTab("ui.tab.sheet");
+        Assert.Equal(Me.GetMaxHealth().ToString("0"), RowValue(L.T("sheet.max_health")));
         Assert.Equal("-15%", RowValue(L.T("sheet.stamina_cost")));
         Be(RpgClass.Mage, 11, ("m_cool", 3));
         Play.Frames(1);
@@ -499,12 +439,12 @@ public class ProgressionTests : IDisposable
     public void TranscendAndRespecConfirmations()
     {
         RpgData d = Be(RpgClass.Warrior, 50, ("w_str1", 2));
-        int messages = me.Messages.Count;
-        OpenTab("ui.tab.skills");
+        int messages = Me.Messages.Count;
+        Play.OpenTab("ui.tab.skills");
         Play.Click(L.T("ui.transcend"));
         Play.Click(L.T("ui.confirm"));
         Assert.Equal((1, 1, 0, 10), (d.Level, d.Trans, d.Ranks.Count, d.TalentBank));
-        Assert.Contains(L.F("msg.transcended", 1, 10), me.Messages.Skip(messages));
+        Assert.Contains(L.F("msg.transcended", 1, 10), Me.Messages.Skip(messages));
 
         // The button shows only at the level cap with transcendences left.
         d.Level = 49;

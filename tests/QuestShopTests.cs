@@ -7,55 +7,31 @@ using ValheimReforged;
 using Xunit;
 
 // Quests, optional quests and the shop, played at x = 9000.
-[Collection("world")]
-public class QuestShopTests : IDisposable
+public class QuestShopTests : WorldTest
 {
     static readonly string[] Tier0 = { "ArmorLeatherChest", "ArmorLeatherLegs", "Bow", "Club", "HelmetLeather", "KnifeFlint", "PickaxeAntler", "ShieldWood" };
     static readonly string[] Tier12 = { "ArmorBronzeChest", "ArmorBronzeLegs", "AxeBronze", "CapeDeerHide", "CrossbowArbalest", "HelmetBronze", "PickaxeBronze", "SwordBronze" };
 
-    readonly World world;
     readonly string questsYml = File.ReadAllText(Quests.FilePath), optYml = File.ReadAllText(Quests.OptFilePath);
-    readonly List<ItemDrop.ItemData> items;
-    readonly (RpgClass, int, long) was;
-    readonly Vector3 pos;
+    readonly (int, long) was = (D.Level, D.Xp);
     readonly double time = ZNet.instance.GetTimeSeconds();
 
-    public QuestShopTests(World world)
+    public QuestShopTests(World world) : base(world, new Vector3(9000f, 0f, 0f), emptyBag: true, playAs: RpgClass.Warrior)
     {
-        this.world = world;
-        items = Inv.GetAllItems().ToList();
-        Inv.RemoveAll();
-        was = (D.Class, D.Level, D.Xp);
-        pos = world.Player.transform.position;
-        world.Player.transform.position = new Vector3(9000f, 0f, 0f);
-        D.Class = RpgClass.Warrior;
         D.Level = 5;
         D.Xp = 0;
-        D.QuestsDone.Clear();
-        D.QuestProgress.Clear();
-        D.OptOffers.Clear();
-        D.OptActive.Clear();
+        ClearQuests();
         D.OptLastOfferDay = -1;
-        Ui.Open = false;
     }
 
-    public void Dispose()
+    public override void Dispose()
     {
-        Ui.Open = false;
         foreach (var boss in new[] { "eikthyr", "gdking" }) ZoneSystem.instance.RemoveGlobalKey("defeated_" + boss);
         world.Player.m_currentBiome = Heightmap.Biome.Meadows;
-        world.Player.transform.position = pos;
-        Plugin.OptionalMaxOffers.Value = (int)Plugin.OptionalMaxOffers.DefaultValue;
-        Plugin.OptionalMaxActive.Value = (int)Plugin.OptionalMaxActive.DefaultValue;
-        Plugin.ShopSize.Value = (int)Plugin.ShopSize.DefaultValue;
         ZNet.instance.SetTimeSeconds(time);
-        D.QuestsDone.Clear();
-        D.QuestProgress.Clear();
-        D.OptOffers.Clear();
-        D.OptActive.Clear();
-        (D.Class, D.Level, D.Xp) = was;
-        Inv.RemoveAll();
-        Inv.GetAllItems().AddRange(items);
+        ClearQuests();
+        (D.Level, D.Xp) = was;
+        base.Dispose();
         if (File.ReadAllText(Quests.FilePath) != questsYml || File.ReadAllText(Quests.OptFilePath) != optYml)
         {
             File.WriteAllText(Quests.FilePath, questsYml);
@@ -65,7 +41,15 @@ public class QuestShopTests : IDisposable
     }
 
     static RpgData D => Plugin.Data;
-    Inventory Inv => world.Player.GetInventory();
+
+    static void ClearQuests()
+    {
+        D.QuestsDone.Clear();
+        D.QuestProgress.Clear();
+        D.OptOffers.Clear();
+        D.OptActive.Clear();
+    }
+
     static string Name(string prefab) => ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
     int Count(string prefab) => Inv.CountItems(Name(prefab));
     void Give(string prefab, int n) => Assert.True(Inv.AddItem(ObjectDB.instance.GetItemPrefab(prefab), n));
@@ -189,8 +173,8 @@ public class QuestShopTests : IDisposable
     [Fact]
     public void OptionalOffersRollByTheDayAndActiveQuestsLapse()
     {
-        Plugin.OptionalMaxOffers.Value = 1;
-        Plugin.OptionalMaxActive.Value = 1;
+        Set(Plugin.OptionalMaxOffers, 1);
+        Set(Plugin.OptionalMaxActive, 1);
         Day(200);
         Write(Quests.OptFilePath, "- id: o_a\n  objective: kill Boar 1\n" +
             "- id: o_b\n  title: Big Haul\n  difficulty: epic\n  objective: deliver Wood 2\n  reward: xp 40\n  reward: item Coins 3\n");
@@ -200,7 +184,7 @@ public class QuestShopTests : IDisposable
         Day(201);
         Tick();
         Assert.NotEqual(first, D.OptOffers.Single().Id); // past OptionalMaxOffers the oldest goes
-        Plugin.OptionalMaxOffers.Value = 5;
+        Set(Plugin.OptionalMaxOffers, 5);
         Day(204);
         Tick();
         Assert.Equal(204, D.OptOffers.Single().Day); // the day-201 offer was withdrawn after OptionalOfferDays
@@ -258,11 +242,11 @@ public class QuestShopTests : IDisposable
     {
         Give("Coins", 100);
         ZoneSystem.instance.SetGlobalKey("defeated_gdking");
-        Plugin.ShopSize.Value = 3;
+        Set(Plugin.ShopSize, 3);
         Shop.Reroll();
         Assert.Equal(3, Shop.Stock.Count);
         Assert.Subset(Tier12.ToHashSet(), Shop.Stock.Select(o => o.Prefab).ToHashSet());
-        Plugin.ShopSize.Value = 12;
+        Set(Plugin.ShopSize, 12);
         var old = Shop.Stock[0];
         Shop.Reroll();
         Assert.Equal(Tier12, Shop.Stock.Select(o => o.Prefab).OrderBy(s => s));

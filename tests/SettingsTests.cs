@@ -13,15 +13,9 @@ using Xunit;
 
 // Settings: the .cfg and its migration, server-locked settings, admin changes, Nodes.yml.
 // The other machine is played through the peers' ZRpc (Sent / Receive).
-[Collection("world")]
-public class SettingsTests
+public class SettingsTests : WorldTest
 {
-    readonly World world;
-    public SettingsTests(World world) { this.world = world; }
-
-    ConfigEntryBase Entry(string section, string key) { return world.Plugin.Config[new ConfigDefinition(section, key)]; }
-
-    static void Reset(ConfigEntryBase e) { e.BoxedValue = e.DefaultValue; }
+    public SettingsTests(World world) : base(world) { }
 
     static ZPackage Config(bool locked, params (string Key, string Value)[] values)
     {
@@ -59,6 +53,14 @@ public class SettingsTests
         return Regex.Replace(text, "(?m)^" + Regex.Escape(key) + @": [^\r\n]*", key + ": " + value);
     }
 
+    // The host leaves the server it joined as a client and is the server again.
+    static void BackToServer()
+    {
+        Net.ClearServer();
+        Net.ServerLocked = false;
+        ZNet.instance.BecomeServer();
+    }
+
     static bool Warned(string text) { lock (ManualLogSource.Logged) return ManualLogSource.Logged.Any(l => l.StartsWith("[Warning") && l.Contains(text)); }
 
     // "Section.Key" -> (value, comment lines above it) of a .cfg file
@@ -79,71 +81,51 @@ public class SettingsTests
     public void TheCfgHoldsEveryEntryAndOldSectionsMoveToTheBoundEntries()
     {
         ConfigFile cfg = world.Plugin.Config;
-        ConfigEntryBase transcend = Entry("Transcendence", "MaxTranscendences");
-        try
+        Touch("Transcendence", "MaxTranscendences");
+        Touch("AutoStore", "StoreItemKey");
+        var file = ReadCfg(cfg.ConfigFilePath);
+        foreach (ConfigDefinition d in cfg.Keys)
         {
-            var file = ReadCfg(cfg.ConfigFilePath);
-            foreach (ConfigDefinition d in cfg.Keys)
-            {
-                ConfigEntryBase e = cfg[d];
-                Assert.Equal(e.GetSerializedValue(), file[d.Section + "." + d.Key].Value);
-                Assert.StartsWith("## " + e.Description.Description.Split('\n')[0], file[d.Section + "." + d.Key].Notes);
-                Assert.Contains("# Default value: " + Convert.ToString(e.DefaultValue, CultureInfo.InvariantCulture) + "\n",
-                    file[d.Section + "." + d.Key].Notes, StringComparison.OrdinalIgnoreCase);
-            }
-
-            // a .cfg from an older version: the value sits under the old section or the old key
-            File.AppendAllText(cfg.ConfigFilePath, "\n[Progression]\n\nMaxTranscendences = 7\n\n[AutoStore]\n\nStoreInventoryKey = F5\n");
-            cfg.Reload();
-            typeof(Plugin).GetMethod("MigrateOldSections", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(world.Plugin, null);
-
-            Assert.Equal(7, Plugin.TranscendMax.Value);
-            Assert.Equal(KeyCode.F5, Plugin.AutoStoreKey.Value);
-            file = ReadCfg(cfg.ConfigFilePath);
-            Assert.Equal("7", file["Transcendence.MaxTranscendences"].Value);
-            Assert.Equal("F5", file["AutoStore.StoreItemKey"].Value);
-            Assert.False(file.ContainsKey("Progression.MaxTranscendences"));
-            Assert.False(file.ContainsKey("AutoStore.StoreInventoryKey"));
+            ConfigEntryBase e = cfg[d];
+            Assert.Equal(e.GetSerializedValue(), file[d.Section + "." + d.Key].Value);
+            Assert.StartsWith("## " + e.Description.Description.Split('\n')[0], file[d.Section + "." + d.Key].Notes);
+            Assert.Contains("# Default value: " + Convert.ToString(e.DefaultValue, CultureInfo.InvariantCulture) + "\n",
+                file[d.Section + "." + d.Key].Notes, StringComparison.OrdinalIgnoreCase);
         }
-        finally
-        {
-            Reset(transcend);
-            Plugin.AutoStoreKey.Value = (KeyCode)Plugin.AutoStoreKey.DefaultValue;
-        }
+
+        // a .cfg from an older version: the value sits under the old section or the old key
+        File.AppendAllText(cfg.ConfigFilePath, "\n[Progression]\n\nMaxTranscendences = 7\n\n[AutoStore]\n\nStoreInventoryKey = F5\n");
+        cfg.Reload();
+        typeof(Plugin).GetMethod("MigrateOldSections", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(world.Plugin, null);
+
+        Assert.Equal(7, Plugin.TranscendMax.Value);
+        Assert.Equal(KeyCode.F5, Plugin.AutoStoreKey.Value);
+        file = ReadCfg(cfg.ConfigFilePath);
+        Assert.Equal("7", file["Transcendence.MaxTranscendences"].Value);
+        Assert.Equal("F5", file["AutoStore.StoreItemKey"].Value);
+        Assert.False(file.ContainsKey("Progression.MaxTranscendences"));
+        Assert.False(file.ContainsKey("AutoStore.StoreInventoryKey"));
     }
 
     [Fact]
     public void LockedServerSendsItsSettingsToAConnectingPeerAndEveryChangeToTheReadyPeers()
     {
-        ConfigEntryBase maxLevel = Entry("Progression", "MaxLevel"), xp = Entry("Progression", "XpMultiplier");
-        ZNetPeer peer = null;
-        try
-        {
-            maxLevel.BoxedValue = 60;
-            peer = ZNet.instance.Connect("vr5-peer", 5001, "Ann", new Vector3(5000f, 0f, 0f));
+        Set("Progression", "MaxLevel", 60);
+        ZNetPeer peer = Connect("vr5-peer", 5001, "Ann", new Vector3(5000f, 0f, 0f));
+        Assert.Equal(new[] { "PeerInfo", "VR_Config", "VR_Nodes" }, peer.m_rpc.Sent.Select(s => s.Method));
+        var map = ReadConfig(Last(peer.m_rpc, "VR_Config"), out bool locked);
+        Assert.True(locked);
+        Assert.Equal(Net.All.Select(s => s.Key).OrderBy(k => k), map.Keys.OrderBy(k => k));
+        Assert.Equal("60", map["Progression.MaxLevel"]);
+        Assert.Equal(File.ReadAllText(NodeConfig.FilePath), Last(peer.m_rpc, "VR_Nodes").ReadString());
 
-            Assert.Equal(new[] { "PeerInfo", "VR_Config", "VR_Nodes" }, peer.m_rpc.Sent.Select(s => s.Method));
-            var map = ReadConfig(Last(peer.m_rpc, "VR_Config"), out bool locked);
-            Assert.True(locked);
-            Assert.Equal(Net.All.Select(s => s.Key).OrderBy(k => k), map.Keys.OrderBy(k => k));
-            Assert.Equal("60", map["Progression.MaxLevel"]);
-            Assert.Equal(File.ReadAllText(NodeConfig.FilePath), Last(peer.m_rpc, "VR_Nodes").ReadString());
+        Set("Progression", "XpMultiplier", 2.5f);
+        Assert.Equal("2.5", ReadConfig(Last(peer.m_rpc, "VR_Config"), out locked)["Progression.XpMultiplier"]);
 
-            xp.BoxedValue = 2.5f;
-            Assert.Equal("2.5", ReadConfig(Last(peer.m_rpc, "VR_Config"), out locked)["Progression.XpMultiplier"]);
-
-            Net.LockConfiguration.Value = false;
-            Assert.Empty(ReadConfig(Last(peer.m_rpc, "VR_Config"), out locked));
-            Assert.False(locked);
-            Assert.Equal("", Last(peer.m_rpc, "VR_Nodes").ReadString());
-        }
-        finally
-        {
-            Net.LockConfiguration.Value = true;
-            Reset(maxLevel);
-            Reset(xp);
-            if (peer != null) ZNet.instance.Disconnect(peer);
-        }
+        Set(Net.LockConfiguration, false);
+        Assert.Empty(ReadConfig(Last(peer.m_rpc, "VR_Config"), out locked));
+        Assert.False(locked);
+        Assert.Equal("", Last(peer.m_rpc, "VR_Nodes").ReadString());
     }
 
     [Fact]
@@ -165,12 +147,7 @@ public class SettingsTests
             Assert.Equal("50", file["Progression.MaxLevel"].Value);
             Assert.Equal("5", file["Party.PartyMaxSize"].Value);
         }
-        finally
-        {
-            Net.ClearServer();
-            Net.ServerLocked = false;
-            ZNet.instance.BecomeServer();
-        }
+        finally { BackToServer(); }
     }
 
     [Fact]
@@ -180,7 +157,8 @@ public class SettingsTests
         try
         {
             server.m_rpc.Receive("VR_Config", Config(true, ("Progression.MaxLevel", "60")));
-            Entry("Progression", "MaxLevel").BoxedValue = 65;
+            ConfigEntryBase maxLevel = Touch("Progression", "MaxLevel");
+            maxLevel.BoxedValue = 65;
 
             ZPackage sent = Last(server.m_rpc, "VR_SetConfig");
             Assert.Equal("Progression.MaxLevel", sent.ReadString());
@@ -189,23 +167,19 @@ public class SettingsTests
 
             // a non-admin is answered with the server's own settings
             server.m_rpc.Receive("VR_Config", Config(true, ("Progression.MaxLevel", "60")));
-            Assert.Equal(60, Entry("Progression", "MaxLevel").BoxedValue);
+            Assert.Equal(60, maxLevel.BoxedValue);
         }
-        finally
-        {
-            Net.ClearServer();
-            Net.ServerLocked = false;
-            ZNet.instance.BecomeServer();
-        }
+        finally { BackToServer(); }
         Assert.Equal(50, Plugin.MaxLevel.Value);
     }
 
     [Fact]
     public void ServerAppliesAnAdminsChangeAndAnswersOthersWithItsOwnSettings()
     {
-        ZNetPeer admin = ZNet.instance.Connect("vr5-admin", 5002, "Boss", new Vector3(5000f, 0f, 10f));
-        ZNetPeer guest = ZNet.instance.Connect("vr5-guest", 5003, "Guest", new Vector3(5000f, 0f, 20f));
+        ZNetPeer admin = Connect("vr5-admin", 5002, "Boss", new Vector3(5000f, 0f, 10f));
+        ZNetPeer guest = Connect("vr5-guest", 5003, "Guest", new Vector3(5000f, 0f, 20f));
         ZNet.instance.AdminList.Add("vr5-admin");
+        Touch("Progression", "MaxLevel");
         try
         {
             admin.m_rpc.Receive("VR_SetConfig", Text("Progression.MaxLevel", "58"));
@@ -224,9 +198,6 @@ public class SettingsTests
         finally
         {
             ZNet.instance.AdminList.Remove("vr5-admin");
-            Reset(Entry("Progression", "MaxLevel"));
-            ZNet.instance.Disconnect(admin);
-            ZNet.instance.Disconnect(guest);
         }
     }
 
@@ -236,7 +207,7 @@ public class SettingsTests
         string path = NodeConfig.FilePath, original = File.ReadAllText(path);
         Ability shock = Abilities.Find("w_shock");
         TNode keystone = Talents.All.First(n => n.Id == "t0_s11");
-        ZNetPeer peer = ZNet.instance.Connect("vr5-nodes", 5004, "Cid", new Vector3(5000f, 0f, 30f));
+        ZNetPeer peer = Connect("vr5-nodes", 5004, "Cid", new Vector3(5000f, 0f, 30f));
         try
         {
             var values = original.Split('\n').Where(l => l.Contains(": ") && !l.StartsWith("#"))
@@ -265,7 +236,6 @@ public class SettingsTests
         {
             File.WriteAllText(path, original);
             FrameLoop.Run(2.5f);
-            ZNet.instance.Disconnect(peer);
         }
         Assert.Equal(18f, shock.Cooldown);
     }

@@ -8,52 +8,40 @@ using ValheimReforged;
 using Xunit;
 
 // Talents tab (buy, refund, reset, builds), keystone perks in combat and gathering talents. Area x = 7000.
-[Collection("world")]
-public class TalentTests : IDisposable
+public class TalentTests : WorldTest
 {
-    readonly World world;
     readonly RpgData d;
     readonly int level, trans;
-    readonly RpgClass cls;
     readonly Dictionary<string, int> talents, ranks;
     readonly TalentBuild[] builds;
-    readonly Vector3 home;
     readonly Dictionary<TalentPerk, float> perks;
 
-    public TalentTests(World world)
+    public TalentTests(World world) : base(world, new Vector3(7000f, 0f, 0f), emptyBag: true, playAs: RpgClass.Warrior)
     {
-        this.world = world;
         FrameLoop.Step(2);
         d = Plugin.Data;
-        (level, trans, cls, home) = (d.Level, d.Trans, d.Class, world.Player.transform.position);
+        (level, trans) = (d.Level, d.Trans);
         talents = new Dictionary<string, int>(d.TalentRanks);
         ranks = new Dictionary<string, int>(d.Ranks);
         builds = (TalentBuild[])d.Builds.Clone();
         perks = new Dictionary<TalentPerk, float>(Talents.PerkOver);
-        d.Class = RpgClass.Warrior;
         d.Trans = 0;
         d.Ranks.Clear();
         d.TalentRanks.Clear();
         Array.Clear(d.Builds);
         Talents.Dirty = true;
-        Ui.CloseModal();
-        Ui.Open = false;
     }
 
-    public void Dispose()
+    public override void Dispose()
     {
-        Ui.CloseModal();
-        Ui.Open = false;
-        (d.Level, d.Trans, d.Class) = (level, trans, cls);
+        (d.Level, d.Trans) = (level, trans);
         Reset(d.TalentRanks, talents);
         Reset(d.Ranks, ranks);
         Array.Copy(builds, d.Builds, builds.Length);
         Reset(Talents.PerkOver, perks);
         Talents.Dirty = true;
+        base.Dispose();
         d.Save();
-        Plugin.TalentPower.ApplyLocal("1");
-        Plugin.TalentPointsPerLevel.ApplyLocal("1");
-        world.Player.transform.position = home;
     }
 
     static void Reset<K, V>(Dictionary<K, V> to, Dictionary<K, V> from)
@@ -70,8 +58,7 @@ public class TalentTests : IDisposable
 
     static void OpenTalents()
     {
-        Play.Press(Plugin.MenuKey.Value);
-        Play.Click(L.T("ui.tab.talents"));
+        Play.OpenTab("ui.tab.talents");
         Play.Click(L.T("ui.center"));
     }
 
@@ -90,12 +77,11 @@ public class TalentTests : IDisposable
     public void BuyingRefundingAndResettingTalentsInTheTalentsTab()
     {
         d.Level = 3;
-        Plugin.TalentPower.ApplyLocal("2");
-        Player me = world.Player;
+        Set(Plugin.TalentPower, 2);
         var helmet = ObjectDB.instance.GetItemPrefab("HelmetLeather").GetComponent<ItemDrop>().m_itemData.Clone();
-        me.GetInventory().AddItem(helmet);
-        me.EquipItem(helmet);
-        float armor = me.GetBodyArmor();
+        Inv.AddItem(helmet);
+        Me.EquipItem(helmet);
+        float armor = Me.GetBodyArmor();
         OpenTalents();
         Play.Click(NodeAt("t0_s3"));
         Assert.True(Play.Shows(L.T("msg.talent_neighbor")));
@@ -106,7 +92,7 @@ public class TalentTests : IDisposable
         Assert.Equal(new[] { 1, 1 }, new[] { d.TalentRank("t0_s2"), d.TalentRank("t0_s3") });
         // t0_s2 gives sword damage, t0_s3 body armor: 0.02 a rank each, times TalentPower 2
         Assert.Equal(0.04f, Stats.Get(Eff.SwordDamage), 4);
-        Assert.Equal(armor * 1.04f, me.GetBodyArmor(), 4);
+        Assert.Equal(armor * 1.04f, Me.GetBodyArmor(), 4);
         Play.Click(NodeAt("t0_s4"));
         Assert.True(Play.Shows(L.F("msg.talent_points_needed", 2)));
         Assert.Equal(0, d.TalentRank("t0_s4"));
@@ -117,14 +103,12 @@ public class TalentTests : IDisposable
         RightClick(NodeAt("t0_s3"));
         Assert.True(Play.Shows(L.T("ui.refunded")));
         Assert.Equal(0, d.TalentRank("t0_s3"));
-        Assert.Equal(armor, me.GetBodyArmor());
-        me.UnequipItem(helmet, false);
-        me.GetInventory().RemoveItem(helmet);
+        Assert.Equal(armor, Me.GetBodyArmor());
 
         Play.Click(L.T("ui.reset_talents"));
         Play.Click(L.T("ui.confirm"));
         Assert.Empty(d.TalentRanks);
-        Assert.Equal("", me.m_customData["VR_Tal"]);
+        Assert.Equal("", Me.m_customData["VR_Tal"]);
     }
 
     // A button of the builds window in the row of the k-th name field.
@@ -147,7 +131,7 @@ public class TalentTests : IDisposable
         Play.Click(InRow(L.T("ui.build_save"), 0));
         // the field keeps 18 characters, the separators go
         Assert.Equal("ABCDEFghijlmn", d.Builds[0].Name);
-        Assert.StartsWith("ABCDEFghijlmn|t0_s2=1,t0_s3=1~", world.Player.m_customData["VR_Builds"]);
+        Assert.StartsWith("ABCDEFghijlmn|t0_s2=1,t0_s3=1~", Me.m_customData["VR_Builds"]);
 
         Play.Click(InRow(L.T("ui.build_copy"), 0));
         Assert.Equal("VRB1:" + Convert.ToBase64String(Encoding.UTF8.GetBytes("t0_s2=1,t0_s3=1")), GUIUtility.systemCopyBuffer);
@@ -176,8 +160,6 @@ public class TalentTests : IDisposable
     [Fact]
     public void KeystonePerksChangeAHitOnlyWhenTheirConditionHolds()
     {
-        Player me = world.Player;
-        me.transform.position = new Vector3(7000f, 0f, 0f);
         var target = new GameObject("perk target").AddComponent<Character>();
         target.SetMaxHealth(100000f);
         // the health a hit by the player takes off the target
@@ -186,7 +168,7 @@ public class TalentTests : IDisposable
             target.SetHealth(target.GetMaxHealth() * health);
             hit ??= new HitData { m_damage = { m_slash = 100f } };
             hit.m_skill = skill;
-            hit.SetAttacker(me);
+            hit.SetAttacker(Me);
             float before = target.GetHealth();
             target.Damage(hit);
             return before - target.GetHealth();
@@ -205,7 +187,7 @@ public class TalentTests : IDisposable
             float[] sword = Enumerable.Range(0, 5).Select(_ => Hit(Skills.SkillType.Swords)).ToArray();
             Assert.Equal(sword[0], sword[3], 3);
             Assert.Equal(1.75f, sword[4] / sword[0], 3); // Rhythm: the 5th sword hit
-            Assert.Equal(1.4f, Ratio(Skills.SkillType.Knives, () => me.SetCrouch(true), () => me.SetCrouch(false)), 3);
+            Assert.Equal(1.4f, Ratio(Skills.SkillType.Knives, () => Me.SetCrouch(true), () => Me.SetCrouch(false)), 3);
             Assert.Equal(1.4f, Ratio(Skills.SkillType.Axes, none, none, 0.2f, 0.3f), 3); // Execute below 25 %
             Assert.Equal(1.25f, Ratio(Skills.SkillType.Crossbows, none, none, 0.9f, 0.8f), 3); // Opener from 90 %
             Assert.Equal(1.3f, Ratio(Skills.SkillType.Bows, () => target.transform.position = new Vector3(7021f, 0f, 0f),
@@ -219,28 +201,25 @@ public class TalentTests : IDisposable
             Hit(Skills.SkillType.Axes, 1f, axe);
             Assert.Equal(new[] { 1.5f, 1f }, new[] { club.m_staggerMultiplier, axe.m_staggerMultiplier });
 
-            me.UseEitr(1000f);
+            Me.UseEitr(1000f);
             Hit(Skills.SkillType.BloodMagic);
             Hit(Skills.SkillType.ElementalMagic);
-            Assert.Equal(2f, me.GetEitr()); // Siphon: 2 eitr a blood magic hit
+            Assert.Equal(2f, Me.GetEitr()); // Siphon: 2 eitr a blood magic hit
 
-            me.AddStamina(1000f);
-            float full = me.GetStamina();
-            me.SetSwimming(true);
-            me.UseStamina(10f);
-            me.SetSwimming(false);
-            me.UseStamina(10f);
-            Assert.Equal(full - 6.5f - 10f, me.GetStamina(), 3); // Swimmer: 35 % less while swimming
+            Me.AddStamina(1000f);
+            float full = Me.GetStamina();
+            Me.SetSwimming(true);
+            Me.UseStamina(10f);
+            Me.SetSwimming(false);
+            Me.UseStamina(10f);
+            Assert.Equal(full - 6.5f - 10f, Me.GetStamina(), 3); // Swimmer: 35 % less while swimming
         }
         finally
         {
-            me.SetCrouch(false);
+            Me.SetCrouch(false);
             UnityEngine.Object.Destroy(target.gameObject);
         }
     }
-
-    static T Spawn<T>(string prefab, float z) where T : Component =>
-        UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), new Vector3(7000f, 0f, z), Quaternion.identity).GetComponent<T>();
 
     // Takes up the items lying near z and returns how many of that item there were.
     static int TakeDrops(string item, float z)
@@ -265,28 +244,28 @@ public class TalentTests : IDisposable
     public void MiningAndChoppingTalentsScaleToolDamageAndAddDropsAlsoForAnotherPlayersHit()
     {
         Own(1, "t8_s11", "t9_s11"); // Mining and Woodcutting keystones: tool damage 0.06, Prospector and Woodsman rank 1
-        var rock = Spawn<MineRock5>("rock4_copper", 10f);
+        var rock = Place<MineRock5>("rock4_copper", 0f, 10f);
         rock.m_dropItems = One("CopperOre");
-        rock.Damage(Tool(world.Player, 0f, 30f));
+        rock.Damage(Tool(Me, 0f, 30f));
         Assert.Equal(100f - 30f * 1.06f, rock.m_health, 3);
-        rock.Damage(Tool(world.Player, 0f, 100f));
+        rock.Damage(Tool(Me, 0f, 100f));
         Assert.Equal(1 + 2, TakeDrops("$item_copperore", 10f));
-        var tree = Spawn<TreeBase>("Beech", 20f);
+        var tree = Place<TreeBase>("Beech", 0f, 20f);
         tree.m_dropWhenDestroyed = One("Wood");
-        tree.Damage(Tool(world.Player, 40f, 0f));
+        tree.Damage(Tool(Me, 40f, 0f));
         Assert.Equal(60f - 40f * 1.06f, tree.m_health, 3);
-        tree.Damage(Tool(world.Player, 40f, 0f));
+        tree.Damage(Tool(Me, 40f, 0f));
         Assert.Equal(1 + 2, TakeDrops("$item_wood", 20f));
 
         FrameLoop.Run(2.1f);
-        ZDO mine = world.Player.GetComponent<ZNetView>().GetZDO();
+        ZDO mine = Me.GetComponent<ZNetView>().GetZDO();
         Assert.Equal(new[] { 0.06f, 0.06f, 1f, 1f }, new[] { mine.GetFloat("VR_MineDmg"), mine.GetFloat("VR_ChopDmg"), mine.GetInt("VR_PerkOre"), mine.GetInt("VR_PerkWood") });
         // another player's character hits with the values its owner published
-        var other = Spawn<Player>("Player", 30f);
+        var other = Place<Player>("Player", 0f, 30f);
         ZDO theirs = other.GetComponent<ZNetView>().GetZDO();
         theirs.Set("VR_MineDmg", 0.5f);
         theirs.Set("VR_PerkOre", 0);
-        rock = Spawn<MineRock5>("rock4_copper", 10f);
+        rock = Place<MineRock5>("rock4_copper", 0f, 10f);
         rock.m_dropItems = One("CopperOre");
         rock.Damage(Tool(other, 0f, 40f));
         Assert.Equal(100f - 40f * 1.5f, rock.m_health, 3);
@@ -298,46 +277,43 @@ public class TalentTests : IDisposable
     [Fact]
     public void HarvestFeastAndAmmoTalentsWorkOnPickingEatingAndFiring()
     {
-        Player me = world.Player;
-        me.transform.position = new Vector3(7000f, 0f, 0f);
-        var foods = Traverse.Create(me).Field("m_foods").GetValue<System.Collections.IList>();
+        var foods = Traverse.Create(Me).Field("m_foods").GetValue<System.Collections.IList>();
         var bow = ObjectDB.instance.GetItemPrefab("Bow").GetComponent<ItemDrop>().m_itemData.Clone();
-        Inventory inv = me.GetInventory();
-        int Arrows() => inv.CountItems("$item_arrow_wood");
+        int Arrows() => Inv.CountItems("$item_arrow_wood");
         string slot = d.Slots[0];
         try
         {
             // Farming keystone: harvest yield 0.09 × TalentPower 10, Bountiful at 100 % adds the full amount again
             Own(1, "t10_s11", "t11_s11");
-            Plugin.TalentPower.ApplyLocal("10");
+            Set(Plugin.TalentPower, 10);
             Talents.PerkOver[TalentPerk.Bountiful] = 100f;
-            var bush = Spawn<Pickable>("RaspberryBush", 40f);
+            var bush = Place<Pickable>("RaspberryBush", 0f, 40f);
             bush.m_amount = 10;
-            Assert.True(bush.Interact(me, false, false));
+            Assert.True(bush.Interact(Me, false, false));
             Assert.Equal(10 + 9 + 10, TakeDrops("$item_raspberries", 40f));
 
             // Cooking keystone: Feast heals 10 % of max health, food lasts 1 + 0.06 × 10 times longer
             foods.Clear();
-            me.SetHealth(1f);
-            Assert.True(me.EatFood(ObjectDB.instance.GetItemPrefab("CookedMeat").GetComponent<ItemDrop>().m_itemData.Clone()));
-            Assert.Equal(1f + me.GetMaxHealth() * 0.1f, me.GetHealth(), 3);
+            Me.SetHealth(1f);
+            Assert.True(Me.EatFood(ObjectDB.instance.GetItemPrefab("CookedMeat").GetComponent<ItemDrop>().m_itemData.Clone()));
+            Assert.Equal(1f + Me.GetMaxHealth() * 0.1f, Me.GetHealth(), 3);
             Assert.Equal(1200f * 1.6f, Traverse.Create(foods[0]).Field("m_time").GetValue<float>(), 2);
 
-            inv.AddItem(bow);
-            me.EquipItem(bow);
-            inv.AddItem(ObjectDB.instance.GetItemPrefab("ArrowWood"), 40);
-            Plugin.TalentPower.ApplyLocal("1");
-            void Fire(int shots) { for (int i = 0; i < shots; i++) { Assert.True(me.StartAttack(null, false)); FrameLoop.Step(31); } }
+            Inv.AddItem(bow);
+            Me.EquipItem(bow);
+            Give("ArrowWood", 40);
+            Set(Plugin.TalentPower, 1);
+            void Fire(int shots) { for (int i = 0; i < shots; i++) { Assert.True(Me.StartAttack(null, false)); FrameLoop.Step(31); } }
             Fire(2);
             Assert.Equal(38, Arrows());
             // Bows keystone: AmmoSave 0.045 × TalentPower 100, held to 75 %: some of 20 arrows come back, not all
             Own(1, "t4_s11");
-            Plugin.TalentPower.ApplyLocal("100");
+            Set(Plugin.TalentPower, 100);
             UnityEngine.Random.InitState(7);
             Fire(20);
             Assert.InRange(Arrows(), 19, 37);
             // the a_leap buff (Archer ability) gives every arrow back
-            Plugin.TalentPower.ApplyLocal("1");
+            Set(Plugin.TalentPower, 1);
             (d.Class, d.Ranks["a_leap"], d.Slots[0]) = (RpgClass.Archer, 1, "a_leap");
             Play.Press(Plugin.AbilityKeys[0].Value);
             int before = Arrows();
@@ -347,10 +323,7 @@ public class TalentTests : IDisposable
         finally
         {
             foods.Clear();
-            me.SetHealth(me.GetMaxHealth());
-            me.UnequipItem(bow, false);
-            inv.RemoveItem(bow);
-            inv.RemoveItem("$item_arrow_wood", Arrows());
+            Me.SetHealth(Me.GetMaxHealth());
             Buffs.Clear();
             d.Slots[0] = slot;
             while (Abilities.CooldownLeft("a_leap") > 0f) FrameLoop.Run(1f);
@@ -362,7 +335,7 @@ public class TalentTests : IDisposable
     {
         d.Level = 4;
         d.Trans = 1;
-        Plugin.TalentPointsPerLevel.ApplyLocal("2");
+        Set(Plugin.TalentPointsPerLevel, 2);
         ZoneSystem.instance.SetGlobalKey("defeated_eikthyr");
         ZoneSystem.instance.SetGlobalKey("defeated_gdking");
         try

@@ -7,11 +7,9 @@ using ValheimReforged;
 using Xunit;
 
 // The embedded English text and the translation files laid over it.
-[Collection("world")]
-public class TextTests
+public class TextTests : WorldTest
 {
-    readonly World world;
-    public TextTests(World world) { this.world = world; }
+    public TextTests(World world) : base(world) { }
 
     static readonly Regex RawKey = new Regex(@"\b(ui|hud|msg|sheet|stat|party|mail|quest|shop|comp|bp|equip|class|branch|eff|perk|ability|talent|group|skill|clock|combat|plant|mill)\.[A-Za-z]");
 
@@ -44,9 +42,6 @@ public class TextTests
         var d = Plugin.Data;
         var was = d.Class;
         string file = Path.Combine(Paths.ConfigPath, "ValheimReforged", "Translations", "German.yml");
-        Input.Reset();
-        Ui.CloseModal();
-        Ui.Open = false;
         try
         {
             // One key of each family, literal or built at run time, is English text.
@@ -78,9 +73,6 @@ public class TextTests
         }
         finally
         {
-            Input.Reset();
-            Ui.CloseModal();
-            Ui.Open = false;
             File.Delete(file);
             Localization.instance.SetLanguage("English");
             FrameLoop.Run(1.1f);

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using BepInEx;
-using BepInEx.Configuration;
 using HarmonyLib;
 using TMPro;
 using UnityEngine;
@@ -15,63 +14,24 @@ using Object = UnityEngine.Object;
 // Inventory rows, the equipment panel, item weight and stacks, death rules, quick respawn and teleport,
 // dungeon reset, fog and enemy bars. Area: x = 13000 (dungeons at y 5000). Each test gets an empty
 // player inventory at the area; the old one comes back after.
-[Collection("world")]
-public class TweakTests : IDisposable
+public class TweakTests : WorldTest
 {
-    static readonly Vector3 Area = new Vector3(13000f, 0f, 0f);
-    readonly World world;
-    readonly List<GameObject> made = new List<GameObject>();
-    readonly List<ConfigEntryBase> touched = new List<ConfigEntryBase>();
-    readonly List<ItemDrop.ItemData> saved;
-    readonly Vector3 oldPos;
-
-    static Player Me => Player.m_localPlayer;
-    static Inventory Inv => Me.GetInventory();
-    static InventoryGui Gui => InventoryGui.instance;
     static IList Foods => Traverse.Create(Me).Field("m_foods").GetValue<IList>();
 
-    public TweakTests(World world)
+    public TweakTests(World world) : base(world, new Vector3(13000f, 0f, 0f), emptyBag: true)
     {
-        this.world = world;
-        Input.Reset();
-        Ui.Open = false;
-        oldPos = Me.transform.position;
-        Me.transform.position = Area;
-        saved = Inv.GetAllItems().ToList();
-        foreach (var it in saved.Where(i => i.m_equipped).ToList()) Me.UnequipItem(it);
-        Inv.GetAllItems().Clear();
         FrameLoop.Run(1.1f); // past the once-a-second ticks
     }
 
-    public void Dispose()
+    public override void Dispose()
     {
         Gui.Hide();
         Me.SetCraftingStation(null);
         if (Me.IsDead()) Me.OnSpawned(true);
-        foreach (var e in touched) e.BoxedValue = e.DefaultValue;
-        foreach (var go in made) if (go != null) ZNetScene.instance.Destroy(go);
-        foreach (var it in Inv.GetAllItems().Where(i => i.m_equipped).ToList()) Me.UnequipItem(it);
-        Inv.GetAllItems().Clear();
-        Inv.GetAllItems().AddRange(saved);
-        Me.transform.position = oldPos;
+        base.Dispose();
         FrameLoop.Run(1.1f); // the restored settings applied
     }
 
-    void Set(string section, string key, object value)
-    {
-        var e = world.Plugin.Config[new ConfigDefinition(section, key)];
-        touched.Add(e);
-        e.BoxedValue = value;
-    }
-
-    T Place<T>(string prefab, Vector3 at) where T : Component
-    {
-        var go = Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.identity);
-        made.Add(go);
-        return go.GetComponent<T>();
-    }
-
-    static ItemDrop.ItemData Give(string prefab, int n, Inventory inv = null) => (inv ?? Inv).AddItem(prefab, n, 1, 0, 0L, "");
 
     [Fact]
     public void ExtraRowsAreKeptThroughSaveAndLoadAndLoweringMovesOrDropsItems()
@@ -99,7 +59,7 @@ public class TweakTests : IDisposable
             // The 4 base rows full but for one cell: the wood takes it and the stone fits no slot.
             for (int y = 0; y < 4; y++)
                 for (int x = 0; x < 8; x++)
-                    if (x != 7 || y != 3) Give("Club", 1, inv).m_gridPos = new Vector2i(x, y);
+                    if (x != 7 || y != 3) Give("Club", 1, into: inv).m_gridPos = new Vector2i(x, y);
             Set("Inventory", "ExtraInventoryRows", 0);
             FrameLoop.Run(1.1f);
             Assert.Equal(6, inv.GetHeight());
@@ -283,7 +243,7 @@ public class TweakTests : IDisposable
             var box = chest.GetComponent<ZNetView>().GetZDO();
             var built = Place<Container>("piece_chest_wood", at + new Vector3(2f, 0f, 0f));
             built.GetComponent<Piece>().SetCreator(13001L, default(Splatform.PlatformUserID));
-            Give("Wood", 4, built.GetInventory());
+            Give("Wood", 4, into: built.GetInventory());
             var loose = Place<ItemDrop>("Wood", at + new Vector3(4f, 0f, 0f)).GetComponent<ZNetView>().GetZDO();
             var spawner = ZDOMan.instance.CreateNewZDO(at + new Vector3(6f, 0f, 0f), "Spawner_Skeleton".GetStableHashCode());
             var living = ZDOMan.instance.CreateNewZDO(at + new Vector3(8f, 0f, 0f), "Spawner_Skeleton".GetStableHashCode());
