@@ -219,6 +219,7 @@ namespace ValheimReforged
 
         public static void Tick()
         {
+            if (!Plugin.AutoStoreEnabled.Value) return;
             if (Plugin.AutoStoreKey.Value == KeyCode.None) return;
             if (Player.m_localPlayer == null || Ui.Open) return;
             if (!Input.GetKeyDown(Plugin.AutoStoreKey.Value)) return;

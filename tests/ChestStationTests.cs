@@ -127,6 +127,21 @@ public class ChestStationTests : WorldTest
     }
 
     [Fact]
+    public void StoreKeyMovesNothingWithAutoStoreOff()
+    {
+        Set("AutoStore", "AutoStoreEnabled", false);
+        var holder = Chest(3, 0, ("Flint", 1));
+        Give("Flint", 3);
+        Gui.Show(null);
+        FrameLoop.Run(1.1f);
+        var slot = Gui.m_playerGrid.transform.position + new Vector3(35f, -35f);
+        Input.MouseMove(new Vector2(slot.x, Screen.height - slot.y));
+        Play.Press(KeyCode.Mouse2);
+
+        Assert.Equal(new[] { 3, 1 }, new[] { Inv.CountItems("$item_flint"), Has(holder, "$item_flint") });
+    }
+
+    [Fact]
     public void PickupGoesStraightIntoChestHoldingTheItem()
     {
         Set("AutoStore", "AutoStoreOnPickup", true);
