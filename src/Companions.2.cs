@@ -411,7 +411,7 @@ namespace ValheimReforged
             {
                 respawnPending = false;
                 var map = Kinds();
-                kinds = Ids(Plugin.Data)
+                kinds = Ids(Plugin.Data).Where(id => !hiredNow.Contains(id))
                     .Select(id => { string k; return map.TryGetValue(Key(id), out k) ? k : "lumber"; })
                     .ToList();
             }
@@ -440,7 +440,7 @@ namespace ValheimReforged
             {
                 // Respawning at most CompanionMax stays within the limit Hire enforces. Kinds with
                 // no known prefab are skipped.
-                foreach (var kind in kinds.Take(Plugin.CompanionMax.Value))
+                foreach (var kind in kinds.Take(Plugin.CompanionMax.Value - hiredNow.Count))
                 {
                     if (CompanionPiece.For(kind) != null)
                     {

@@ -313,12 +313,43 @@ public class CompanionTests : WorldTest
         }
         finally
         {
-            foreach (var id in Companions.Ids(Plugin.Data).ToList()) Companions.Dismiss(Plugin.Data, id);
-            Object.Destroy(Me.gameObject);
-            Player.m_localPlayer = null;
-            Play.Frames(1);
-            Player.m_localPlayer = world.Player;
-            Play.Frames(2);
+            BackToTheWorldPlayer();
         }
+    }
+
+    [Fact]
+    public void AHireRightAfterAReloadIsSpawnedOnceWithinTheMax()
+    {
+        Set("Companions", "MaxCompanions", 3);
+        var profile = new PlayerProfile();
+        Load(null);
+        try
+        {
+            FrameLoop.Run(3.1f);
+            Hire("lumber");
+            Hire("warrior");
+            profile.SavePlayerData(Me);
+
+            Load(profile);
+            Hire("miner");
+            FrameLoop.Run(3.1f);
+            var mine = Object.FindObjectsOfType<CompanionBrain>().Where(b => Zdo(b).GetLong("VR_Owner", 0L) == 12001L).ToList();
+            Assert.Equal(new[] { "lumber", "miner", "warrior" }, mine.Select(b => b.Kind).OrderBy(k => k));
+            Assert.Equal(3, Companions.Ids(Plugin.Data).Count);
+        }
+        finally
+        {
+            BackToTheWorldPlayer();
+        }
+    }
+
+    void BackToTheWorldPlayer()
+    {
+        foreach (var id in Companions.Ids(Plugin.Data).ToList()) Companions.Dismiss(Plugin.Data, id);
+        Object.Destroy(Me.gameObject);
+        Player.m_localPlayer = null;
+        Play.Frames(1);
+        Player.m_localPlayer = world.Player;
+        Play.Frames(2);
     }
 }
