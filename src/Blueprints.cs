@@ -404,7 +404,7 @@ public static class Blueprints
         else
         {
             if (ghost != null) ghost.SetActive(false);
-            if (wheel != 0f) radius = Mathf.Clamp(radius + Mathf.Sign(wheel), 2f, Plugin.BlueprintMaxRadius.Value);
+            radius = Mathf.Clamp(radius + (wheel != 0f ? Mathf.Sign(wheel) : 0f), 2f, Plugin.BlueprintMaxRadius.Value);
             if (!hitSomething) { HideCircle(); return; }
 
             ShowCircle(point);

@@ -106,15 +106,16 @@ public class BuildFarmTests : WorldTest
     [Fact]
     public void LeftClickCopiesPlayerPiecesInTheWheelRadiusToTheServerAndTheTabDeletesIt()
     {
-        Set("Blueprints", "MaxRadius", 5f);
         Me.EquipItem(Give(Blueprints.HammerName, 1));
+        Wheel(4); // a radius of 6 or more under the default MaxRadius
+        Set("Blueprints", "MaxRadius", 5f);
         long me = Me.GetPlayerID();
         void Wall(float x, float z, long creator) => Spawn<Piece>("woodwall", Area + new Vector3(x, 0f, z)).SetCreator(creator, default);
         Wall(2f, 0f, me);
         Wall(0f, 4.5f, me);
-        Wall(5.3f, 0f, me);   // beyond the radius the wheel stops at
+        Wall(6.5f, 0f, me);   // beyond MaxRadius
         Wall(-3f, 0f, 0L);    // the world's own piece
-        Wheel(4);
+        FrameLoop.Step();
         Assert.True(Play.Shows(L.F("bp.hint_copy", 5)));
 
         Mouse();
