@@ -269,7 +269,8 @@ namespace ValheimReforged
                 migratedFor = p;
                 MigrateOldStorage(p);
             }
-            if (Time.realtimeSinceStartup < nextTick)
+            // While the rows are being changed, the cells wait for the new height.
+            if (Time.realtimeSinceStartup < nextTick || p.GetInventory().GetHeight() != ExtraRows.Rows)
                 return;
             // Normalizing and reapplying effects runs at most twice a second in real time.
             nextTick = Time.realtimeSinceStartup + 0.5f;

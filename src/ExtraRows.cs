@@ -34,14 +34,22 @@ namespace ValheimReforged
             var h = Rows;
             // When the height already matches, only the applied marker is updated, so Tick stops
             // calling again.
-            if (inv.GetHeight() == h) { applied = h; return; }
+            var rows = EquipSlots.VisibleRows;
+            if (inv.GetHeight() == h) { applied = h; visible = rows; return; }
 
             // The height field is written directly; the grid then sizes itself from it.
             Traverse.Create(inv).Field("m_height").SetValue(h);
 
+            // With the equipment panel the reserved rows sit under the visible ones: their items
+            // move with them, and the items of removed visible rows are placed again.
+            var shift = Plugin.EquipmentPanel.Value && visible >= 0 ? rows - visible : 0;
+            var reserved = inv.GetAllItems().Where(i => shift != 0 && i.m_gridPos.y >= visible).ToList();
+            foreach (var it in reserved) it.m_gridPos.y += shift;
+
             // Anything below the last row is placed again, or dropped if it
             // no longer fits.
-            foreach (var it in inv.GetAllItems().Where(i => i.m_gridPos.y >= h).ToList())
+            foreach (var it in inv.GetAllItems().Where(i => i.m_gridPos.y >= h
+                || (shift < 0 && i.m_gridPos.y >= rows && !reserved.Contains(i))).ToList())
             {
                 inv.RemoveItem(it);
                 // An item with no free slot is dropped just above the player instead of being
@@ -52,13 +60,14 @@ namespace ValheimReforged
             }
 
             applied = h;
+            visible = rows;
             // The changed callback is raised so the grid and others redraw at the new height.
             var cb = Traverse.Create(inv).Field("m_onChanged").GetValue<Action>();
             if (cb != null) cb();
             Plugin.Log.LogInfo("Inventory rows: " + h);
         }
 
-        static int applied = -1;
+        static int applied = -1, visible = -1;
         static float nextTick;
 
         public static void Tick()

@@ -74,7 +74,38 @@ public class TweakTests : WorldTest
         {
             ZNetScene.instance.Destroy(hero.gameObject);
             Player.m_localPlayer = world.Player;
+            ExtraRows.Reset(); // as the spawn of a local player does
         }
+    }
+
+    [Fact]
+    public void WithTheEquipmentPanelChangingTheRowsKeepsTheReservedRowsAndDropsWhatDoesNotFit()
+    {
+        Set("Inventory", "ExtraInventoryRows", 1);
+        FrameLoop.Run(1.1f);
+        var helmet = Give("HelmetLeather", 1);
+        Me.EquipItem(helmet);
+        var ring = Give("RingGold", 1);
+        ring.m_gridPos = new Vector2i(0, 6); // the ring cell under 5 visible rows
+        FrameLoop.Run(1.1f);
+        for (int i = 0; i < 40; i++) Give("Club", 1);
+        int effect = "RingGold".GetStableHashCode();
+        Assert.Equal((new Vector2i(0, 5), true), (helmet.m_gridPos, Me.GetSEMan().HaveStatusEffect(effect)));
+
+        Set("Inventory", "ExtraInventoryRows", 0);
+        FrameLoop.Run(1.1f);
+        Assert.Equal(6, Inv.GetHeight());
+        Assert.Equal(new[] { helmet, ring }, Inv.GetAllItems().Where(i => i.m_gridPos.y >= 4).OrderBy(i => i.m_gridPos.y));
+        Assert.Equal((new Vector2i(0, 4), new Vector2i(0, 5)), (helmet.m_gridPos, ring.m_gridPos));
+        var dropped = Object.FindObjectsOfType<ItemDrop>().Where(d => d.m_itemData.m_shared.m_name == "$item_club"
+            && Vector3.Distance(d.transform.position, Area) < 2f).ToList();
+        made.AddRange(dropped.Select(d => d.gameObject));
+        Assert.Equal((32, 8), (Inv.CountItems("$item_club"), dropped.Count));
+
+        Set("Inventory", "ExtraInventoryRows", 1);
+        FrameLoop.Run(1.1f);
+        Assert.Equal((new Vector2i(0, 5), new Vector2i(0, 6)), (helmet.m_gridPos, ring.m_gridPos));
+        Assert.True(Me.GetSEMan().HaveStatusEffect(effect));
     }
 
     [Fact]
