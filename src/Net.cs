@@ -203,12 +203,19 @@ namespace ValheimReforged
             peer.m_rpc.Register<ZPackage>("VR_SetConfig", new Action<ZRpc, ZPackage>(Net.RPC_SetConfig));
 
             // Nueva conexion como cliente: volver a los ajustes locales hasta recibir los del host.
-            if (Net.IsRemoteClient)
-            {
-                Net.ClearServer();
-                NodeConfig.ClearServer();
-                Net.ServerLocked = false;
-            }
+            if (Net.IsRemoteClient) NetLeave.Postfix();
+        }
+    }
+
+    // Leaving a world destroys the ZNet: back to the local settings and nodes.
+    [HarmonyPatch(typeof(ZNet), "OnDestroy")]
+    internal static class NetLeave
+    {
+        internal static void Postfix()
+        {
+            Net.ClearServer();
+            NodeConfig.ClearServer();
+            Net.ServerLocked = false;
         }
     }
 

@@ -107,6 +107,12 @@ public class ZNet : MonoBehaviour
         m_peers.Remove(peer);
     }
 
+    // The game leaves a world (logout, quit) by destroying its ZNet.
+    private void OnDestroy()
+    {
+        if (instance == this) instance = null;
+    }
+
     private void OnNewConnection(ZNetPeer peer)
     {
         peer.m_rpc.Register<ZPackage>("PeerInfo", RPC_PeerInfo);

@@ -151,6 +151,30 @@ public class SettingsTests : WorldTest
     }
 
     [Fact]
+    public void LeavingALockedServerGivesBackTheClientsOwnSettingsAndNodes()
+    {
+        string path = NodeConfig.FilePath, original = File.ReadAllText(path);
+        Ability shock = Abilities.Find("w_shock");
+        ZNet host = ZNet.instance, net = new GameObject("_NetworkManager").AddComponent<ZNet>();
+        ZNet.instance = net;
+        try
+        {
+            ZNetPeer server = net.BecomeClient("vr5-server", 5100);
+            server.m_rpc.Receive("VR_Config", Config(true, ("Progression.MaxLevel", "99")));
+            server.m_rpc.Receive("VR_Nodes", Text(SetLine(original, "skill.w_shock.cooldown", "55")));
+            Assert.Equal("99", ReadCfg(world.Plugin.Config.ConfigFilePath)["Progression.MaxLevel"].Value);
+            UnityEngine.Object.Destroy(net.gameObject);
+        }
+        finally
+        {
+            if (net) UnityEngine.Object.Destroy(net.gameObject);
+            ZNet.instance = host;
+        }
+        Assert.Equal((50, 18f, false), (Plugin.MaxLevel.Value, shock.Cooldown, Net.ServerLocked));
+        Assert.Equal("50", ReadCfg(world.Plugin.Config.ConfigFilePath)["Progression.MaxLevel"].Value);
+    }
+
+    [Fact]
     public void ClientChangeOfALockedSettingIsSentToTheServerAndTheServersAnswerWins()
     {
         ZNetPeer server = ZNet.instance.BecomeClient("vr5-server", 5100);
