@@ -90,6 +90,14 @@ public class ChestStationTests : WorldTest
         }
     }
 
+    // The store key pressed over slot (0,0) of the player grid, in GUI coordinates (y from the top).
+    static void PressStoreKeyOverFirstSlot()
+    {
+        var slot = Gui.m_playerGrid.transform.position + new Vector3(35f, -35f);
+        Input.MouseMove(new Vector2(slot.x, Screen.height - slot.y));
+        Play.Press(KeyCode.Mouse2);
+    }
+
     [Fact]
     public void StoreKeyMovesHoveredStackToNearestChestThatTakesIt()
     {
@@ -102,10 +110,7 @@ public class ChestStationTests : WorldTest
         Camera.main.transform.rotation = Quaternion.identity;
         Gui.Show(null);
         FrameLoop.Run(1.1f);
-        // slot (0,0) of the player grid, in GUI coordinates (y from the top)
-        var slot = Gui.m_playerGrid.transform.position + new Vector3(35f, -35f);
-        Input.MouseMove(new Vector2(slot.x, Screen.height - slot.y));
-        Play.Press(KeyCode.Mouse2);
+        PressStoreKeyOverFirstSlot();
 
         Assert.Equal(new[] { 0, 0, 500, 8 }, new[] { Inv.CountItems("$item_stone"), Has(empty, "$item_stone"), Has(full, "$item_stone"), Has(holder, "$item_stone") });
         Assert.True(holder.m_open.activeSelf);
@@ -134,9 +139,7 @@ public class ChestStationTests : WorldTest
         Give("Flint", 3);
         Gui.Show(null);
         FrameLoop.Run(1.1f);
-        var slot = Gui.m_playerGrid.transform.position + new Vector3(35f, -35f);
-        Input.MouseMove(new Vector2(slot.x, Screen.height - slot.y));
-        Play.Press(KeyCode.Mouse2);
+        PressStoreKeyOverFirstSlot();
 
         Assert.Equal(new[] { 3, 1 }, new[] { Inv.CountItems("$item_flint"), Has(holder, "$item_flint") });
     }
