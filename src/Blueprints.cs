@@ -38,6 +38,7 @@ public static class Blueprints
     }
 
     private static readonly Dictionary<long, Bp> store = new();
+    private static readonly Dictionary<long, string> speakers = new();
     private static long nextId = 1;
     public static readonly List<Bp> List = new();
 
@@ -157,7 +158,11 @@ public static class Blueprints
             }
             Plugin.Log.LogInfo("Blueprints: " + store.Count + " loaded from " + path);
         }
-        catch (Exception e) { Plugin.Log.LogWarning("Blueprints: could not read " + path + ": " + e.Message); }
+        catch (Exception e)
+        {
+            Plugin.Log.LogWarning("Blueprints: could not read " + path + ": " + e.Message + "; kept as " + path + ".bad");
+            File.Copy(path, path + ".bad", true);
+        }
     }
 
     private static void SaveStore()
@@ -271,6 +276,11 @@ public static class Blueprints
                 long pid = z.ReadLong();
                 ZNetPeer peer = ZNet.instance.GetPeers().FirstOrDefault(x => x.m_rpc == rpc);
                 if (peer == null) return;
+                // Only the account that first spoke for a character id may use it later, so no
+                // client deletes or saves under another player's id.
+                string acct = rpc.GetSocket().GetHostName();
+                if (!speakers.TryGetValue(pid, out string owner)) speakers[pid] = acct;
+                else if (owner != acct) { rpc.Invoke(Rpc, Msg("bp.err.owner")); return; }
                 Server(op, pid, peer.m_playerName, z, r => rpc.Invoke(Rpc, r));
             }
             else

@@ -129,6 +129,7 @@ namespace ValheimReforged
         private Vector3 walkGoal, sidestepPoint, swingAim;
         private float walkBestDistance, walkProgressAt, sidestepUntil, nextAttackDiagnostic;
         private bool hasWalkGoal;
+        private bool leashed;
         private int sidestepAttempts, approachIndex;
         private string phase = "idle";
         private bool Walk(float dt, Vector3 point, float dist)
@@ -340,13 +341,13 @@ namespace ValheimReforged
             Player ownerPlayerN = OwnerPlayer();
             // The leash only applies when the owner is loaded here. With the owner absent, the
             // worker keeps working around its base.
-            if (ownerPlayerN != null && Utils.DistanceXZ(transform.position, ownerPlayerN.transform.position) > Plugin.CompanionWorkerLeash.Value)
+            if (ownerPlayerN != null && (leashed || Utils.DistanceXZ(transform.position, ownerPlayerN.transform.position) > Plugin.CompanionWorkerLeash.Value))
             {
                 target = null; lootTarget = null;
                 SetState("follow");
                 // Walk back until within half the leash, so the worker does not sit at the edge
                 // and flip in and out of the leash every tick.
-                Walk(dt, ownerPlayerN.transform.position, Plugin.CompanionWorkerLeash.Value * 0.5f);
+                leashed = !Walk(dt, ownerPlayerN.transform.position, Plugin.CompanionWorkerLeash.Value * 0.5f);
                 return;
             }
             float radius = Plugin.CompanionRadius.Value;

@@ -124,8 +124,11 @@ namespace ValheimReforged
             var inv = Inv;
             if (inv == null || item == null || !Matches(id, item))
                 return;
-            // The cell is emptied first, so the new item never shares it with the old one.
+            // The cell is emptied first, so the new item never shares it with the old one; with
+            // no room for the old one the new one stays where it is.
             Take(id);
+            if (inv.GetItemAt(Cell(id).x, Cell(id).y) != null)
+                return;
             // A stack goes in as a single coin/item; the rest stays where it was.
             if (item.m_stack > 1)
             {
@@ -249,7 +252,9 @@ namespace ValheimReforged
                 else
                 {
                     // The add only happens when the effect is missing, so a repeat tick doesn't
-                    // restart it.
+                    // restart it. The effect of an item replaced in the cell is removed first.
+                    if (appliedEffect[i] != null && appliedEffect[i] != se.name)
+                        sem.RemoveStatusEffect(appliedEffect[i].GetStableHashCode(), true);
                     appliedEffect[i] = se.name;
                     if (!sem.HaveStatusEffect(se.NameHash()))
                         sem.AddStatusEffect(se);

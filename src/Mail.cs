@@ -70,6 +70,7 @@ namespace ValheimReforged
 
         public static readonly List<Msg> Inbox = new List<Msg>();
         private static readonly Queue<List<Item>> pending = new Queue<List<Item>>();
+        private static readonly HashSet<long> claiming = new HashSet<long>();
 
         public static bool Available => Plugin.MailEnabled.Value && ZNet.instance != null && Player.m_localPlayer != null;
 
@@ -185,7 +186,7 @@ namespace ValheimReforged
             {
                 if (!File.Exists(path)) return;
                 var z = new ZPackage(File.ReadAllBytes(path));
-                if (z.ReadInt() != Version) return;
+                if (z.ReadInt() != Version) throw new InvalidDataException("version is not " + Version);
                 nextId = z.ReadLong();
                 int n = z.ReadInt();
                 for (int i = 0; i < n; i++) { var m = ReadMsg(z); store[m.Id] = m; }
@@ -193,7 +194,11 @@ namespace ValheimReforged
                 for (int i = 0; i < n2; i++) { long pid = z.ReadLong(); owners[pid] = z.ReadString(); }
                 Plugin.Log.LogInfo("Mail: " + store.Count + " messages loaded from " + path);
             }
-            catch (Exception e) { Plugin.Log.LogWarning("Mail: could not read " + path + ": " + e.Message); }
+            catch (Exception e)
+            {
+                Plugin.Log.LogWarning("Mail: could not read " + path + ": " + e.Message + "; kept as " + path + ".bad");
+                File.Copy(path, path + ".bad", true);
+            }
         }
 
         // A failed save must NOT look like success: it is logged and rethrown, and the
@@ -377,7 +382,7 @@ namespace ValheimReforged
 
         // --- client side -------------------------------------------------------------
 
-        public static void Reset() { Inbox.Clear(); Synced = false; fetched = false; pending.Clear(); }
+        public static void Reset() { Inbox.Clear(); Synced = false; fetched = false; pending.Clear(); pendingSelf.Clear(); }
         public static bool Synced;
 
         private static void ToServer(ZPackage z)
@@ -493,6 +498,7 @@ namespace ValheimReforged
         public static void Claim(Msg m)
         {
             if (!Available) return;
+            claiming.Add(m.Id);
             var z = Req("claim");
             z.Write(m.Id);
             ToServer(z);
@@ -500,6 +506,8 @@ namespace ValheimReforged
 
         private static void FinishClaim(Msg m)
         {
+            // Only the first reply to a claim is taken; a repeated click gets a second one.
+            if (!claiming.Remove(m.Id)) return;
             var took = new List<int>();
             for (int i = 0; i < m.Items.Count; i++)
                 if (AddToInventory(m.Items[i], false)) took.Add(i);

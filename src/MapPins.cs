@@ -65,7 +65,11 @@ namespace ValheimReforged
                 for (int i = 0; i < n; i++) { var p = ReadPin(z); store[p.Id] = p; }
                 Plugin.Log.LogInfo("Map pins: " + store.Count + " loaded from " + path);
             }
-            catch (Exception ex) { Plugin.Log.LogWarning("Map pins: could not read " + path + ": " + ex.Message); }
+            catch (Exception ex)
+            {
+                Plugin.Log.LogWarning("Map pins: could not read " + path + ": " + ex.Message + "; kept as " + path + ".bad");
+                File.Copy(path, path + ".bad", true);
+            }
         }
 
         private static void Save()

@@ -112,11 +112,13 @@ namespace ValheimReforged
 
         public static void RPC_Nodes(ZRpc rpc, ZPackage pkg)
         {
+            if (!IsRemoteClient) return;
             NodeConfig.SetServer(pkg.ReadString());
         }
 
         public static void RPC_Config(ZRpc rpc, ZPackage pkg)
         {
+            if (!IsRemoteClient) return;
             bool locked = pkg.ReadBool();
             ServerLocked = locked;
             int n = pkg.ReadInt();

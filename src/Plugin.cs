@@ -458,8 +458,10 @@ namespace ValheimReforged
                     // This key name differs from the bound one, so it is mapped by hand to
                     // AutoStoreKey.
                     if (pair.Key.Key == "StoreInventoryKey") target = AutoStoreKey;
-                    foreach (var d in Config.Keys)
-                        if (target == null && d.Key == pair.Key.Key && d.Section != pair.Key.Section) { target = Config[d]; break; }
+                    // A key name bound in several sections can't tell which one it belongs to, so
+                    // it is left as it was.
+                    var same = Config.Keys.Where(d => d.Key == pair.Key.Key && d.Section != pair.Key.Section).ToList();
+                    if (target == null && same.Count == 1) target = Config[same[0]];
                     // Removing the orphan keeps the old value from being written back under the
                     // old section when the file is saved.
                     if (target != null) { target.SetSerializedValue(pair.Value); orphans.Remove(pair.Key); moved++; }

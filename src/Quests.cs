@@ -71,8 +71,9 @@ namespace ValheimReforged
         {
             OptCatalog.Clear();
             optById.Clear();
-            optStamp = File.GetLastWriteTimeUtc(OptFilePath);
+            DateTime at = File.GetLastWriteTimeUtc(OptFilePath);
             ParseFile(OptFilePath, OptCatalog, optById, true);
+            optStamp = at;
             Plugin.Log.LogInfo("Optional quests: " + OptCatalog.Count + " loaded from " + OptFilePath);
         }
 
@@ -375,8 +376,10 @@ namespace ValheimReforged
         {
             Catalog.Clear();
             byId.Clear();
-            stamp = File.GetLastWriteTimeUtc(FilePath);
+            DateTime at = File.GetLastWriteTimeUtc(FilePath);
             ParseFile(FilePath, Catalog, byId, false);
+            // Stamped once read, so a file that could not be read is tried again on the next tick.
+            stamp = at;
             Plugin.Log.LogInfo("Quests: " + Catalog.Count + " quests loaded from " + FilePath);
         }
 
@@ -432,10 +435,10 @@ namespace ValheimReforged
         private static void Commit(QuestDef q, List<QuestDef> list, Dictionary<string, QuestDef> map)
         {
             if (q == null) return;
-            // Ids must be unique across both files: the campaign and optional maps are checked as
-            // well as the list being filled. The campaign file loads first, so on a clash the
-            // optional entry is the one dropped.
-            if (string.IsNullOrEmpty(q.Id) || map.ContainsKey(q.Id) || byId.ContainsKey(q.Id) || optById.ContainsKey(q.Id))
+            // Ids must be unique across both files: an optional entry is checked against the
+            // campaign map as well as its own, so on a clash the optional entry is the one
+            // dropped, whichever file loads again.
+            if (string.IsNullOrEmpty(q.Id) || map.ContainsKey(q.Id) || (q.Optional && byId.ContainsKey(q.Id)))
             {
                 Plugin.Log.LogWarning("Quests: quest without a unique id was skipped");
                 return;

@@ -541,7 +541,7 @@ public class RpgData
                 foreach (string item in f[4].Split(','))
                 {
                     string[] kv = item.Split('=');
-                    // A malformed rank throws and resets all the RPG data in the catch, unlike the
+                    // A malformed rank throws and resets the main record in the catch, unlike the
                     // tolerant parsing of the other keys.
                     d.Ranks[kv[0]] = int.Parse(kv[1], System.Globalization.CultureInfo.InvariantCulture);
                 }
@@ -549,9 +549,13 @@ public class RpgData
         catch (Exception e)
         {
             Plugin.Log.LogWarning("Corrupt RPG data, resetting: " + e.Message);
-            // Returns a fresh object, dropping the talents, quests and builds already parsed into
-            // d.
-            return new RpgData();
+            // Only the main record goes back to its defaults; the talents, quests, offers and
+            // builds already parsed into d are kept.
+            var fresh = new RpgData();
+            (d.Level, d.Xp, d.Class, d.Points, d.Trans) = (fresh.Level, fresh.Xp, fresh.Class, fresh.Points, fresh.Trans);
+            d.Ranks.Clear();
+            Array.Clear(d.Slots, 0, d.Slots.Length);
+            return d;
         }
         // Drop anything no longer valid for the class or from older versions.
         for (int i = 0; i < d.Slots.Length; i++)

@@ -388,7 +388,7 @@ namespace ValheimReforged
         /// <summary>
         /// Clearing lastSig makes the next tick broadcast again.
         /// </summary>
-        public static void Reset() { pins.Clear(); lastSig = ""; }
+        public static void Reset() { pins.Clear(); destinations.Clear(); lastSig = ""; }
 
         private static readonly Dictionary<string, Minimap.PinData> pins = new Dictionary<string, Minimap.PinData>();
         private static readonly Dictionary<Minimap.PinData, Info> destinations = new Dictionary<Minimap.PinData, Info>();
@@ -449,6 +449,7 @@ namespace ValheimReforged
                 if (!keep.Contains(kv.Key))
                 {
                     Minimap.instance.RemovePin(kv.Value);
+                    destinations.Remove(kv.Value);
                     pins.Remove(kv.Key);
                 }
 

@@ -335,9 +335,7 @@ namespace ValheimReforged
                 int have;
                 try { have = __2.GetInventory().CountItems(iname, -1, true); }
                 finally { ChestCrafting.Raw--; }
-                // The player's count matches world level but chests are counted with
-                // matchWorldLevel false, so the two halves can count different stacks.
-                int total = have + ChestCrafting.CountInChests(iname, -1, false);
+                int total = have + ChestCrafting.CountInChests(iname, -1, true);
                 t.richText = true;
                 t.text += " <color=#FFD54A>(" + total + ")</color>";
             }

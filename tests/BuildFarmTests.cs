@@ -210,6 +210,7 @@ public class BuildFarmTests : WorldTest
         Assert.DoesNotContain(Blueprints.List, b => b.Name == "huge" || b.Name == "long");
 
         Assert.Equal("msg:bp.err.owner", Msg(Ask(eve, "delete", 5103, z => z.Write(id))));
+        Assert.Equal("msg:bp.err.owner", Msg(Ask(eve, "delete", 5102, z => z.Write(id)))); // the author's id from another account
         var replies = Ask(bjorn, "delete", 5102, z => z.Write(id));
         Assert.Equal(("msg:bp.deleted", "list", 0), (Msg(replies), replies[1].ReadString(), replies[1].ReadInt()));
     }

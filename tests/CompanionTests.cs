@@ -203,7 +203,7 @@ public class CompanionTests : WorldTest
         Assert.Equal("follow", b.State);
         Assert.True(Until(() => b.State == "idle", 10f));
         FrameLoop.Run(3f);
-        Assert.InRange(Utils.DistanceXZ(b.transform.position, Me.transform.position), 9f, 10f);
+        Assert.InRange(Utils.DistanceXZ(b.transform.position, Me.transform.position), 4.5f, 5f); // half the leash
         Assert.Equal("idle", b.State);
         Assert.Equal(60f, tree.m_health);
     }

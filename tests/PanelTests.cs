@@ -149,6 +149,15 @@ public class PanelTests : WorldTest
         Play.Press(Menu);
         Assert.True(Drawn(L.T("class.Warrior")));
         Assert.False(Drawn(L.T("ui.choose")));
+
+        // A malformed rank resets the main record; the talents saved beside it stay.
+        string node = Talents.All.First(n => !n.IsOrigin).Id;
+        hero.m_customData["VR_Data"] = "7;0;1;0;w_wind";
+        hero.m_customData["VR_Tal"] = node + "=1";
+        profile.SavePlayerData(hero);
+        Object.Destroy(hero.gameObject);
+        Hero(null, profile);
+        Assert.Equal((RpgClass.None, 1, 1), (Plugin.Data.Class, Plugin.Data.Level, Plugin.Data.TalentRank(node)));
     }
 
     [Fact]

@@ -288,6 +288,29 @@ public class PartyMailMapTests : WorldTest
         Play.Click(L.T("mail.claim"));
         Assert.Equal(2, Inv.CountItems("$item_knife_flint"));
         Assert.DoesNotContain(Mail.Inbox, m => m.FromName == "Ragna");
+
+        // a mailbox file of another version is kept aside before the next save replaces it
+        var old = Pkg(1, 5L, 0);
+        File.WriteAllBytes(Data("mail_World.dat"), old.GetArray());
+        Traverse.Create(typeof(Mail)).Field("loaded").SetValue(false);
+        ragna.m_rpc.Receive(Mail.Rpc, MailReq("list", 5041));
+        Assert.Equal(old.GetArray(), File.ReadAllBytes(Data("mail_World.dat.bad")));
+
+        // as a client, a second click before the server's answer takes the letter once
+        var server = ZNet.instance.BecomeClient();
+        try
+        {
+            var knife = new Mail.Item { Prefab = "KnifeFlint" };
+            object[] letter = { 77L, 5041L, 100001L, 0L, "Ragna", "Player", "Knife", 1, knife };
+            server.m_rpc.Receive(Mail.Rpc, Pkg(new object[] { "inbox", 1 }.Concat(letter).ToArray()));
+            Play.Frames(1);
+            Play.Click(L.F("mail.from", "Ragna"));
+            Play.Click(L.T("mail.claim"));
+            Play.Click(L.T("mail.claim"));
+            for (int i = 0; i < 2; i++) server.m_rpc.Receive(Mail.Rpc, Pkg(new object[] { "claimdata" }.Concat(letter).ToArray()));
+            Assert.Equal(3, Inv.CountItems("$item_knife_flint"));
+        }
+        finally { ZNet.instance.BecomeServer(); }
     }
 
     [Fact]

@@ -218,6 +218,11 @@ public class SettingsTests : WorldTest
             guest.m_rpc.Receive("VR_SetConfig", Text("Progression.MaxLevel", "40"));
             Assert.Equal(58, Plugin.MaxLevel.Value);
             Assert.Equal("58", ReadConfig(Last(guest.m_rpc, "VR_Config"), out _)["Progression.MaxLevel"]);
+
+            // the settings and nodes a client sends as if it were the server change nothing
+            guest.m_rpc.Receive("VR_Config", Config(true, ("Progression.MaxLevel", "40")));
+            guest.m_rpc.Receive("VR_Nodes", Text(SetLine(File.ReadAllText(NodeConfig.FilePath), "skill.w_shock.cooldown", "55")));
+            Assert.Equal((58, 18f), (Plugin.MaxLevel.Value, Abilities.Find("w_shock").Cooldown));
         }
         finally
         {

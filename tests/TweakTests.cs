@@ -128,6 +128,14 @@ public class TweakTests : WorldTest
         Assert.Equal(new Vector2i(0, 5), ring.m_gridPos);
         FrameLoop.Run(0.6f);
         Assert.True(Me.GetSEMan().HaveStatusEffect(effect));
+        // Another ring-slot item swapped into the cell in the bag's grid: the ring's effect goes.
+        Set("Equipment", "RingSlotItems", "ring|trinket");
+        var trinket = Give("TrinketBronzeHealth", 1);
+        (trinket.m_gridPos, ring.m_gridPos) = (ring.m_gridPos, trinket.m_gridPos);
+        FrameLoop.Run(0.6f);
+        Assert.Equal((false, true), (Me.GetSEMan().HaveStatusEffect(effect), Me.GetSEMan().HaveStatusEffect("TrinketBronzeHealth".GetStableHashCode())));
+        (trinket.m_gridPos, ring.m_gridPos) = (ring.m_gridPos, trinket.m_gridPos);
+        FrameLoop.Run(0.6f);
         Play.Click(L.T("equip.ring")); // takes it back
         Assert.True(ring.m_gridPos.y < 4);
         FrameLoop.Run(0.6f);
@@ -142,6 +150,15 @@ public class TweakTests : WorldTest
         Assert.Equal(2, upgraded.m_quality);
         Assert.True(upgraded.m_equipped);
         Assert.Equal(new Vector2i(0, 4), upgraded.m_gridPos);
+
+        // With the bag full, a ring picked for the cell that a club holds stays in the bag.
+        for (int i = 0; i < 32; i++) Give("Club", 1);
+        var club = Inv.GetAllItems().First(i => i.m_shared.m_name == "$item_club");
+        club.m_gridPos = new Vector2i(0, 5);
+        Give("Club", 1);
+        Play.Click(L.T("equip.ring"));
+        Play.Click("Ring gold");
+        Assert.Equal(new[] { club }, Inv.GetAllItems().Where(i => i.m_gridPos.Equals(new Vector2i(0, 5))));
     }
 
     [Fact]
