@@ -874,4 +874,23 @@ namespace ValheimReforged
             return L.F("quest.completed", Title(q));
         }
     }
+    // A data-driven quest definition.
+    public class QuestDef
+    {
+        public string Id, Requires, Title, Desc;
+        public bool Optional;
+        /// <summary>
+        /// Defaults to "easy" when the data gives no difficulty.
+        /// </summary>
+        public string Difficulty = "easy";
+        // The player's level at which this quest becomes available.
+        public int MinLevel = 1;
+        public readonly List<QObjective> Objectives = new List<QObjective>();
+        public readonly List<QReward> Rewards = new List<QReward>();
+    }
+    /// <summary>
+    /// Count defaults to 1, so a plain objective needs one completion.
+    /// </summary>
+    public class QObjective { public string Type, Target; public int Count = 1; }
+    public class QReward { public string Type, Target; public float Amount; }
 }
