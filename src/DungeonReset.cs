@@ -61,7 +61,7 @@ namespace ValheimReforged
         public static void Tick()
         {
             if (!Plugin.DungeonResetEnabled.Value || ZNet.instance == null || !ZNet.instance.IsServer()) return;
-            // ZDOMan and EnvMan are not up for a while after a restart, so go near nothing until both are.
+            // ZDOMan and EnvMan are not up for a while after a restart, so nothing is done until both are.
             if (ZDOMan.instance == null || EnvMan.instance == null) return;
             if (Time.realtimeSinceStartup < next) return;
             // Advanced before the checks below, so an early return waits 30 s too.
@@ -175,10 +175,10 @@ namespace ValheimReforged
                             continue;
                         }
                         // A loose item: carcass drops and anything else sitting on the ground.
-                        var prefab2 = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(z.GetPrefab()) : null;
+                        var prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(z.GetPrefab()) : null;
                         // An ItemDrop that is not also a Piece, so built pieces are kept.
-                        if (prefab2 != null && prefab2.GetComponent<ItemDrop>() != null
-                            && prefab2.GetComponent<Piece>() == null)
+                        if (prefab != null && prefab.GetComponent<ItemDrop>() != null
+                            && prefab.GetComponent<Piece>() == null)
                         {
                             z.SetOwner(me);
                             ZDOMan.instance.DestroyZDO(z);

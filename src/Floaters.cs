@@ -13,7 +13,7 @@ namespace ValheimReforged
         public static readonly Color OpeningColor = new Color(1f, 0.65f, 0.30f);
         public static readonly Color XpColor = new Color(0.55f, 0.75f, 1f);
 
-        private class F
+        private class Popup
         {
             public Vector3 Pos;
             public string Text;
@@ -21,7 +21,7 @@ namespace ValheimReforged
             public int Size;
             public float T0, Dur;
         }
-        private static readonly List<F> list = new List<F>();
+        private static readonly List<Popup> list = new List<Popup>();
         private static readonly Dictionary<string, float> lastShown = new Dictionary<string, float>();
         private static GUIStyle style;
 
@@ -39,7 +39,7 @@ namespace ValheimReforged
                 // reset.
                 if (lastShown.Count > 200) lastShown.Clear(); // Long sessions mustn't leak.
             }
-            list.Add(new F { Pos = pos, Text = text, Color = color, Size = size, T0 = Time.time, Dur = dur });
+            list.Add(new Popup { Pos = pos, Text = text, Color = color, Size = size, T0 = Time.time, Dur = dur });
             // At most 40 popups live at once; the oldest is dropped first.
             if (list.Count > 40) list.RemoveAt(0);
         }

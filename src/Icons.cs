@@ -74,51 +74,51 @@ namespace ValheimReforged
             return t;
         }
 
-        static void Glyph(Canvas cv, string id, Color L)
+        static void Glyph(Canvas cv, string id, Color mark)
         {
             switch (id)
             {
-                case "w_shock": cv.Ring(32, 32, 13f, 3.5f, L); cv.Ring(32, 32, 21f, 2.5f, L); cv.Disc(32, 32, 5f, L); break;
-                case "w_wind": cv.Line(32, 17, 32, 47, 7f, L); cv.Line(17, 32, 47, 32, 7f, L); break;
-                case "w_iron": cv.Tri(19, 44, 45, 44, 32, 14, L); cv.Line(19, 46, 45, 46, 9f, L); break;
+                case "w_shock": cv.Ring(32, 32, 13f, 3.5f, mark); cv.Ring(32, 32, 21f, 2.5f, mark); cv.Disc(32, 32, 5f, mark); break;
+                case "w_wind": cv.Line(32, 17, 32, 47, 7f, mark); cv.Line(17, 32, 47, 32, 7f, mark); break;
+                case "w_iron": cv.Tri(19, 44, 45, 44, 32, 14, mark); cv.Line(19, 46, 45, 46, 9f, mark); break;
                 case "a_rain":
                     foreach (float dx in new[] { -12f, 0f, 12f })
                     {
-                        cv.Line(32 + dx + 6, 50, 32 + dx - 6, 22, 3f, L);
-                        cv.Tri(32 + dx - 11, 27, 32 + dx - 1f, 27, 32 + dx - 6, 15, L);
+                        cv.Line(32 + dx + 6, 50, 32 + dx - 6, 22, 3f, mark);
+                        cv.Tri(32 + dx - 11, 27, 32 + dx - 1f, 27, 32 + dx - 6, 15, mark);
                     }
                     break;
-                case "a_leap": cv.Line(12, 32, 48, 32, 5f, L); cv.Tri(54, 32, 42, 22, 42, 42, L); cv.Line(12, 32, 6, 24, 4f, L); cv.Line(12, 32, 6, 40, 4f, L); cv.Line(20, 32, 14, 24, 4f, L); cv.Line(20, 32, 14, 40, 4f, L); break;
-                case "a_endur": cv.Tri(32, 48, 17, 20, 47, 20, L); cv.Line(20, 15, 44, 15, 4f, L); break;
-                case "m_blast": cv.Line(38, 52, 26, 33, 5f, L); cv.Line(26, 33, 38, 31, 5f, L); cv.Line(38, 31, 26, 12, 5f, L); break;
-                case "m_well": cv.Disc(32, 25, 11f, L); cv.Tri(21.5f, 29, 42.5f, 29, 32, 51, L); break;
-                case "m_arcana": cv.Line(32, 11, 32, 53, 3f, L); cv.Line(11, 32, 53, 32, 3f, L); cv.Line(17, 17, 47, 47, 3f, L); cv.Line(17, 47, 47, 17, 3f, L); cv.Disc(32, 32, 8f, L); break;
+                case "a_leap": cv.Line(12, 32, 48, 32, 5f, mark); cv.Tri(54, 32, 42, 22, 42, 42, mark); cv.Line(12, 32, 6, 24, 4f, mark); cv.Line(12, 32, 6, 40, 4f, mark); cv.Line(20, 32, 14, 24, 4f, mark); cv.Line(20, 32, 14, 40, 4f, mark); break;
+                case "a_endur": cv.Tri(32, 48, 17, 20, 47, 20, mark); cv.Line(20, 15, 44, 15, 4f, mark); break;
+                case "m_blast": cv.Line(38, 52, 26, 33, 5f, mark); cv.Line(26, 33, 38, 31, 5f, mark); cv.Line(38, 31, 26, 12, 5f, mark); break;
+                case "m_well": cv.Disc(32, 25, 11f, mark); cv.Tri(21.5f, 29, 42.5f, 29, 32, 51, mark); break;
+                case "m_arcana": cv.Line(32, 11, 32, 53, 3f, mark); cv.Line(11, 32, 53, 32, 3f, mark); cv.Line(17, 17, 47, 47, 3f, mark); cv.Line(17, 47, 47, 17, 3f, mark); cv.Disc(32, 32, 8f, mark); break;
                 // Fade sets the alpha and Plot scales coverage by it, so the three steps grow from
                 // faint to solid.
-                case "r_step": cv.Disc(19, 32, 7f, Fade(L, 0.35f)); cv.Disc(32, 32, 7.5f, Fade(L, 0.65f)); cv.Disc(45, 32, 8f, L); break;
-                case "r_venom": cv.Disc(24, 30, 10f, L); cv.Disc(39, 30, 11f, L); cv.Disc(31, 40, 10f, L); cv.Disc(31, 23, 8f, L); break;
-                case "star": cv.Line(32, 10, 32, 54, 4f, L); cv.Line(10, 32, 54, 32, 4f, L); cv.Line(17, 17, 47, 47, 3f, L); cv.Line(47, 17, 17, 47, 3f, L); cv.Disc(32, 32, 6f, L); break;
-                case "pick": cv.Line(32, 10, 32, 54, 5f, L); cv.Line(12, 42, 32, 50, 5f, L); cv.Line(52, 42, 32, 50, 5f, L); break;
-                case "axe": cv.Line(22, 12, 40, 52, 5f, L); cv.Tri(38, 54, 56, 42, 36, 30, L); break;
-                case "leaf": cv.Disc(32, 30, 14f, L); cv.Tri(32, 52, 18, 32, 46, 32, L); cv.Line(32, 52, 32, 60, 3f, L); break;
-                case "bowl": cv.Tri(12, 38, 52, 38, 32, 16, L); cv.Line(26, 46, 26, 56, 3f, L); cv.Line(38, 46, 38, 56, 3f, L); break;
-                case "fish": cv.Disc(28, 32, 13f, L); cv.Tri(38, 32, 54, 44, 54, 20, L); break;
-                case "sword": cv.Line(17, 17, 46, 46, 5f, L); cv.Line(17, 36, 36, 17, 5f, L); cv.Disc(46, 46, 3f, L); break;
-                case "clock": cv.Ring(32, 32, 17f, 3.5f, L); cv.Line(32, 32, 32, 44, 3f, L); cv.Line(32, 32, 41, 32, 3f, L); break;
+                case "r_step": cv.Disc(19, 32, 7f, Fade(mark, 0.35f)); cv.Disc(32, 32, 7.5f, Fade(mark, 0.65f)); cv.Disc(45, 32, 8f, mark); break;
+                case "r_venom": cv.Disc(24, 30, 10f, mark); cv.Disc(39, 30, 11f, mark); cv.Disc(31, 40, 10f, mark); cv.Disc(31, 23, 8f, mark); break;
+                case "star": cv.Line(32, 10, 32, 54, 4f, mark); cv.Line(10, 32, 54, 32, 4f, mark); cv.Line(17, 17, 47, 47, 3f, mark); cv.Line(47, 17, 17, 47, 3f, mark); cv.Disc(32, 32, 6f, mark); break;
+                case "pick": cv.Line(32, 10, 32, 54, 5f, mark); cv.Line(12, 42, 32, 50, 5f, mark); cv.Line(52, 42, 32, 50, 5f, mark); break;
+                case "axe": cv.Line(22, 12, 40, 52, 5f, mark); cv.Tri(38, 54, 56, 42, 36, 30, mark); break;
+                case "leaf": cv.Disc(32, 30, 14f, mark); cv.Tri(32, 52, 18, 32, 46, 32, mark); cv.Line(32, 52, 32, 60, 3f, mark); break;
+                case "bowl": cv.Tri(12, 38, 52, 38, 32, 16, mark); cv.Line(26, 46, 26, 56, 3f, mark); cv.Line(38, 46, 38, 56, 3f, mark); break;
+                case "fish": cv.Disc(28, 32, 13f, mark); cv.Tri(38, 32, 54, 44, 54, 20, mark); break;
+                case "sword": cv.Line(17, 17, 46, 46, 5f, mark); cv.Line(17, 36, 36, 17, 5f, mark); cv.Disc(46, 46, 3f, mark); break;
+                case "clock": cv.Ring(32, 32, 17f, 3.5f, mark); cv.Line(32, 32, 32, 44, 3f, mark); cv.Line(32, 32, 41, 32, 3f, mark); break;
                 case "snow":
                     // Three lines at 60° steps through the centre give six arms of length 19.
                     foreach (float a in new[] { 0f, 60f, 120f })
                     {
                         float r = a * Mathf.Deg2Rad;
                         float dx = Mathf.Cos(r) * 19f, dy = Mathf.Sin(r) * 19f;
-                        cv.Line(32 - dx, 32 - dy, 32 + dx, 32 + dy, 3.5f, L);
+                        cv.Line(32 - dx, 32 - dy, 32 + dx, 32 + dy, 3.5f, mark);
                     }
                     break;
-                case "fire": cv.Disc(32, 26, 11f, L); cv.Tri(22, 31, 42, 31, 32, 54, L); break;
-                case "heart": cv.Disc(24, 37, 9f, L); cv.Disc(40, 37, 9f, L); cv.Tri(15.5f, 33, 48.5f, 33, 32, 12, L); break;
-                case "crit": cv.Ring(32, 32, 13f, 3f, L); cv.Disc(32, 32, 3.5f, L); cv.Line(32, 9, 32, 21, 3f, L); cv.Line(32, 43, 32, 55, 3f, L); cv.Line(9, 32, 21, 32, 3f, L); cv.Line(43, 32, 55, 32, 3f, L); break;
+                case "fire": cv.Disc(32, 26, 11f, mark); cv.Tri(22, 31, 42, 31, 32, 54, mark); break;
+                case "heart": cv.Disc(24, 37, 9f, mark); cv.Disc(40, 37, 9f, mark); cv.Tri(15.5f, 33, 48.5f, 33, 32, 12, mark); break;
+                case "crit": cv.Ring(32, 32, 13f, 3f, mark); cv.Disc(32, 32, 3.5f, mark); cv.Line(32, 9, 32, 21, 3f, mark); cv.Line(32, 43, 32, 55, 3f, mark); cv.Line(9, 32, 21, 32, 3f, mark); cv.Line(43, 32, 55, 32, 3f, mark); break;
                 case "r_reflex":
-                    cv.Line(14, 41, 50, 41, 4f, L); cv.Line(9, 32, 43, 32, 4f, L); cv.Line(16, 23, 49, 23, 4f, L); break;
+                    cv.Line(14, 41, 50, 41, 4f, mark); cv.Line(9, 32, 43, 32, 4f, mark); cv.Line(16, 23, 49, 23, 4f, mark); break;
                 // unknown id -> nothing inside the disc
             }
         }

@@ -64,7 +64,7 @@ namespace ValheimReforged
         public void Line(float x0, float y0, float x1, float y1, float th, Color c)
         {
             Vector2 a = new Vector2(x0, y0), d = new Vector2(x1, y1) - a;
-            float len = d.sqrMagnitude;
+            float lenSq = d.sqrMagnitude;
             for (int y = Mathf.Max(0, (int) (Mathf.Min(y0, y1) - th - 1)); y <= Mathf.Min(H - 1, (int) (Mathf.Max(y0, y1) + th + 1)); y++)
                 for (int x = Mathf.Max(0, (int) (Mathf.Min(x0, x1) - th - 1));
                     x <= Mathf.Min(W - 1, (int) (Mathf.Max(x0, x1) + th + 1));
@@ -73,7 +73,7 @@ namespace ValheimReforged
                     Vector2 p = new Vector2(x + 0.5f, y + 0.5f);
                     // Projects the pixel onto the segment, clamped to its ends, which gives round
                     // caps. A zero-length line draws a dot at (x0, y0).
-                    float t = len > 0 ? Mathf.Clamp01(Vector2.Dot(p - a, d) / len) : 0;
+                    float t = lenSq > 0 ? Mathf.Clamp01(Vector2.Dot(p - a, d) / lenSq) : 0;
                     float s = Mathf.Clamp01(th * 0.5f - Vector2.Distance(p, a + d * t) + 0.5f);
                     if (s > 0) Plot(x, y, c, s);
                 }

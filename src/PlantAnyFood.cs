@@ -16,7 +16,7 @@ namespace ValheimReforged
         private static GameObject holder;
         private static bool built;
         private static readonly List<GameObject> made = new List<GameObject>();
-        private const string Prefix = "VR_Sapling_";
+        private const string SaplingPrefix = "VR_Sapling_";
 
         public static void Register()
         {
@@ -55,7 +55,7 @@ namespace ValheimReforged
                 foreach (var go in prefabs.ToList())
                 {
                     // Skips our own saplings, which are already in the list on later passes.
-                    if (go == null || go.name.StartsWith(Prefix)) continue;
+                    if (go == null || go.name.StartsWith(SaplingPrefix)) continue;
                     var pick = go.GetComponent<Pickable>();
                     // Only pickables that respawn and drop an item qualify.
                     if (pick == null || pick.m_respawnTimeMinutes <= 0f || pick.m_itemPrefab == null) continue;
@@ -65,7 +65,7 @@ namespace ValheimReforged
                     if (drop == null) continue;
 
                     var sapling = Object.Instantiate(baseSapling, holder.transform);
-                    sapling.name = Prefix + go.name;
+                    sapling.name = SaplingPrefix + go.name;
                     var plant = sapling.GetComponent<Plant>();
                     var piece = sapling.GetComponent<Piece>();
 
@@ -97,14 +97,14 @@ namespace ValheimReforged
             }
 
             // Re-seat them on every registry rebuild -- Awake runs more than once a session.
-            var planted = Traverse.Create(ZNetScene.instance).Field("m_prefabs").GetValue<List<GameObject>>();
-            var hashed = Traverse.Create(ZNetScene.instance).Field("m_namedPrefabs").GetValue<Dictionary<int, GameObject>>();
+            var scenePrefabs = Traverse.Create(ZNetScene.instance).Field("m_prefabs").GetValue<List<GameObject>>();
+            var namedPrefabs = Traverse.Create(ZNetScene.instance).Field("m_namedPrefabs").GetValue<Dictionary<int, GameObject>>();
             foreach (var sapling in made)
             {
-                if (planted != null && !planted.Contains(sapling)) planted.Add(sapling);
+                if (scenePrefabs != null && !scenePrefabs.Contains(sapling)) scenePrefabs.Add(sapling);
                 // The scene looks prefabs up by stable name hash, so this entry must be there for
                 // clones to sync to other clients.
-                if (hashed != null) hashed[sapling.name.GetStableHashCode()] = sapling;
+                if (namedPrefabs != null) namedPrefabs[sapling.name.GetStableHashCode()] = sapling;
             }
 
             var cultivator = ObjectDB.instance.GetItemPrefab("Cultivator");
@@ -149,9 +149,9 @@ namespace ValheimReforged
                 double grow = t.Method("GetGrowTime").GetValue<float>();
                 // Time left can go below zero once the plant is due; it is clamped so the hover
                 // never shows a negative count.
-                double ready = grow - t.Method("TimeSincePlanted").GetValue<double>();
-                if (ready < 0) ready = 0;
-                int total = Mathf.CeilToInt((float)ready);
+                double secondsLeft = grow - t.Method("TimeSincePlanted").GetValue<double>();
+                if (secondsLeft < 0) secondsLeft = 0;
+                int total = Mathf.CeilToInt((float)secondsLeft);
                 // Example: 125 seconds is shown as "2m 05s", and 45 seconds as "45s".
                 string left = total >= 60 ? (total / 60) + "m " + (total % 60).ToString("00") + "s" : total + "s";
                 __result += "\n<color=#9fd87a>" + L.F("plant.ready_in", left) + "</color>";

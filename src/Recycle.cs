@@ -101,7 +101,7 @@ public static class Recycle
             // Example: 50% of a recipe that makes 4, with 2 units dragged, gives crafts = 0.5.
             // Wood 10 becomes floor(10 * 0.5 * 0.5) = 2.
             float percent = Mathf.Clamp(Plugin.RecyclePercent.Value, 0f, 100f) / 100f;
-            float crafts = amount / (float)Mathf.Max(1, recipe.m_amount); // crafts per unit
+            float crafts = amount / (float)Mathf.Max(1, recipe.m_amount); // crafts that the dragged amount makes
             float wear = 1f;
             if (Plugin.RecycleScaleDurability.Value && item.m_shared.m_useDurability
                 && item.GetMaxDurability() > 0f)

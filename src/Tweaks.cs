@@ -77,9 +77,8 @@ namespace ValheimReforged
 
         static void ApplyStack(float multiplier)
         {
-            var ids = ObjectDB.instance.m_items;
             int changed = 0;
-            foreach (var prefab in ids)
+            foreach (var prefab in ObjectDB.instance.m_items)
             {
                 if (prefab == null) continue;
                 ItemDrop item = prefab.GetComponent<ItemDrop>(); if (item == null) continue;
