@@ -38,7 +38,7 @@ public static class Blueprints
     }
 
     private static readonly Dictionary<long, Bp> store = new();
-    private static readonly Dictionary<long, string> speakers = new();
+    private static readonly Dictionary<long, string> owners = new();
     private static long nextId = 1;
     public static readonly List<Bp> List = new();
 
@@ -279,7 +279,7 @@ public static class Blueprints
                 // Only the account that first spoke for a character id may use it later, so no
                 // client deletes or saves under another player's id.
                 string acct = rpc.GetSocket().GetHostName();
-                if (!speakers.TryGetValue(pid, out string owner)) speakers[pid] = acct;
+                if (!owners.TryGetValue(pid, out string owner)) owners[pid] = acct;
                 else if (owner != acct) { rpc.Invoke(Rpc, Msg("bp.err.owner")); return; }
                 Server(op, pid, peer.m_playerName, z, r => rpc.Invoke(Rpc, r));
             }
@@ -310,8 +310,7 @@ public static class Blueprints
             Server(op, p.GetPlayerID(), p.GetPlayerName(), local, reply =>
             {
                 ZPackage copy = new(reply.GetArray());
-                string o = copy.ReadString();
-                Client(o, copy);
+                Client(copy.ReadString(), copy);
             });
             return;
         }
@@ -603,8 +602,8 @@ public static class Blueprints
             }
             finally { ChestCrafting.Raw--; }
 
-            int short_ = kv.Value - Mathf.Min(had, kv.Value);
-            if (short_ > 0 && chests) ChestCrafting.TakeFromChests(kv.Key, short_, -1, false);
+            int shortfall = kv.Value - Mathf.Min(had, kv.Value);
+            if (shortfall > 0 && chests) ChestCrafting.TakeFromChests(kv.Key, shortfall, -1, false);
         }
 
         bool sfx = true;

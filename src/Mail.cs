@@ -175,13 +175,13 @@ namespace ValheimReforged
         }
 
         private static bool loaded;
-        private static string loadedWorld;
+        private static string loadedPath;
 
         private static void EnsureStore()
         {
             string path = StorePath();
-            if (loaded && loadedWorld == path) return;
-            store.Clear(); owners.Clear(); nextId = 1; loaded = true; loadedWorld = path;
+            if (loaded && loadedPath == path) return;
+            store.Clear(); owners.Clear(); nextId = 1; loaded = true; loadedPath = path;
             try
             {
                 if (!File.Exists(path)) return;
@@ -241,7 +241,7 @@ namespace ValheimReforged
             return z;
         }
 
-        private static ZPackage Inbox_(long pid)
+        private static ZPackage InboxPkg(long pid)
         {
             var msgs = store.Values.Where(m => m.ToPid == pid).OrderByDescending(m => m.Time).ToList();
             var z = Pkg("inbox");
@@ -257,7 +257,7 @@ namespace ValheimReforged
             switch (op)
             {
                 case "list":
-                    c.Reply(Inbox_(c.Pid));
+                    c.Reply(InboxPkg(c.Pid));
                     break;
 
                 case "send":
@@ -352,7 +352,7 @@ namespace ValheimReforged
                         if (idx >= 0 && idx < m.Items.Count) m.Items.RemoveAt(idx);
                     if (m.Items.Count == 0) store.Remove(id);
                     SaveStore();
-                    c.Reply(Inbox_(c.Pid));
+                    c.Reply(InboxPkg(c.Pid));
                     break;
                 }
             }
