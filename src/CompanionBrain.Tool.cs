@@ -10,7 +10,7 @@ namespace ValheimReforged
         // The clone holds its tool as its weapon; its swing is switched to one of the body's
         // native melee animations (CompanionPiece.MeleeAnimations), on a copy of the item's shared
         // data so the player's own tools keep theirs.
-        private bool PrepareAxe()
+        private bool PrepareTool()
         {
             ItemDrop.ItemData weapon = humanoid.GetCurrentWeapon();
             if (weapon == null)

@@ -11,9 +11,9 @@ namespace ValheimReforged
     // Autonomous worker: lumberjack or miner, tethered to owner.
     public partial class CompanionBrain : MonoBehaviour
     {
-        public bool Archer;
+        public bool Warrior;
         public bool Miner;
-        public string Kind => Archer ? "warrior" : Miner ? "miner" : "lumber";
+        public string Kind => Warrior ? "warrior" : Miner ? "miner" : "lumber";
 
         private Collider chopCollider;
         private Humanoid humanoid;
@@ -255,9 +255,9 @@ namespace ValheimReforged
 
         private void SetState(string s) { if (nv.GetZDO().GetString("VR_State", "") != s) nv.GetZDO().Set("VR_State", s); }
 
-        // Archer warrior: follows its owner and fights with the AI's own logic.
+        // Warrior: follows its owner and fights with the AI's own logic.
         // Returns false while the tether is pulling it back to the owner.
-        public bool ArcherTick(float dt)
+        public bool WarriorTick(float dt)
         {
             if (nv == null || !nv.IsValid() || !nv.IsOwner() || ai == null || humanoid == null || humanoid.IsDead()) return true;
             long owner = nv.GetZDO().GetLong("VR_Owner", 0);
@@ -271,7 +271,7 @@ namespace ValheimReforged
             }
             if (ai.GetFollowTarget() != ownerPlayer.gameObject) ai.SetFollowTarget(ownerPlayer.gameObject);
             float distance = Utils.DistanceXZ(transform.position, ownerPlayer.transform.position);
-            // Beyond 50 m the archer teleports instead of walking. Returning false tells the
+            // Beyond 50 m the warrior teleports instead of walking. Returning false tells the
             // caller the tether is active.
             if (distance > 50f) { TeleportNear(ownerPlayer.transform.position, ownerPlayer.transform.forward); return false; }
             if (distance > Plugin.CompanionLeash.Value)
@@ -338,16 +338,16 @@ namespace ValheimReforged
             if (humanoid.GetHealth() < humanoid.GetMaxHealth()) humanoid.Heal(dt * 2f, false);
 
             // Leash: too far from the owner, drop the job and walk back toward them.
-            Player ownerPlayerN = OwnerPlayer();
+            Player ownerPlayer = OwnerPlayer();
             // The leash only applies when the owner is loaded here. With the owner absent, the
             // worker keeps working around its base.
-            if (ownerPlayerN != null && (leashed || Utils.DistanceXZ(transform.position, ownerPlayerN.transform.position) > Plugin.CompanionWorkerLeash.Value))
+            if (ownerPlayer != null && (leashed || Utils.DistanceXZ(transform.position, ownerPlayer.transform.position) > Plugin.CompanionWorkerLeash.Value))
             {
                 target = null; lootTarget = null;
                 SetState("follow");
                 // Walk back until within half the leash, so the worker does not sit at the edge
                 // and flip in and out of the leash every tick.
-                leashed = !Walk(dt, ownerPlayerN.transform.position, Plugin.CompanionWorkerLeash.Value * 0.5f);
+                leashed = !Walk(dt, ownerPlayer.transform.position, Plugin.CompanionWorkerLeash.Value * 0.5f);
                 return;
             }
             float radius = Plugin.CompanionRadius.Value;
@@ -386,7 +386,7 @@ namespace ValheimReforged
             if (lootTarget != null && (Ignored(lootTarget) || (Vector3.Distance(lootTarget.transform.position, home) > radius + 2f && Vector3.Distance(lootTarget.transform.position, transform.position) > 14f))) lootTarget = null;
             // Loot is rescanned every 0.35 s, first around the worker and then around the last
             // chopped tree, where drops usually land.
-            if (lootTarget == null && Time.time >= nextLootScan) { nextLootScan = Time.time + 0.35f; lootTarget = FindWood(transform.position); if (lootTarget == null && lastChop != Vector3.zero) lootTarget = FindWood(lastChop); }
+            if (lootTarget == null && Time.time >= nextLootScan) { nextLootScan = Time.time + 0.35f; lootTarget = FindLoot(transform.position); if (lootTarget == null && lastChop != Vector3.zero) lootTarget = FindLoot(lastChop); }
             ItemDrop loot = lootTarget;
             if (loot != null)
             {
@@ -498,8 +498,8 @@ namespace ValheimReforged
             ZNetView n = tree.GetComponent<ZNetView>();
             // -1 means "gone". Callers treat any value up to zero as dead.
             if (n == null || !n.IsValid()) return -1f;
-            if (tree is TreeBase b) return n.GetZDO().GetFloat(ZDOVars.s_health, (float)b.m_health);
-            if (tree is TreeLog l) return n.GetZDO().GetFloat(ZDOVars.s_health, (float)l.m_health);
+            if (tree is TreeBase b) return n.GetZDO().GetFloat(ZDOVars.s_health, b.m_health);
+            if (tree is TreeLog l) return n.GetZDO().GetFloat(ZDOVars.s_health, l.m_health);
             // Rocks have no health read here. 1 keeps them eligible and lets their own Damage
             // handler decide.
             return 1f; // unknown destructible, leave it to the engine
@@ -522,12 +522,12 @@ namespace ValheimReforged
             // the worker may have drifted.
             if (lastDist > 1.15f)
             {
-                Vector3 out2 = transform.position - point; out2.y = 0f;
+                Vector3 outward = transform.position - point; outward.y = 0f;
                 // Stand 0.55 m out from the contact point, rotated by the current approach angle.
                 // For example, approachIndex 2 uses -60 degrees, and after six stalls the angles
                 // wrap back to 0.
-                out2 = Quaternion.Euler(0f, ApproachAngles[approachIndex % ApproachAngles.Length], 0f) * out2.normalized;
-                Vector3 stand = point + out2 * 0.55f;
+                outward = Quaternion.Euler(0f, ApproachAngles[approachIndex % ApproachAngles.Length], 0f) * outward.normalized;
+                Vector3 stand = point + outward * 0.55f;
                 stand.y = transform.position.y;
                 Walk(dt, stand, 0.1f); // reach is from the ARM BASE, so face-to-trunk distance must stay well under ChopReach
                 return;
@@ -542,7 +542,7 @@ namespace ValheimReforged
             // The cooldown starts even if the swing below is refused, so a refusal does not retry
             // every frame.
             nextSwing = Time.time + Plugin.CompanionChopInterval.Value;
-            if (!PrepareAxe()) return;
+            if (!PrepareTool()) return;
             // Verify the tree is still there and alive before committing to a swing.
             if (TreeHealth(target) <= 0f) { target = null; return; }
             // Commit to this tree for the whole swing.
@@ -610,18 +610,18 @@ namespace ValheimReforged
                 if (hit.transform.IsChildOf(transform) || hit.transform.IsChildOf(tree.transform)) continue;
                 LogMiss("blocked by " + hit.name); return;
             }
-            HitData hit2 = new HitData();
-            if (Miner) hit2.m_damage.m_pickaxe = Plugin.CompanionDamage.Value; else hit2.m_damage.m_chop = Plugin.CompanionDamage.Value;
-            hit2.m_hitCollider = chopCollider;
+            HitData hitData = new HitData();
+            if (Miner) hitData.m_damage.m_pickaxe = Plugin.CompanionDamage.Value; else hitData.m_damage.m_chop = Plugin.CompanionDamage.Value;
+            hitData.m_hitCollider = chopCollider;
             // Tool tier 10 lets the hit pass tier checks on any tree or rock.
-            hit2.m_toolTier = 10;
-            hit2.m_point = point;
-            hit2.m_dir = (point - armBase).normalized;
-            hit2.SetAttacker(humanoid);
+            hitData.m_toolTier = 10;
+            hitData.m_point = point;
+            hitData.m_dir = (point - armBase).normalized;
+            hitData.SetAttacker(humanoid);
             ItemDrop.ItemData weapon = humanoid.GetCurrentWeapon();
             weapon?.m_shared.m_triggerEffect.Create(armBase, transform.rotation);
             weapon?.m_shared.m_hitEffect.Create(point, Quaternion.identity);
-            (tree as IDestructible).Damage(hit2);
+            (tree as IDestructible).Damage(hitData);
             // A landed hit counts as progress.
             progressAt = Time.time;
             Dbg("Companion " + nv.GetZDO().m_uid + ": chop impact distance=" + Vector3.Distance(armBase, point).ToString("0.00"));
@@ -632,7 +632,7 @@ namespace ValheimReforged
             Dbg("Companion " + nv.GetZDO().m_uid + ": chop skipped: " + reason);
         }
 
-        private ItemDrop FindWood(Vector3 around)
+        private ItemDrop FindLoot(Vector3 around)
         {
             ItemDrop best = null; float bestDist = float.MaxValue;
             foreach (Collider c in Physics.OverlapSphere(around, 12f))

@@ -13,14 +13,14 @@ namespace ValheimReforged
     public static class CompanionPiece
     {
         public const string PrefabName = "VR_Companion";
-        public const string ArcherName = "VR_CompanionArcher";
+        public const string WarriorName = "VR_CompanionArcher";
         public const string MinerName = "VR_CompanionMiner";
 
         private static GameObject prefab;
-        private static GameObject archer;
+        private static GameObject warrior;
         private static GameObject miner;
         public static GameObject Prefab { get { return prefab; } }
-        public static GameObject Archer { get { return archer; } }
+        public static GameObject Warrior { get { return warrior; } }
         public static GameObject Miner { get { return miner; } }
 
         /// <summary>
@@ -28,7 +28,7 @@ namespace ValheimReforged
         /// </summary>
         public static GameObject For(string kind)
         {
-            if (kind == "warrior") return archer;
+            if (kind == "warrior") return warrior;
             if (kind == "miner") return miner;
             return prefab;
         }
@@ -61,7 +61,7 @@ namespace ValheimReforged
         }
 
         // First native sword from the skeleton's pools, else the skeleton sword prefab.
-        private static GameObject FindBow(Humanoid h)
+        private static GameObject FindSword(Humanoid h)
         {
             var pool = new List<GameObject>();
             pool.AddRange(h.m_defaultItems ?? new GameObject[0]);
@@ -101,16 +101,16 @@ namespace ValheimReforged
 
         private static GameObject holder; // inactive container keeping the prefab clones alive
 
-        private static void MakeArcher(GameObject baseNpc)
+        private static void MakeWarrior(GameObject baseNpc)
         {
             // baseNpc is the untouched Skeleton prefab, so its pools still hold the native weapons
             // here.
-            GameObject sword = FindBow(baseNpc.GetComponent<Humanoid>());
+            GameObject sword = FindSword(baseNpc.GetComponent<Humanoid>());
             if (sword == null) { Plugin.Log.LogWarning("Companions: skeleton sword not found; no warrior"); return; }
 
-            archer = UnityEngine.Object.Instantiate(baseNpc, holder.transform);
-            archer.name = ArcherName;
-            Humanoid a = archer.GetComponent<Humanoid>();
+            warrior = UnityEngine.Object.Instantiate(baseNpc, holder.transform);
+            warrior.name = WarriorName;
+            Humanoid a = warrior.GetComponent<Humanoid>();
             a.m_name = "Warrior";
             a.m_faction = Character.Faction.Players;
             a.m_health = 300f;
@@ -118,11 +118,11 @@ namespace ValheimReforged
             Strip(a);
 
             // Driven by CompanionBrain; it does not attack player-built objects.
-            MonsterAI ai = archer.GetComponent<MonsterAI>();
-            // The Archer flag makes CompanionAi hand each frame to ArcherTick, which may still let
+            MonsterAI ai = warrior.GetComponent<MonsterAI>();
+            // The Warrior flag makes CompanionAi hand each frame to WarriorTick, which may still let
             // vanilla AI run, hence turning off attacks on player objects.
             if (ai != null) ai.m_attackPlayerObjects = false;
-            archer.AddComponent<CompanionBrain>().Archer = true;
+            warrior.AddComponent<CompanionBrain>().Warrior = true;
             Plugin.Log.LogInfo("Companions: Skeleton warrior created, sword=" + sword.name);
         }
 
@@ -182,7 +182,7 @@ namespace ValheimReforged
                 if (drop != null) UnityEngine.Object.DestroyImmediate(drop);
                 prefab.AddComponent<CompanionBrain>();
 
-                MakeArcher(baseNpc);
+                MakeWarrior(baseNpc);
                 MakeMiner(baseNpc);
 
                 Plugin.Log.LogInfo("Companions: Skeleton lumberjack created, axe=AxeBronze, native melee=" + String.Join(",", MeleeAnimations.Keys)
@@ -198,10 +198,10 @@ namespace ValheimReforged
             // unchanged for saved instances to resolve.
             if (named != null) named[StringExtensionMethods.GetStableHashCode(PrefabName)] = prefab;
 
-            if (archer != null)
+            if (warrior != null)
             {
-                if (prefabs != null && !prefabs.Contains(archer)) prefabs.Add(archer);
-                if (named != null) named[StringExtensionMethods.GetStableHashCode(ArcherName)] = archer;
+                if (prefabs != null && !prefabs.Contains(warrior)) prefabs.Add(warrior);
+                if (named != null) named[StringExtensionMethods.GetStableHashCode(WarriorName)] = warrior;
             }
 
             if (miner != null)
@@ -236,11 +236,11 @@ namespace ValheimReforged
         {
             CompanionBrain b = __instance.GetComponent<CompanionBrain>();
             if (b == null) return true;
-            if (b.Archer)
+            if (b.Warrior)
             {
-                // ArcherTick returning true lets vanilla AI run this frame; otherwise the brain
+                // WarriorTick returning true lets vanilla AI run this frame; otherwise the brain
                 // alone handles it.
-                if (b.ArcherTick(dt)) return true; // vanilla AI runs this frame
+                if (b.WarriorTick(dt)) return true; // vanilla AI runs this frame
                 __result = true;
                 return false;
             }
@@ -257,7 +257,7 @@ namespace ValheimReforged
         static bool Prefix(Humanoid __instance)
         {
             CompanionBrain b = __instance.GetComponent<CompanionBrain>();
-            if (b == null || b.Archer) return true;
+            if (b == null || b.Warrior) return true;
             // Returning false skips the vanilla hit so the brain applies the swing's impact
             // itself.
             b.OnChopImpact();

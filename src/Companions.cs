@@ -145,9 +145,9 @@ namespace ValheimReforged
         // of them missing from the recorded list are added to it.
         public static List<ZDOID> Loaded(RpgData d)
         {
-            var recorded = new List<ZDOID>();
+            var spawned = new List<ZDOID>();
             var p = Player.m_localPlayer;
-            if (p == null) { return recorded; }
+            if (p == null) { return spawned; }
             // The first pass collects every valid brain whose VR_Owner equals the local player ID.
             foreach (var b in Brains())
             {
@@ -155,7 +155,7 @@ namespace ValheimReforged
                 if (nv != null && nv.IsValid()
                     && nv.GetZDO().GetLong("VR_Owner", 0L) == p.GetPlayerID())
                 {
-                    recorded.Add(nv.GetZDO().m_uid);
+                    spawned.Add(nv.GetZDO().m_uid);
                 }
             }
             var ids = Ids(d);
@@ -166,7 +166,7 @@ namespace ValheimReforged
             foreach (var b in Brains())
             {
                 var nv = b.GetComponent<ZNetView>();
-                if (nv == null || !nv.IsValid() || !recorded.Contains(nv.GetZDO().m_uid))
+                if (nv == null || !nv.IsValid() || !spawned.Contains(nv.GetZDO().m_uid))
                 {
                     continue;
                 }
@@ -187,7 +187,7 @@ namespace ValheimReforged
                 StoreKinds(kinds);
                 d.Save();
             }
-            return recorded;
+            return spawned;
         }
 
         public static string Hire(RpgData d, string kind)
@@ -310,17 +310,16 @@ namespace ValheimReforged
             if (p == null || owner != p.GetPlayerID()) { return; }
             Forget(nv.GetZDO().m_uid);
             p.Message(MessageHud.MessageType.Center,
-                L.F("comp.died", (b.GetComponent<Humanoid>() as Character)
-                    .m_name), 0, null, false);
+                L.F("comp.died", b.GetComponent<Humanoid>().m_name), 0, null, false);
         }
 
         public static void FollowTeleport(Player p, Vector3 pos, Quaternion rot)
         {
             foreach (var c in Brains())
             {
-                // Only archer companions that are following are moved. Staying ones and other
+                // Only warrior companions that are following are moved. Staying ones and other
                 // kinds stay where they are.
-                if (!c.Archer || Staying(c.gameObject))
+                if (!c.Warrior || Staying(c.gameObject))
                 {
                     continue;
                 }
@@ -473,7 +472,7 @@ namespace ValheimReforged
         }
     }
 
-    // Archer companions and passive animals never count each other as
+    // Warrior companions and passive animals never count each other as
     // enemies.
     [HarmonyLib.HarmonyPatch(typeof(BaseAI), "IsEnemy",
         new[] { typeof(Character), typeof(Character) })]
@@ -482,7 +481,7 @@ namespace ValheimReforged
         private static bool Warrior(Character c)
         {
             var b = c != null ? c.GetComponent<CompanionBrain>() : null;
-            return b != null && b.Archer;
+            return b != null && b.Warrior;
         }
 
         private static void Postfix(Character a, Character b, ref bool __result)
@@ -490,7 +489,7 @@ namespace ValheimReforged
             // This only ever turns a true result into false. It never makes two characters
             // enemies.
             if (!__result) { return; }
-            // The check works in both argument orders, so an archer ignores passive animals and
+            // The check works in both argument orders, so an warrior ignores passive animals and
             // they ignore it.
             if ((Warrior(a) && b.GetFaction() == Character.Faction.AnimalsVeg)
                 || (Warrior(b) && a.GetFaction() == Character.Faction.AnimalsVeg))
@@ -518,7 +517,7 @@ namespace ValheimReforged
         }
     }
 
-    // When the local player teleports, the following archer companions come
+    // When the local player teleports, the following warrior companions come
     // along; staying companions keep their post.
     [HarmonyLib.HarmonyPatch(typeof(Player), "TeleportTo")]
     internal static class CompanionFollowTeleport

@@ -153,8 +153,7 @@ namespace ValheimReforged
                 return;
             }
 
-            float range = Plugin.CookingRange.Value;
-            var chests = Near(st.transform.position, range);
+            var chests = Near(st.transform.position, Plugin.CookingRange.Value);
             if (dbg) Plugin.Log.LogInfo("Cooking: " + st.name + " owner ok, usable chests in range: " + chests.Count + " of " + cache.Count + " loaded");
             if (chests.Count == 0) return;
 
@@ -170,9 +169,9 @@ namespace ValheimReforged
         {
             for (int i = 0; i < st.m_slots.Length; i++)
             {
-                string name; float cd; string status;
-                ReadSlot(st, i, out name, out cd, out status);
-                D("slot " + i + " = '" + name + "' cooked " + cd + " status " + status);
+                string name; float cooked; string status;
+                ReadSlot(st, i, out name, out cooked, out status);
+                D("slot " + i + " = '" + name + "' cooked " + cooked + " status " + status);
                 // Only slots the game has marked as finished are touched.
                 if (string.IsNullOrEmpty(name) || status != "Done") continue;
 

@@ -12,7 +12,7 @@ namespace ValheimReforged
     internal static class MillPiece
     {
         public const string PrefabName = "VR_Mill";
-        private const string AutoKey = "VR_MillAuto";
+        internal const string AutoKey = "VR_MillAuto";
 
         private static GameObject prefab;
         private static GameObject holder;
@@ -297,9 +297,8 @@ namespace ValheimReforged
             {
                 var p = col.GetComponentInParent<Pickable>();
                 if (p == null || !seen.Add(p)) continue;
-                // This local shadows the mill's own nv field for the rest of the loop body.
-                var nv = p.GetComponent<ZNetView>();
-                if (nv == null || !nv.IsValid()) continue;
+                var cropNv = p.GetComponent<ZNetView>();
+                if (cropNv == null || !cropNv.IsValid()) continue;
                 var crop = Utils.GetPrefabName(p.gameObject);
                 Plant plant;
                 if (!plantByCrop.TryGetValue(crop, out plant)) continue;
@@ -317,17 +316,17 @@ namespace ValheimReforged
                 inv.AddItem(p.m_itemPrefab.name, amount, 1, 0, 0L, "", false, false);
                 // Ownership of the crop is claimed first, so the RPC or Destroy that follows acts
                 // as its owner.
-                nv.ClaimOwnership();
+                cropNv.ClaimOwnership();
                 if (p.m_respawnTimeMinutes > 0f)
                 {
                     // a regrowing crop: mark it picked and let it grow again in place
-                    nv.InvokeRPC(ZNetView.Everybody, "RPC_SetPicked", new object[] { true });
+                    cropNv.InvokeRPC(ZNetView.Everybody, "RPC_SetPicked", new object[] { true });
                     // per-tick cap
                     if (++done >= 12) break;
                 }
                 else
                 {
-                    nv.Destroy();
+                    cropNv.Destroy();
                     if (replant)
                         // the first candidate there are seeds for in the chest
                         foreach (var cand in Candidates(p.m_itemPrefab.name, plant))
@@ -384,11 +383,11 @@ namespace ValheimReforged
         /// <summary>
         /// An unowned ZDO counts as this server's as well as one it already owns.
         /// </summary>
-        private static bool Mine(ZDO z) => z.GetOwner() == 0 || z.IsOwner();
+        private static bool IsMine(ZDO z) => z.GetOwner() == 0 || z.IsOwner();
 
         private static void Work(ZDO mill)
         {
-            if (mill == null || !Mine(mill)) return;
+            if (mill == null || !IsMine(mill)) return;
             // A mill whose object is loaded is handled by its own MillWorker; skipping it here
             // keeps one mill from being swept twice in a tick.
             if (ZNetScene.instance.FindInstance(mill) != null) return; // its own MillWorker is live
@@ -398,7 +397,7 @@ namespace ValheimReforged
             var inv = new Inventory("Mill", null, 8, 4);
             if (packed != null && packed.Length > 0) inv.Load(new ZPackage(packed));
 
-            bool replant = mill.GetBool("VR_MillAuto", false);
+            bool replant = mill.GetBool(MillPiece.AutoKey, false);
             var now = ZNet.instance.GetTime();
             var m = mill.GetPosition();
             float range = Plugin.MillRange.Value;
@@ -421,7 +420,7 @@ namespace ValheimReforged
                 if (obj == null || obj == mill) continue;
                 // The distance test uses squared lengths, so no square root is needed.
                 if ((obj.GetPosition() - m).sqrMagnitude > range * range) continue;
-                if (!Mine(obj)) continue;
+                if (!IsMine(obj)) continue;
                 // A crop whose object is loaded is left to the live sweep, which reads its
                 // Pickable directly.
                 if (ZNetScene.instance.FindInstance(obj) != null) continue; // its Pickable is live
@@ -445,8 +444,8 @@ namespace ValheimReforged
                 }
                 else
                 {
-                    var sibling = ZNetScene.instance.GetPrefab(hash);
-                    var crop = sibling != null ? sibling.name : null;
+                    var prefab = ZNetScene.instance.GetPrefab(hash);
+                    var crop = prefab != null ? prefab.name : null;
                     if (crop == null || !MillWorker.plantByCrop.TryGetValue(crop, out plant)) continue; // not a mill crop
                     pickableGo = ZNetScene.instance.GetPrefab(hash); // this pose's own pickable
                     var pk = pickableGo != null ? pickableGo.GetComponent<Pickable>() : null;
@@ -480,9 +479,9 @@ namespace ValheimReforged
                 {
                     // A regrowing crop: if this ZDO is the pickable itself, mark it picked; otherwise
                     // replace it with a picked pickable in the same place.
-                    var sameWild = hash == pickableGo.name.GetStableHashCode() ||
+                    var isPickableItself = hash == pickableGo.name.GetStableHashCode() ||
                                    ZNetScene.instance.GetPrefab(hash) == pickableGo;
-                    if (sameWild)
+                    if (isPickableItself)
                     {
                         obj.Set("picked", true);
                         obj.Set("picked_time", now.Ticks);

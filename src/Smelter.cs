@@ -108,8 +108,7 @@ internal static class Smelting
                         if (it != null) { ore = it.m_dropPrefab.name; break; }
                     }
                     if (ore == null) break;
-                    string name = ore;
-                    if (!TakeAndRun(chests, name, () => addOre.Invoke(sm, Args(addOre, name)))) break;
+                    if (!TakeAndRun(chests, ore, () => addOre.Invoke(sm, Args(addOre, ore)))) break;
                 }
             }
         }

@@ -65,7 +65,7 @@ public class CompanionTests : WorldTest
         try
         {
             Assert.Same(CompanionPiece.Miner, scene.GetPrefab(CompanionPiece.MinerName));
-            Assert.Same(CompanionPiece.Archer, scene.GetPrefab(CompanionPiece.ArcherName));
+            Assert.Same(CompanionPiece.Warrior, scene.GetPrefab(CompanionPiece.WarriorName));
             Assert.Same(CompanionPiece.Prefab, scene.GetPrefab(CompanionPiece.PrefabName));
         }
         finally
