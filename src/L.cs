@@ -91,13 +91,13 @@ namespace ValheimReforged
 
         // No exact file: load the first file whose name starts with the language's base
         // (the part before '_'), looking beside the plugin first, then in the config folder.
-        static bool TryRelated(Dictionary<string, string> into, string g)
+        static bool TryRelated(Dictionary<string, string> into, string language)
         {
             // For "X_Y" the search pattern is "X*.yml"; a name without '_', or starting with it,
             // is used whole. Only the first file that loads counts, in the order the file system
             // returns.
-            int cut = g.IndexOf('_');
-            string prefix = cut > 0 ? g.Substring(0, cut) : g;
+            int cut = language.IndexOf('_');
+            string prefix = cut > 0 ? language.Substring(0, cut) : language;
             foreach (string dir in new[] { PluginDir, UserDir })
             {
                 // An error in one folder abandons only that folder; the next is still tried.
@@ -108,7 +108,7 @@ namespace ValheimReforged
                     {
                         if (Overlay(into, f))
                         {
-                            Plugin.Log.LogInfo("Using related translation " + Path.GetFileName(f) + " for " + g);
+                            Plugin.Log.LogInfo("Using related translation " + Path.GetFileName(f) + " for " + language);
                             return true;
                         }
                     }

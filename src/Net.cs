@@ -54,10 +54,10 @@ namespace ValheimReforged
                     return;
                 }
                 Plugin.Log.LogInfo("Sending " + key + " = " + value + " to the server (applied only if you are an admin)");
-                ZPackage Z = new ZPackage();
-                Z.Write(key);
-                Z.Write(value);
-                rpc.Invoke("VR_SetConfig", Z);
+                ZPackage pkg = new ZPackage();
+                pkg.Write(key);
+                pkg.Write(value);
+                rpc.Invoke("VR_SetConfig", pkg);
             }
             catch (Exception ex) { Plugin.Log.LogWarning("Could not send setting to the server: " + ex.Message); }
         }
@@ -76,10 +76,10 @@ namespace ValheimReforged
                 SendConfig(rpc); // corrige al cliente que lo pidio
                 return;
             }
-            foreach (ISynced S in All)
-                if (S.Key == key)
+            foreach (ISynced s in All)
+                if (s.Key == key)
                 {
-                    if (S.ApplyLocal(value)) Plugin.Log.LogInfo("Admin " + from + " changed " + key + " = " + value);
+                    if (s.ApplyLocal(value)) Plugin.Log.LogInfo("Admin " + from + " changed " + key + " = " + value);
                     break;
                 }
         }
@@ -91,7 +91,7 @@ namespace ValheimReforged
 
         public static void ClearServer()
         {
-            foreach (ISynced S in All) S.ClearServer();
+            foreach (ISynced s in All) s.ClearServer();
         }
 
         public static void SendConfig(ZRpc rpc)
@@ -101,7 +101,7 @@ namespace ValheimReforged
             pkg.Write(locked);
             pkg.Write(locked ? All.Count : 0);
             if (locked)
-                foreach (ISynced S in All) { pkg.Write(S.Key); pkg.Write(S.Serialize()); }
+                foreach (ISynced s in All) { pkg.Write(s.Key); pkg.Write(s.Serialize()); }
             rpc.Invoke("VR_Config", pkg);
 
             // Separate message so older clients (without node lists) just ignore it.
@@ -137,10 +137,10 @@ namespace ValheimReforged
                 string v = pkg.ReadString();
                 map[k] = v;
             }
-            foreach (ISynced S in All)
+            foreach (ISynced s in All)
             {
                 string v;
-                if (map.TryGetValue(S.Key, out v)) S.SetServer(v);
+                if (map.TryGetValue(s.Key, out v)) s.SetServer(v);
             }
             Talents.Dirty = true;
             Plugin.Log.LogInfo("Server settings received (" + map.Count + " values).");

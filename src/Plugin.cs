@@ -433,7 +433,7 @@ namespace ValheimReforged
         static void Guard(string name, Action action)
         {
             try { action(); }
-            catch (Exception e) { var k = name + e.GetType().Name; if (guardLogged.Add(k)) Log.LogError($"{name} failed: {e}"); }
+            catch (Exception e) { if (guardLogged.Add(name + e.GetType().Name)) Log.LogError($"{name} failed: {e}"); }
         }
         /// <summary>
         /// Carries values from entries that no longer match a bound definition over to a bound

@@ -149,9 +149,9 @@ public class RpgData
         if (b == null)
             return L.T("msg.build_empty");
         // Breadth-first depth from the origin for a roughly connected order.
-        var depth = new Dictionary<string, int> { { "origin", 0 } };
+        var depth = new Dictionary<string, int> { { Talents.OriginId, 0 } };
         var q = new Queue<TNode>();
-        q.Enqueue(Talents.Nodes["origin"]);
+        q.Enqueue(Talents.Nodes[Talents.OriginId]);
         while (q.Count > 0)
         {
             TNode n = q.Dequeue();
@@ -418,10 +418,10 @@ public class RpgData
         var parts = new List<string>();
         foreach (var kv in Ranks)
             parts.Add(kv.Key + "=" + kv.Value);
-        var trank = new List<string>();
+        var talentParts = new List<string>();
         foreach (var kv in TalentRanks)
-            trank.Add(kv.Key + "=" + kv.Value);
-        p.m_customData["VR_Tal"] = string.Join(",", trank.ToArray());
+            talentParts.Add(kv.Key + "=" + kv.Value);
+        p.m_customData["VR_Tal"] = string.Join(",", talentParts.ToArray());
         p.m_customData["VR_Quests"] = string.Join(",", QuestsDone.ToArray()) + "|"
             + string.Join(";", QuestProgress.Select(kv => kv.Key + ":"
             + string.Join(",", kv.Value.Select(v => v.ToString()).ToArray())).ToArray());
@@ -504,10 +504,10 @@ public class RpgData
             {
                 if (slots[i].Length == 0)
                     continue;
-                string[] p2 = slots[i].Split('|');
-                var build = new TalentBuild { Name = p2[0] };
-                if (p2.Length > 1)
-                    foreach (string it in p2[1].Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+                string[] buildParts = slots[i].Split('|');
+                var build = new TalentBuild { Name = buildParts[0] };
+                if (buildParts.Length > 1)
+                    foreach (string it in buildParts[1].Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
                     {
                         string[] kv = it.Split('=');
                         if (kv.Length == 2 && int.TryParse(kv[1], out int rk)

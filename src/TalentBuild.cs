@@ -18,7 +18,7 @@ public class TalentBuild
     /// <summary>
     /// Number of distinct nodes in the build, not the total of their ranks.
     /// </summary>
-    public int Nodes => Ranks.Count;
+    public int NodeCount => Ranks.Count;
     public int Cost
     {
         get

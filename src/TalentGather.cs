@@ -111,7 +111,7 @@ namespace ValheimReforged
 
     /// <summary>Prospector and Woodsman drop extras via copies in the actual drop list.</summary>
     [HarmonyPatch]
-    internal static class TalentOreDrops
+    internal static class TalentGatherDrops
     {
         private static IEnumerable<MethodBase> TargetMethods()
         {

@@ -40,8 +40,8 @@ public static class TalentPerks
         // Rhythm: every Nth sword hit
         if (skill == Skills.SkillType.Swords)
         {
-            int lvl = Talents.PerkRank(TalentPerk.Rhythm);
-            if (lvl > 0)
+            int rank = Talents.PerkRank(TalentPerk.Rhythm);
+            if (rank > 0)
             {
                 var id = p.GetZDOID();
                 swordHits.TryGetValue(id, out int n);
@@ -50,7 +50,7 @@ public static class TalentPerks
                 if (++n >= Mathf.Max(1, Mathf.RoundToInt(Talents.PerkParam(TalentPerk.Rhythm))))
                 {
                     n = 0;
-                    mul *= 1f + Talents.PerkValue(TalentPerk.Rhythm) * lvl / 100f;
+                    mul *= 1f + Talents.PerkValue(TalentPerk.Rhythm) * rank / 100f;
                 }
                 // The whole table is dropped once it holds more than 64 players, which also resets
                 // everyone's combo.
@@ -62,51 +62,51 @@ public static class TalentPerks
         // Assassin: melee while crouched
         if (IsMelee(skill))
         {
-            int lvl = Talents.PerkRank(TalentPerk.Assassin);
-            if (lvl > 0 && p.IsCrouching())
-                mul *= 1f + Talents.PerkValue(TalentPerk.Assassin) * lvl / 100f;
+            int rank = Talents.PerkRank(TalentPerk.Assassin);
+            if (rank > 0 && p.IsCrouching())
+                mul *= 1f + Talents.PerkValue(TalentPerk.Assassin) * rank / 100f;
         }
 
         // Execute: bonus vs low-health enemies
         if (skill == Skills.SkillType.Axes)
         {
-            int lvl = Talents.PerkRank(TalentPerk.Execute);
+            int rank = Talents.PerkRank(TalentPerk.Execute);
             // Health is compared as a fraction, so a param of 30 means below 30 % health.
-            if (lvl > 0 && victim.GetHealthPercentage() < Talents.PerkParam(TalentPerk.Execute) / 100f)
-                mul *= 1f + Talents.PerkValue(TalentPerk.Execute) * lvl / 100f;
+            if (rank > 0 && victim.GetHealthPercentage() < Talents.PerkParam(TalentPerk.Execute) / 100f)
+                mul *= 1f + Talents.PerkValue(TalentPerk.Execute) * rank / 100f;
         }
 
         // Stagger: more stagger on club hits
         if (skill == Skills.SkillType.Clubs)
         {
-            int lvl = Talents.PerkRank(TalentPerk.Stagger);
+            int rank = Talents.PerkRank(TalentPerk.Stagger);
             // Stagger changes the hit itself rather than the returned damage multiplier.
-            if (lvl > 0) hit.m_staggerMultiplier *= 1f + Talents.PerkValue(TalentPerk.Stagger) * lvl / 100f;
+            if (rank > 0) hit.m_staggerMultiplier *= 1f + Talents.PerkValue(TalentPerk.Stagger) * rank / 100f;
         }
 
         // Sniper: bow shots beyond a distance
         if (skill == Skills.SkillType.Bows)
         {
-            int lvl = Talents.PerkRank(TalentPerk.Sniper);
-            if (lvl > 0 && Vector3.Distance(p.transform.position, victim.transform.position) > Talents.PerkParam(TalentPerk.Sniper))
-                mul *= 1f + Talents.PerkValue(TalentPerk.Sniper) * lvl / 100f;
+            int rank = Talents.PerkRank(TalentPerk.Sniper);
+            if (rank > 0 && Vector3.Distance(p.transform.position, victim.transform.position) > Talents.PerkParam(TalentPerk.Sniper))
+                mul *= 1f + Talents.PerkValue(TalentPerk.Sniper) * rank / 100f;
         }
 
         // Opener: crossbow hits on a target at or above a health threshold
         if (skill == Skills.SkillType.Crossbows)
         {
-            int lvl = Talents.PerkRank(TalentPerk.Opener);
-            if (lvl > 0 && victim.GetHealthPercentage() >= Talents.PerkParam(TalentPerk.Opener) / 100f)
-                mul *= 1f + Talents.PerkValue(TalentPerk.Opener) * lvl / 100f;
+            int rank = Talents.PerkRank(TalentPerk.Opener);
+            if (rank > 0 && victim.GetHealthPercentage() >= Talents.PerkParam(TalentPerk.Opener) / 100f)
+                mul *= 1f + Talents.PerkValue(TalentPerk.Opener) * rank / 100f;
         }
 
         // Echo: chance for an elemental magic hit to be multiplied
         if (skill == Skills.SkillType.ElementalMagic)
         {
-            int lvl = Talents.PerkRank(TalentPerk.Echo);
+            int rank = Talents.PerkRank(TalentPerk.Echo);
             // PerkValue × rank is the percent chance, so rank 2 at value 10 gives 20 %. On success
             // the multiplier is set to the raw param, not 1 + percent.
-            if (lvl > 0 && Random.value * 100f < Talents.PerkValue(TalentPerk.Echo) * lvl)
+            if (rank > 0 && Random.value * 100f < Talents.PerkValue(TalentPerk.Echo) * rank)
                 mul *= Talents.PerkParam(TalentPerk.Echo);
         }
 

@@ -1885,7 +1885,7 @@ namespace ValheimReforged
                 buildNames[k] = GUI.TextField(field, buildNames[k], 18, nameField);
                 if (GUI.GetNameOfFocusedControl() == "vr_bname" + k) focused = true;
 
-                string summary = b == null ? L.T("ui.build_empty") : L.F("ui.build_summary", b.Nodes, b.Cost);
+                string summary = b == null ? L.T("ui.build_empty") : L.F("ui.build_summary", b.NodeCount, b.Cost);
                 Text(new Rect(box.x + 220f, ry + 6f, 130f, 34f), summary, 12, b == null ? Muted : Parchment, TextAnchor.MiddleLeft);
 
                 float bx = box.x + 356f, bw = 80f;
