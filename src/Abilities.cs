@@ -65,9 +65,8 @@ namespace ValheimReforged
             // Set before Cast so Scale and FrenzyDamage inside the cast read this ability's Power;
             // it stays set afterwards until the next cast or preview.
             CurrentPower = a.Power;
-            bool ok = a.Cast(p, rank);
             // A failed cast, such as no eitr or no arrows, starts no cooldown.
-            if (!ok)
+            if (!a.Cast(p, rank))
             {
                 return;
             }
@@ -163,7 +162,7 @@ namespace ValheimReforged
         }
 
         /// <summary>Spends eitr for a cast, or tells the player there is not enough.</summary>
-        private static bool Eitr(Player p, float cost)
+        private static bool SpendEitr(Player p, float cost)
         {
             if (!p.HaveEitr(cost))
             {
@@ -310,7 +309,7 @@ namespace ValheimReforged
             P(M, "m_power", 0, 1, null, Eff.AbilityPower, 0.03f, "m_blast");
             A(M, "m_blast", 0, 2, "m_power", 14f, "m_blast", (p, r) =>
             {
-                if (!Eitr(p, 25f))
+                if (!SpendEitr(p, 25f))
                 {
                     return false;
                 }

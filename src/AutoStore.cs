@@ -26,7 +26,6 @@ namespace ValheimReforged
 
         public static bool Store(ItemDrop.ItemData item)
         {
-            Container _;
             return Store(item, out _);
         }
 

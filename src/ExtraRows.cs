@@ -234,14 +234,14 @@ namespace ValheimReforged
                 {
                     var rt = child as RectTransform;
                     if (rt == null) continue;
-                    bool below = rt.anchorMin.y == rt.anchorMax.y;
+                    bool notStretched = rt.anchorMin.y == rt.anchorMax.y;
                     var n = rt.name.ToLowerInvariant();
                     // Only children at least 150 high are grown, which keeps small icons and
                     // labels with matching names their size.
                     bool tall = rt.sizeDelta.y >= 150f;
                     bool named = n.Contains("bkg") || n.Contains("background")
                         || n.Contains("panel") || n.Contains("bg");
-                    if (below && tall && named) Resize(rt, add);
+                    if (notStretched && tall && named) Resize(rt, add);
                 }
 
                 // The layout is logged once, the first time the visible panel has extra rows.

@@ -98,11 +98,11 @@ namespace ValheimReforged
             // Only the local player's own Skills object is changed. Other characters keep their
             // vanilla values.
             if (me.GetSkills() != __instance) return;
-            float max = (float)d.Level / Plugin.MaxLevel.Value;
+            float levelShare = (float)d.Level / Plugin.MaxLevel.Value;
             float k = Primary(d.Class, skillType) ? 1f : 0.5f;
-            // With level 25 of max 50, max is 0.5. A primary skill shows 50 and a secondary one
+            // With level 25 of max 50, levelShare is 0.5. A primary skill shows 50 and a secondary one
             // shows 25. Mathf.Max keeps a higher vanilla value, so a skill never drops.
-            float lvl = Mathf.Max(__result, Mathf.Floor(max * k * 100f));
+            float lvl = Mathf.Max(__result, Mathf.Floor(levelShare * k * 100f));
             // The fishing bonus goes on after the floor, so it can lift the value above the level
             // curve.
             if (skillType == Skills.SkillType.Fishing) lvl += Stats.Get(Eff.FishingSkill);
@@ -175,7 +175,7 @@ namespace ValheimReforged
     }
 
     [HarmonyPatch(typeof(Player), "GetEquipmentMovementModifier")]
-    internal static class RogueSpeed
+    internal static class MoveSpeedBonus
     {
         private static void Postfix(Player __instance, ref float __result)
         {
@@ -218,12 +218,12 @@ namespace ValheimReforged
             // 80%, and the two can never apply together.
             float frac = __instance.GetHealthPercentage();
             float ex = Stats.Get(Eff.Execute), op = Stats.Get(Eff.Opening);
-            Vector3 hp = hit.m_point != Vector3.zero ? hit.m_point : __instance.GetCenterPoint();
+            Vector3 hitPos = hit.m_point != Vector3.zero ? hit.m_point : __instance.GetCenterPoint();
             int tid = __instance.GetInstanceID();
             // The floater key includes the target's instance id, so repeated hits on one target
             // reuse one label.
-            if (frac < 0.30f && ex > 0f) { mul += ex; if (Plugin.ShowCombatText.Value) Floaters.Add(hp + Vector3.up * 0.5f, L.T("combat.execute"), Floaters.ExecuteColor, 16, 1f, "ex" + tid, 0.8f); }
-            if (frac > 0.80f && op > 0f) { mul += op; if (Plugin.ShowCombatText.Value) Floaters.Add(hp + Vector3.up * 0.5f, L.T("combat.opening"), Floaters.OpeningColor, 16, 1f, "op" + tid, 0.8f); }
+            if (frac < 0.30f && ex > 0f) { mul += ex; if (Plugin.ShowCombatText.Value) Floaters.Add(hitPos + Vector3.up * 0.5f, L.T("combat.execute"), Floaters.ExecuteColor, 16, 1f, "ex" + tid, 0.8f); }
+            if (frac > 0.80f && op > 0f) { mul += op; if (Plugin.ShowCombatText.Value) Floaters.Add(hitPos + Vector3.up * 0.5f, L.T("combat.opening"), Floaters.OpeningColor, 16, 1f, "op" + tid, 0.8f); }
 
             bool crit = UnityEngine.Random.value < Stats.Get(Eff.Crit);
             if (crit)
@@ -237,7 +237,7 @@ namespace ValheimReforged
             if (crit)
             {
                 if (Plugin.ShowCombatText.Value)
-                    Floaters.Add(hp + Vector3.up * 0.2f, L.F("combat.crit", Mathf.RoundToInt(hit.GetTotalDamage())), Floaters.CritColor, 22, 1.2f, null, 0f);
+                    Floaters.Add(hitPos + Vector3.up * 0.2f, L.F("combat.crit", Mathf.RoundToInt(hit.GetTotalDamage())), Floaters.CritColor, 22, 1.2f, null, 0f);
             }
 
             float ls = Stats.Get(Eff.LifeSteal);

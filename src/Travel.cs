@@ -128,14 +128,14 @@ namespace ValheimReforged
                     float dx = x - c, dy = y - c;
                     float r = Mathf.Sqrt(dx * dx + dy * dy);
                     // ring, centre dot and swirl arms
-                    float fr = Mathf.Clamp01(1f - Mathf.Abs(r - 17f) / 3.2f);
+                    float ring = Mathf.Clamp01(1f - Mathf.Abs(r - 17f) / 3.2f);
                     // Ring at radius 17 with a half-width of 3.2, and a dot fading out by radius
                     // 6.
-                    float hi = Mathf.Clamp01(1f - r / 6f);
+                    float dot = Mathf.Clamp01(1f - r / 6f);
                     float ang = Mathf.Atan2(dy, dx);
-                    float d45 = Mathf.Clamp01(1f - Mathf.Abs(Mathf.Repeat(ang * 1.5f + r * 0.35f, Mathf.PI) - Mathf.PI / 2f) / 0.5f)
+                    float swirl = Mathf.Clamp01(1f - Mathf.Abs(Mathf.Repeat(ang * 1.5f + r * 0.35f, Mathf.PI) - Mathf.PI / 2f) / 0.5f)
                         * Mathf.Clamp01((14f - r) / 4f) * (r > 5f ? 1f : 0f);
-                    float a = Mathf.Max(fr, Mathf.Max(hi, d45 * 0.8f));
+                    float a = Mathf.Max(ring, Mathf.Max(dot, swirl * 0.8f));
                     px[y * 48 + x] = new Color(0.95f, 0.10f, 0.08f, a);
                 }
             t.SetPixels(px);
