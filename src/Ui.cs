@@ -467,7 +467,7 @@ namespace ValheimReforged
             float left = corners[0].x / ui, right = corners[2].x / ui;
             float top = (Screen.height - corners[1].y) / ui;
             int n = EquipSlots.AllIds.Length;
-            float w = 72f, h = 26f + n * 62f + 8f;
+            float w = EqSlot + 2f * EqPad, h = 26f + n * (EqSlot + EqGap) + EqPad;
             // The column sits right of the crafting panel if it fits on screen, else to its left,
             // never past x 0.
             float x = right + w <= vw ? right : Mathf.Max(0f, left - w);
@@ -516,7 +516,7 @@ namespace ValheimReforged
                 // The picker opens level with the slot it belongs to; its height grows 28 units
                 // per candidate with a 34-unit floor.
                 int idx = Array.IndexOf(ids, pickerSlot);
-                float py = box.y + 26f + idx * 62f;
+                float py = box.y + 26f + idx * (EqSlot + EqGap);
                 picker = new Rect(box.xMax + 6f, py, 230f, Mathf.Max(34f, candidates.Count * 28f + 8f));
                 overPicker = picker.Contains(e.mousePosition);
             }
@@ -524,7 +524,7 @@ namespace ValheimReforged
             for (int i = 0; i < ids.Length; i++)
             {
                 string id = ids[i];
-                var slot = new Rect(box.x + 8f, box.y + 26f + i * 62f, EqSlot, EqSlot);
+                var slot = new Rect(box.x + EqPad, box.y + 26f + i * (EqSlot + EqGap), EqSlot, EqSlot);
                 bool extra = EquipSlots.IsExtra(id);
                 var item = extra ? EquipSlots.InExtra(id) : EquipSlots.Equipped(id);
                 // A slot under the open picker is not hovered, so clicks land on the picker.
@@ -684,8 +684,7 @@ namespace ValheimReforged
             // A party of one has nobody else to show.
             if (members.Count < 2 || me == null) return; // nobody to follow yet
 
-            float rows = members.Count;
-            float w = HudW, h = HeadH + rows * RowH + 6f;
+            float w = HudW, h = HeadH + members.Count * RowH + 6f;
             float x = Mathf.Clamp(Plugin.PartyHudX.Value, 0f, Mathf.Max(0f, vw - w));
             float y = Mathf.Clamp(Plugin.PartyHudY.Value, 0f, Mathf.Max(0f, vh - h));
             var box = new Rect(x, y, w, h);
@@ -720,10 +719,10 @@ namespace ValheimReforged
             foreach (var m in members)
             {
                 var row = new Rect(box.x + 6f, rowY + 2f, box.width - 12f, 40f);
-                bool me2 = m.Uid == Party.Me;
+                bool isMe = m.Uid == Party.Me;
 
                 float hp, maxHp, st, maxSt, dist; bool remote;
-                if (me2)
+                if (isMe)
                 {
                     hp = me.GetHealth(); maxHp = me.GetMaxHealth();
                     st = me.GetStamina(); maxSt = me.GetMaxStamina();
@@ -739,13 +738,13 @@ namespace ValheimReforged
                 else { hp = maxHp = st = maxSt = 0f; dist = 0f; remote = true; } // heard of, not heard from yet
 
                 bool leader = m.Uid == Party.Leader;
-                var col = remote ? Muted : hp <= 0 && !me2 ? Red : Parchment;
+                var col = remote ? Muted : hp <= 0 && !isMe ? Red : Parchment;
                 Text(new Rect(row.x + 2f, row.y, row.width - 70f, 16f),
-                    (leader ? "★ " : "") + (me2 ? me.GetPlayerName() : m.Name), 12, col, TextAnchor.MiddleLeft, true);
+                    (leader ? "★ " : "") + (isMe ? me.GetPlayerName() : m.Name), 12, col, TextAnchor.MiddleLeft, true);
 
                 // Distances from 1000 m show as ">999 m"; stale or unknown members show a dash.
-                string sub = me2 ? "" : remote ? "—" : dist >= 1000f ? ">999 m" : Mathf.RoundToInt(dist) + " m";
-                bool near = !me2 && !remote && dist <= Plugin.PartyRange.Value;
+                string sub = isMe ? "" : remote ? "—" : dist >= 1000f ? ">999 m" : Mathf.RoundToInt(dist) + " m";
+                bool near = !isMe && !remote && dist <= Plugin.PartyRange.Value;
                 Text(new Rect(row.xMax - 66f, row.y, 64f, 16f), sub, 11, near ? Green : Muted, TextAnchor.MiddleRight, true);
 
                 var bar = new Rect(row.x, row.y + 19f, row.width, 9f);
@@ -936,8 +935,7 @@ namespace ValheimReforged
             if (!Plugin.QuestsEnabled.Value || Quests.Catalog.Count == 0)
             { Text(new Rect(x, y + 84f, w, 40), L.T("quest.none"), 15, Muted, wrap: true); return; }
 
-            bool optPicked = QuestModeButtons(p);
-            if (optPicked) { OptionalView(d, p); return; }
+            if (QuestModeButtons(p)) { OptionalView(d, p); return; }
 
             if (selectedQuest == null || Quests.Find(selectedQuest) == null)
                 selectedQuest = (Quests.Catalog.FirstOrDefault(q => Quests.Available(d, q)) ?? Quests.Catalog[0]).Id;
@@ -1129,7 +1127,7 @@ namespace ValheimReforged
             // Whole minutes then seconds: 1 h 5 min 3 s reads "65:03".
             Text(new Rect(x + w / 2f, ry, w / 2f - 200f, 28f), L.F("shop.restock", ((int)left.TotalMinutes) + ":" + left.Seconds.ToString("00")),
                 13, Silver, TextAnchor.MiddleRight);
-            if (RawBtn(new Rect(x + w - 190f, ry - 2f, 190f, 32f), L.F("shop.reroll", 5), new Color(0.2f,0.17f,0.14f), Shop.Coins() >= 5, 13))
+            if (RawBtn(new Rect(x + w - 190f, ry - 2f, 190f, 32f), L.F("shop.reroll", Shop.RerollCost), new Color(0.2f,0.17f,0.14f), Shop.Coins() >= Shop.RerollCost, 13))
             { shopMsg = Shop.Reroll(); shopMsgUntil = Time.realtimeSinceStartup + 4f; }
 
             ry += 36f;
@@ -1154,8 +1152,8 @@ namespace ValheimReforged
                 int i = stock.IndexOf(o);
                 var row = new Rect(4f, i * rowH + 2f, content.width - 8f, rowH - 6f);
                 Fill(row, new Color(1, 1, 1, 0.04f));
-                var gobjPrefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(o.Prefab) : null;
-                var item = gobjPrefab != null ? gobjPrefab.GetComponent<ItemDrop>().m_itemData : null;
+                var prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(o.Prefab) : null;
+                var item = prefab != null ? prefab.GetComponent<ItemDrop>().m_itemData : null;
                 if (item != null && item.m_shared.m_icons != null && item.m_shared.m_icons.Length > 0)
                     DrawSprite(new Rect(row.x + 6f, row.y + 3f, 36f, 36f), item.m_shared.m_icons[0]);
                 string name = item != null ? Localization.instance.Localize(item.m_shared.m_name) : o.Prefab;
@@ -1183,27 +1181,25 @@ namespace ValheimReforged
         static void TalentsView(RpgData d, Rect p, Color accent)
         {
             float ft = UnityEngine.Time.realtimeSinceStartup;
-            // The local name shadows the tab field on purpose only within this method; it is the
-            // talent viewport rect.
-            var tab = new Rect(p.x + 26f, p.y + 144f, p.width - 280f, p.height - 262f);
-            var zh = new Rect(tab.xMax - 122f, tab.y + 8f, 114f, 26f);
+            var view = new Rect(p.x + 26f, p.y + 144f, p.width - 280f, p.height - 262f);
+            var centerBtn = new Rect(view.xMax - 122f, view.y + 8f, 114f, 26f);
             var evt = UnityEngine.Event.current;
             var mp = evt.mousePosition;
-            bool over = tab.Contains(mp);
+            bool over = view.Contains(mp);
 
             if (!tInit)
             {
-                // Zoom scales with the tab height: a 508-unit tall tab gives 0.42, held to
+                // Zoom scales with the view height: a 508-unit tall view gives 0.42, held to
                 // 0.2..0.9.
-                tzoom = Mathf.Clamp(0.42f * tab.height / 508f, 0.2f, 0.9f);
-                tpan = new Vector2(tab.width / 2f, tab.height / 2f); // content origin at the centre of the view
+                tzoom = Mathf.Clamp(0.42f * view.height / 508f, 0.2f, 0.9f);
+                tpan = new Vector2(view.width / 2f, view.height / 2f); // content origin at the centre of the view
                 tInit = true;
             }
 
             if (evt.type == EventType.ScrollWheel && over)
             {
                 float nz = Mathf.Clamp(tzoom * (1f - evt.delta.y * 0.05f), 0.15f, 1.3f);
-                var local = mp - new Vector2(tab.x, tab.y);
+                var local = mp - new Vector2(view.x, view.y);
                 // Zooms about the cursor, keeping the point under it fixed. Example: local
                 // (100,0), pan (0,0), zoom 0.5 to 1 gives pan -100; tree x 200 sat at 100 before
                 // and sits at -100 + 200 = 100 after.
@@ -1212,22 +1208,22 @@ namespace ValheimReforged
                 evt.Use();
             }
 
-            Fill(tab, new Color(0.02f, 0.02f, 0.025f, 0.92f));
-            Frame(tab, new Color(Gold.r, Gold.g, Gold.b, 0.3f), 1f);
+            Fill(view, new Color(0.02f, 0.02f, 0.025f, 0.92f));
+            Frame(view, new Color(Gold.r, Gold.g, Gold.b, 0.3f), 1f);
             // Links go down first with a GL pass, under the nodes.
             float lz = tzoom;
-            DrawTalentLinks(d, tab);
-            GUI.BeginGroup(tab);
+            DrawTalentLinks(d, view);
+            GUI.BeginGroup(view);
 
             // Font sizes follow zoom but never drop below 8.
             System.Func<float, int> sz = s => Mathf.Max(8, Mathf.RoundToInt(s * lz));
-            var tmp = UnityEngine.Event.current.mousePosition;
+            var localMouse = UnityEngine.Event.current.mousePosition;
 
             // One big name beside each arm.
             foreach (var kv in Talents.ArmLabel)
             {
-                var sp = TV(kv.Value);
-                if (sp.x < -100f || sp.y < -30f || sp.x > tab.width + 100f || sp.y > tab.height + 30f) continue;
+                var sp = TreeToView(kv.Value);
+                if (sp.x < -100f || sp.y < -30f || sp.x > view.width + 100f || sp.y > view.height + 30f) continue;
                 Text(new Rect(sp.x - 120f, sp.y - 14f, 240f, 28f), L.T("group." + kv.Key).ToUpper(),
                     Mathf.Max(10, sz(17f)), Talents.GroupColor(kv.Key), TextAnchor.MiddleCenter, true, false, true);
             }
@@ -1239,11 +1235,11 @@ namespace ValheimReforged
 
             foreach (var n in Talents.All)
             {
-                var sp = TV(n.Pos);
+                var sp = TreeToView(n.Pos);
                 float gs = n.IsOrigin ? 88f : n.Tier == NodeTier.Keystone ? 98f : n.Tier == NodeTier.Notable ? 74f : 56f;
                 float R = gs * lz;
-                // Nodes more than a radius outside the tab are culled.
-                if (sp.x < -R || sp.y < -R || sp.x > tab.width + R || sp.y > tab.height + R) continue;
+                // Nodes more than a radius outside the view are culled.
+                if (sp.x < -R || sp.y < -R || sp.x > view.width + R || sp.y > view.height + R) continue;
                 int rank = d.TalentRank(n.Id);
                 bool can = Talents.IsAvailable(n, d);
                 bool full = rank >= n.MaxRank;
@@ -1251,7 +1247,7 @@ namespace ValheimReforged
                 Color rim = n.IsOrigin || full ? GoldBright : rank > 0 ? ringc : can ? Silver : Locked;
                 // The hit circle is 0.55 of the drawn size, roughly the framed disc rather than
                 // the glow.
-                bool hov = over && (tmp - sp).sqrMagnitude <= R * 0.55f * R * 0.55f;
+                bool hov = over && (localMouse - sp).sqrMagnitude <= R * 0.55f * R * 0.55f;
                 if (hov) { hovered = n; hovPos = sp; hovR = R * 0.55f; }
                 float r = R * (hov ? 1.12f : 1f);
                 if (rank > 0 || n.IsOrigin)
@@ -1290,7 +1286,7 @@ namespace ValheimReforged
             var e2 = UnityEngine.Event.current;
             // Middle button pans anywhere; left pans only off a node; the centre button's area is
             // excluded so it can still be clicked.
-            if (e2.type == EventType.MouseDown && over && !zh.Contains(mp) && (e2.button == 2 || e2.button == 0 && hovered == null))
+            if (e2.type == EventType.MouseDown && over && !centerBtn.Contains(mp) && (e2.button == 2 || e2.button == 0 && hovered == null))
             {
                 tDragging = true;
                 tDragLast = mp;
@@ -1302,7 +1298,7 @@ namespace ValheimReforged
                 tDragLast = mp;
                 e2.Use();
             }
-            // rawType catches a release even after the event was used or the mouse left the tab,
+            // rawType catches a release even after the event was used or the mouse left the view,
             // so a drag never sticks.
             if (e2.rawType == EventType.MouseUp) tDragging = false;
 
@@ -1318,17 +1314,17 @@ namespace ValheimReforged
                 bool ctrl = UnityEngine.Event.current.control;
                 // The node rect is rebuilt in panel space because the tree group has already
                 // ended.
-                if (LeftButton(new Rect(tab.x + hovPos.x - hovR, tab.y + hovPos.y - hovR, hovR * 2f, hovR * 2f), GUIContent.none, GUIStyle.none))
+                if (LeftButton(new Rect(view.x + hovPos.x - hovR, view.y + hovPos.y - hovR, hovR * 2f, hovR * 2f), GUIContent.none, GUIStyle.none))
                     ClickTalent(d, hovered, ctrl);
             }
 
-            if (Btn(zh, L.T("ui.center"), new Color(0.2f, 0.17f, 0.14f), true, 12)) tInit = false;
-            Text(new Rect(tab.x + 10f, tab.yMax - 22f, 460f, 18f), L.T("ui.hint_talents_view"), 11, Muted, TextAnchor.MiddleLeft, false, false, true);
+            if (Btn(centerBtn, L.T("ui.center"), new Color(0.2f, 0.17f, 0.14f), true, 12)) tInit = false;
+            Text(new Rect(view.x + 10f, view.yMax - 22f, 460f, 18f), L.T("ui.hint_talents_view"), 11, Muted, TextAnchor.MiddleLeft, false, false, true);
 
-            TalentSidebar(d, p, tab);
+            TalentSidebar(d, p, view);
             TalentFooter(d, p);
             if (hovered != null)
-                TalentTooltip(d, hovered, new Vector2(tab.x, tab.y) + hovPos, p);
+                TalentTooltip(d, hovered, new Vector2(view.x, view.y) + hovPos, p);
         }
 
         static void ClickTalent(RpgData d, TNode n, bool ctrl)
@@ -1407,7 +1403,7 @@ namespace ValheimReforged
             foreach (var e in Talents.Edges)
             {
                 // GL ignores GUI.matrix, so positions are rebuilt in screen pixels by multiplying
-                // by the UI scale; tree y points up, hence the minus, matching TV.
+                // by the UI scale; tree y points up, hence the minus, matching TreeToView.
                 var a = new Vector2(origin.x + e.Key.Pos.x * z * ui, origin.y - e.Key.Pos.y * z * ui);
                 var b = new Vector2(origin.x + e.Value.Pos.x * z * ui, origin.y - e.Value.Pos.y * z * ui);
                 if (!ClipSegment(ref a, ref b, full)) continue;
@@ -1453,9 +1449,9 @@ namespace ValheimReforged
             Text(new Rect(r.x, y0 + 8f, r.width, 20), L.T("ui.t_points"), 13, Gold, TextAnchor.MiddleCenter, true);
             Img(new Rect(r.x + 14f, y0 + 28f, r.width - 28f, 12f), Tex.Divider, Gold);
             int total = Talents.Total(d), spent = Talents.Spent(d);
-            Row2(r, y0 + 46f, L.F("ui.t_level", d.Level, Plugin.TalentPointsPerLevel.Value), (d.Level * Plugin.TalentPointsPerLevel.Value).ToString(), Parchment);
-            Row2(r, y0 + 66f, L.F("ui.t_bosses", Talents.Bosses(), Plugin.TalentPointsPerBoss.Value), (Talents.Bosses() * Plugin.TalentPointsPerBoss.Value).ToString(), Parchment);
-            Row2(r, y0 + 86f, L.T("ui.t_spent"), spent + " / " + total, Muted);
+            SidebarRow(r, y0 + 46f, L.F("ui.t_level", d.Level, Plugin.TalentPointsPerLevel.Value), (d.Level * Plugin.TalentPointsPerLevel.Value).ToString(), Parchment);
+            SidebarRow(r, y0 + 66f, L.F("ui.t_bosses", Talents.Bosses(), Plugin.TalentPointsPerBoss.Value), (Talents.Bosses() * Plugin.TalentPointsPerBoss.Value).ToString(), Parchment);
+            SidebarRow(r, y0 + 86f, L.T("ui.t_spent"), spent + " / " + total, Muted);
             if (d.Trans > 0)
                 Text(new Rect(r.x + 12f, y0 + 96f, r.width - 24f, 18f), L.F("ui.t_trans", d.Trans, d.TalentBank), 11, GoldBright, TextAnchor.MiddleLeft);
             Text(new Rect(r.x, y0 + 116f, r.width, 20), L.T("ui.t_branches"), 13, Gold, TextAnchor.MiddleCenter, true);
@@ -1477,14 +1473,14 @@ namespace ValheimReforged
             Text(new Rect(r.x + 10f, gy + 6f, r.width - 20f, 40), L.T("ui.t_branch_hint"), 11, Muted, wrap: true);
         }
 
-        static void Row2(Rect r, float y, string label, string value, Color vc)
+        static void SidebarRow(Rect r, float y, string label, string value, Color vc)
         {
             Text(new Rect(r.x + 12f, y, r.width - 24f, 18f), label, 12, Muted, TextAnchor.MiddleLeft);
             Text(new Rect(r.x + 12f, y, r.width - 24f, 18f), value, 12, vc, TextAnchor.MiddleRight, true);
         }
 
         /// <summary>Turn a tree-space position into a point inside the tab (before the group transform).</summary>
-        static Vector2 TV(Vector2 treePos) => new Vector2(tpan.x + treePos.x * tzoom, tpan.y - treePos.y * tzoom);
+        static Vector2 TreeToView(Vector2 treePos) => new Vector2(tpan.x + treePos.x * tzoom, tpan.y - treePos.y * tzoom);
 
         static void CenterOn(Vector2 treePos, float zoom, Rect vp)
         { tzoom = zoom; tpan = new Vector2(vp.width / 2f - treePos.x * zoom, vp.height / 2f + treePos.y * zoom); }
@@ -1578,8 +1574,8 @@ namespace ValheimReforged
             float gap = 20f;
             float w = (p.width - 100f) / 2f;
             var listBox = new Rect(x, ry, w, p.yMax - ry - 80);
-            var invIt = new Rect(x + w + gap, ry, w, listBox.height);
-            foreach (var b in new[] { listBox, invIt })
+            var onlineBox = new Rect(x + w + gap, ry, w, listBox.height);
+            foreach (var b in new[] { listBox, onlineBox })
             {
                 Fill(new Rect(b.x - 2, b.y - 2, b.width + 4, b.height + 4), new Color(Gold.r * 0.45f, Gold.g * 0.45f, Gold.b * 0.45f, 1));
                 Fill(b, new Color(0.06f, 0.055f, 0.05f, 0.96f));
@@ -1614,16 +1610,16 @@ namespace ValheimReforged
                 L.T("party.leave"), new Color(0.4f, 0.14f, 0.12f), true, 14))
                 Party.Leave();
 
-            Text(new Rect(invIt.x, invIt.y + 8, invIt.width, 22), L.T("party.online"), 14, Gold, TextAnchor.MiddleCenter, true);
-            my = invIt.y + 38f;
+            Text(new Rect(onlineBox.x, onlineBox.y + 8, onlineBox.width, 22), L.T("party.online"), 14, Gold, TextAnchor.MiddleCenter, true);
+            my = onlineBox.y + 38f;
             var online = Party.Online();
             if (online.Count == 0)
-                Text(new Rect(invIt.x + 14, my, invIt.width - 28, 40), L.T("party.nobody"), 13, Muted, wrap: true);
+                Text(new Rect(onlineBox.x + 14, my, onlineBox.width - 28, 40), L.T("party.nobody"), 13, Muted, wrap: true);
             foreach (var pm in online)
             {
                 // Rows past the box's bottom are not drawn.
-                if (my > invIt.yMax - 40) break;
-                var row = new Rect(invIt.x + 10f, my, invIt.width - 20f, 32f);
+                if (my > onlineBox.yMax - 40) break;
+                var row = new Rect(onlineBox.x + 10f, my, onlineBox.width - 20f, 32f);
                 Fill(row, new Color(1, 1, 1, 0.04f));
                 bool inside = Party.IsMember(pm.Uid);
                 Text(new Rect(row.x + 10f, row.y, row.width - 130f, row.height), pm.Name + (inside ? "  ✓" : ""),
@@ -1848,13 +1844,13 @@ namespace ValheimReforged
 
         static GUIStyle nameField;
         static bool typingBuilds;
-        static readonly string[] buildNames = new string[6];
+        static readonly string[] buildNames = new string[RpgData.BuildSlots];
 
         static void BuildsModal(RpgData d, float vw, float vh)
         {
             Fill(new Rect(0, 0, vw, vh), new Color(0, 0, 0, 0.6f));
             const float rowH = 52f, w = 780f;
-            float h = 118f + 6f * rowH + 56f;
+            float h = 118f + RpgData.BuildSlots * rowH + 56f;
             var box = new Rect(vw / 2f - w / 2f, Mathf.Max(8f, vh / 2f - h / 2f), w, h);
             Fill(new Rect(box.x - 3, box.y - 3, box.width + 6, box.height + 6), Gold);
             Fill(box, new Color(0.07f, 0.06f, 0.05f));
@@ -1871,7 +1867,7 @@ namespace ValheimReforged
             }
 
             bool focused = false;
-            for (int k = 0; k < 6; k++)
+            for (int k = 0; k < RpgData.BuildSlots; k++)
             {
                 var b = d.Builds[k];
                 // A null name is filled from the saved build or a default numbered name.
@@ -2079,7 +2075,7 @@ namespace ValheimReforged
 
             // Tree viewport, full ARPG size, same pan/zoom as the talents view.
             var tree = new Rect(p.x + 26f, p.y + 144f, p.width - 280f, p.height - 262f);
-            var zh = new Rect(tree.xMax - 122f, tree.y + 8f, 114f, 26f);
+            var centerBtn = new Rect(tree.xMax - 122f, tree.y + 8f, 114f, 26f);
             if (!treeInit)
             {
                 // Fits a tree area of 690 by 650 in the viewport, zoom held to 0.45..1.4.
@@ -2158,7 +2154,7 @@ namespace ValheimReforged
                 if (hov) { hovered = a; hovPos = sp; }
 
                 float boost = z * (hov ? 1.09f : 1f);
-                var inkc = full ? GoldBright : rank > 0 ? accent : avail ? Silver : Locked;
+                var frameColor = full ? GoldBright : rank > 0 ? accent : avail ? Silver : Locked;
                 float rim = (a.Active ? 98f : 84f) * boost;
                 float icon = 58f * boost;
                 if (full) Img(new Rect(sp.x - 70f * boost, sp.y - 70f * boost, 140f * boost, 140f * boost), Tex.Glow, new Color(GoldBright.r, GoldBright.g, GoldBright.b, 0.45f));
@@ -2169,7 +2165,7 @@ namespace ValheimReforged
                 GUI.color = rank > 0 ? Color.white : avail ? new Color(1, 1, 1, 0.75f) : new Color(0.4f, 0.4f, 0.4f, 0.55f);
                 GUI.DrawTexture(new Rect(sp.x - icon / 2, sp.y - icon / 2, icon, icon), Icons.ForAbility(a));
                 GUI.color = Color.white;
-                Img(new Rect(sp.x - rim / 2, sp.y - rim / 2, rim, rim), a.Active ? Tex.DiamondFrame : Tex.RoundFrame, hov ? Color.white : inkc);
+                Img(new Rect(sp.x - rim / 2, sp.y - rim / 2, rim, rim), a.Active ? Tex.DiamondFrame : Tex.RoundFrame, hov ? Color.white : frameColor);
 
                 float pw = 11f * boost;
                 float pr = a.MaxRank * pw;
@@ -2202,7 +2198,7 @@ namespace ValheimReforged
 
             // Pan: middle-drag anywhere, left-drag on empty canvas.
             var e2 = UnityEngine.Event.current;
-            if (e2.type == EventType.MouseDown && over && !zh.Contains(mp) && (e2.button == 2 || (e2.button == 0 && hovered == null)))
+            if (e2.type == EventType.MouseDown && over && !centerBtn.Contains(mp) && (e2.button == 2 || (e2.button == 0 && hovered == null)))
             {
                 dragging = true; dragLast = mp; e2.Use();
             }
@@ -2214,7 +2210,7 @@ namespace ValheimReforged
 
             GUI.EndGroup();
 
-            if (Btn(zh, L.T("ui.center"), new Color(0.2f, 0.17f, 0.14f), true, 12))
+            if (Btn(centerBtn, L.T("ui.center"), new Color(0.2f, 0.17f, 0.14f), true, 12))
                 treeInit = false;
             Text(new Rect(tree.x + 10, tree.yMax - 22f, 360, 18), L.T("ui.hint_zoom_pan"), 11, Muted, TextAnchor.MiddleLeft, false, false, true);
 
@@ -2485,8 +2481,7 @@ namespace ValheimReforged
             {
                 float f = pl.GetSkills().GetSkillFactor(s);
                 bool mine = SkillFollowsLevel.Primary(d.Class, s);
-                var nm = SkillName(s);
-                Text(new Rect(w.x + 14f, y, 110f, 20f), (mine ? "★ " : "") + nm, 13, mine ? GoldBright : Parchment, TextAnchor.MiddleLeft, mine);
+                Text(new Rect(w.x + 14f, y, 110f, 20f), (mine ? "★ " : "") + SkillName(s), 13, mine ? GoldBright : Parchment, TextAnchor.MiddleLeft, mine);
                 var track = new Rect(w.x + 128f, y + 4f, 80f, 12f);
                 Fill(new Rect(track.x - 1, track.y - 1, track.width + 2, track.height + 2), new Color(Gold.r * 0.4f, Gold.g * 0.4f, Gold.b * 0.4f, 1));
                 Fill(track, new Color(0.04f, 0.04f, 0.05f));
